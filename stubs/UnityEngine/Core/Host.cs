@@ -94,7 +94,7 @@ namespace UnityEngine.StandIn
         static void CallOnGUI()
         {
             foreach (var b in World.Behaviours())
-                if (b.Msg.OnGUI != null && b.enabledFired && !b.IsDestroyed) b.Msg.Call(b.Msg.OnGUI, b);
+                if (b.Msg.OnGUI != null && b.enabledFired && !b.IsDestroyed) { GuiHost.BeginOnGUI(); b.Msg.Call(b.Msg.OnGUI, b); }
         }
 
         // Application.Quit: inside a frame the quit happens at its end, as in Unity.
@@ -127,6 +127,7 @@ namespace UnityEngine.StandIn
             Application.ResetPaths();
             QuitRequested = quitPending = inFrame = false;
             ExitCode = 0;
+            GuiHost.Reset();
         }
     }
 }

@@ -13,7 +13,7 @@ namespace UnityEngine
     {
         internal EventType t, raw;
         internal Vector2 screenPos, screenDelta;     // screen pixels, top-left origin; a wheel's delta is in lines
-        internal int btn, clicks;
+        internal int btn;
         internal KeyCode key;
         internal char ch;
 

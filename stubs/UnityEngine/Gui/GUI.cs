@@ -222,7 +222,7 @@ namespace UnityEngine
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
         {
-            int id = GuiHost.NextId();
+            int id = GuiHost.NextId(), vId = GuiHost.NextId(), hId = GuiHost.NextId();   // the view and its two bars, shown or not
             if (!GuiHost.scrolls.TryGetValue(id, out var st)) GuiHost.scrolls[id] = st = new GuiHost.ScrollState();
             if (st.Apply) { scrollPosition = st.Scroll; st.Apply = false; }
             bool needV = viewRect.height > position.height, needH = viewRect.width > position.width;
@@ -231,8 +231,8 @@ namespace UnityEngine
             if (!needV && viewRect.height > ch) { needV = true; cw -= BarSize; }
             float maxX = Math.Max(0f, viewRect.width - cw), maxY = Math.Max(0f, viewRect.height - ch);
             float sx = Mathf.Clamp(scrollPosition.x, 0f, maxX), sy = Mathf.Clamp(scrollPosition.y, 0f, maxY);
-            if (needV) sy = Scrollbar(new Rect(position.x + cw, position.y, BarSize, ch), sy, maxY, viewRect.height > 0 ? ch / viewRect.height : 1f, true);
-            if (needH) sx = Scrollbar(new Rect(position.x, position.y + ch, cw, BarSize), sx, maxX, viewRect.width > 0 ? cw / viewRect.width : 1f, false);
+            if (needV) sy = Scrollbar(vId, new Rect(position.x + cw, position.y, BarSize, ch), sy, maxY, viewRect.height > 0 ? ch / viewRect.height : 1f, true);
+            if (needH) sx = Scrollbar(hId, new Rect(position.x, position.y + ch, cw, BarSize), sx, maxX, viewRect.width > 0 ? cw / viewRect.width : 1f, false);
             var scroll = new Vector2(sx, sy);
             GuiHost.scrollFrames.Push(new GuiHost.ScrollFrame { Id = id, Position = position, Scroll = scroll, Max = new Vector2(maxX, maxY) });
             GuiHost.PushClip(new Rect(position.x, position.y, cw, ch), new Vector2(-sx - viewRect.x, -sy - viewRect.y));
@@ -254,9 +254,8 @@ namespace UnityEngine
         }
 
         // the scroll view's bar: click or drag puts the thumb's middle under the mouse
-        static float Scrollbar(Rect bar, float value, float max, float frac, bool vertical)
+        static float Scrollbar(int id, Rect bar, float value, float max, float frac, bool vertical)
         {
-            int id = GuiHost.NextId();
             var e = Event.current;
             if (e == null) return value;
             float v = value;

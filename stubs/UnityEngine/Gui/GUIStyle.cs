@@ -120,8 +120,8 @@ namespace UnityEngine
             return Mathf.Ceil(h) + padding.vertical;
         }
 
-        struct Glyph { public char C; public float W, H; }
-        struct Line { public float W, H; }
+        partial struct Glyph { public char C; public float W, H; }
+        partial struct Line { public float W, H; }
 
         // laid-out lines of the text, wrapped at spaces to maxWidth (a word wider than that is cut)
         List<Line> Lines(string text, float maxWidth)

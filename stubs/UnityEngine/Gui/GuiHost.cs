@@ -29,7 +29,7 @@ namespace UnityEngine.StandIn
         public static IReadOnlyList<Control> Controls => shown;
 
         // ---------------------------------------------------------------- simulated input
-        sealed class Act { public int Kind; public KeyCode Key; public char Ch; public Vector2 Pos; public float Hold = -1; public float Lines; } // 0 move, 1 down, 2 up, 3 scroll
+        sealed partial class Act { public int Kind; public KeyCode Key; public char Ch; public Vector2 Pos; public float Hold = -1; public float Lines; } // 0 move, 1 down, 2 up, 3 scroll
         static readonly object sync = new object();
         static readonly Queue<List<Act>> steps = new Queue<List<Act>>();
         static readonly Stopwatch clock = Stopwatch.StartNew();
@@ -158,7 +158,7 @@ namespace UnityEngine.StandIn
                                     if (a.Hold >= 0) releaseAt[a.Key] = now + a.Hold;
                                 }
                                 var d = NewEvent(IsMouse(a.Key) ? EventType.MouseDown : EventType.KeyDown);
-                                if (IsMouse(a.Key)) { d.btn = a.Key - KeyCode.Mouse0; d.clicks = 1; }
+                                if (IsMouse(a.Key)) d.btn = a.Key - KeyCode.Mouse0;
                                 else { d.key = a.Key; d.ch = a.Ch; }
                                 frameEvents.Add(d);
                                 break;
@@ -275,17 +275,17 @@ namespace UnityEngine.StandIn
         internal static int cursor, select;
 
         // scroll views keep their pending wheel scroll between events, by control id
-        internal sealed class ScrollState { public Vector2 Scroll; public bool Apply; }
+        internal sealed partial class ScrollState { public Vector2 Scroll; public bool Apply; }
         internal static readonly Dictionary<int, ScrollState> scrolls = new Dictionary<int, ScrollState>();
 
         // ---------------------------------------------------------------- GUI space: matrix and clips (groups, clips, scroll views)
         internal static readonly Matrix4x4 Identity = Matrix4x4.Scale(new Vector3(1f, 1f, 1f));
         internal static Matrix4x4 matrix = Identity;
 
-        struct Clip { public Vector2 Offset; public Rect Visible; }   // both in unclipped GUI space (before the matrix)
+        partial struct Clip { public Vector2 Offset; public Rect Visible; }   // both in unclipped GUI space (before the matrix)
         static readonly List<Clip> clips = new List<Clip>();
         static readonly Rect Everything = new Rect(-1e7f, -1e7f, 2e7f, 2e7f);
-        internal sealed class ScrollFrame { public int Id; public Rect Position; public Vector2 Scroll, Max; }
+        internal sealed partial class ScrollFrame { public int Id; public Rect Position; public Vector2 Scroll, Max; }
         internal static readonly Stack<ScrollFrame> scrollFrames = new Stack<ScrollFrame>();
 
         static Clip Top => clips.Count > 0 ? clips[clips.Count - 1] : new Clip { Offset = Vector2.zero, Visible = Everything };
