@@ -264,7 +264,7 @@ namespace Tides
             return "VortexPortalBlue";
         }
 
-        public static Color PortalColor(ZoneDef to)
+        public static Color PortalColor(ZoneDef to = null)
         {
             if (to == null) return Ui.Gold;
             if (to.Pvp) return Ui.Red;

@@ -21,6 +21,9 @@ namespace Tides
         /// </summary>
         static readonly Dictionary<string, string> itemIcon = new Dictionary<string, string>();
         static bool mapped;
+        // Nomes de textura usados por nome em mais de um painel.
+        public const string HudPanelSoft = "hud_panel_soft", HudSlot = "hud_slot";
+        public const string IcRoleDps = "ic_role_dps", IcRoleTank = "ic_role_tank", IcRoleHeal = "ic_role_heal";
 
         static string[] Sheet(string sheet, params string[] ids)
         {

@@ -59,6 +59,9 @@ namespace Tides {
             return l;
         }
 
+        // Sem rotação (identidade), sem pai.
+        public static GameObject Spawn(string key, Vector3 pos) => Spawn(key, pos, Quaternion.identity);
+
         /// <summary>
         /// Spawn an art prop by key, keeping the prefab's own materials and local
         /// transform. With strip set, the copy's behaviours and physics/audio/camera
@@ -69,9 +72,9 @@ namespace Tides {
             var pre = Prefab(key);
             if (!pre) return null;
             if (!strip) {
-                var sp = UnityEngine.Object.Instantiate(pre, pos, rot, parent);
-                sp.name = key;
-                return sp;
+                var go = UnityEngine.Object.Instantiate(pre, pos, rot, parent);
+                go.name = key;
+                return go;
             }
             // Instantiate a MUTED copy, strip that, then activate: the prefab's own
             // Awake/Start never gets to run.

@@ -32,5 +32,18 @@ namespace Tides
         /// </summary>
         public List<Cmd> Cmds = new List<Cmd>();
     }
-    [Serializable] public class Ev { public string K, S; public int A, B, C; public float X, Y, Z; }
+    [Serializable] public class Ev
+    {
+        public string K, S; public int A, B, C; public float X, Y, Z;
+        // Os mesmos campos por outros nomes (fora do JSON): tipo, texto, dano/valor (B), autor (C);
+        // Det: o golpe foi aparado; Fx.Type: o efeito de um evento "fx" (S).
+        public string Type => K;
+        public string Text => S;
+        public int Dmg => B;
+        public int Burst => B;
+        public int Attacker => C;
+        public bool Det => S == "parry";
+        public FxRef Fx => new FxRef { Type = S };
+        public sealed class FxRef { public string Type; }
+    }
 }

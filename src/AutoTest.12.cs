@@ -429,7 +429,7 @@ namespace Tides
             try
             {
                 skDoll = CharacterBuilder.Build(CharacterBuilder.Parse(net.Self.Appearance), CharacterBuilder.OutfitFor(net.Self.Chest.Id),
-                    tier: 11, viking: false, pirate: false, merc: 2, skin: net.Self.Skin);
+                    11, false, false, 2, net.Self.Skin);
                 var anim = skDoll.GetComponent<Animator>();
                 if (anim) skDoll.AddComponent<ActorAnim>().Init(anim, Clips.Humanoid(Clips.StyleFor(fam)));
                 HeldWeapon.Attach(skDoll, fam, 1, 11);
@@ -508,7 +508,7 @@ namespace Tides
 
         /// <summary>Põe o jogador a <paramref name="dist"/> m do alvo, do lado oposto aos outros mostros (ou à âncora), no
         /// primeiro ponto sem obstáculo e com linha de visão livre; se nenhum servir, fica no ponto da frente.</summary>
-        IEnumerator SkPlace(EntityView m, float dist)
+        IEnumerator SkPlace(EntityView m, float dist = 6f)
         {
             var mp = m.transform.position;
             var away = Vector3.zero;

@@ -101,9 +101,6 @@ namespace Tides
         {
         }
 
-        private PlayerController Pc => game.Player;
-        private Hud Hud => game.Hud;
-
         [AutoCase("textos")]
         private IEnumerator CasoTextos()
         {

@@ -196,7 +196,7 @@ namespace Tides
 			}
 			else
 			{
-				Check(condition: false, "cidades: achar o Banco de " + name);
+				Check(false, "cidades: achar o Banco de " + name);
 			}
 			Object.Destroy(marks);
 			// Returns the player to the arrival so whatever runs next starts from a known place.

@@ -9,7 +9,7 @@ namespace Tides
 {
     public sealed partial class AutoTest : MonoBehaviour
     {
-        IEnumerator FxScenario()
+        IEnumerator FxRun()
         {
             // A scenario name ending in "elf" selects faction 2, the "bosque" zone and the elf
             // weapon families. Any other name selects faction 1 and "costa".
@@ -229,7 +229,7 @@ namespace Tides
                 }
 
                 // The view is fetched again by id after placement. State 4 is the state that
-                // KillMob counts as killed.
+                // Kill counts as killed.
                 EntityView target = id != 0 ? game.Entities.Get(id) : null;
                 float t0 = Time.time;
                 int ev0 = skEvs.Count;
@@ -311,7 +311,7 @@ namespace Tides
             Qa("/heal");
         }
 
-        IEnumerator KillMob(string mobId, string shotName, float timeout)
+        IEnumerator Kill(string mobId, float timeout, string shotName)
         {
             Qa("/tp " + mobId);
             yield return new WaitForSeconds(1.6f);

@@ -11,7 +11,7 @@ namespace Tides
     /// tira fotos e marca cada verificação como OK/FALHA.</summary>
     public sealed partial class AutoTest : MonoBehaviour
     {
-        IEnumerator Start()
+        IEnumerator Run()
         {
             // Prefixes are tested in this order, and "ui" must match exactly. "cape…" and "perf…"
             // are not dispatched here: they share the login and capital steps below and branch off

@@ -11,7 +11,7 @@ namespace Tides
         /// <summary>Acha um monstro sozinho para servir de alvo. Mantem o alvo atual se ele ainda serve;
         /// se nao, procura perto do player e depois teleporta pelos pontos de SkSolo. Na segunda
         /// passada aceita qualquer vida. Tenta no maximo tres vezes ate o alvo ficar quieto e vivo.</summary>
-        private IEnumerator SkPickSolo(float needHp)
+        private IEnumerator SkAcquire(float needHp)
         {
             float want = needHp;
             for (int attempt = 0; attempt < 3; attempt++)
@@ -124,7 +124,7 @@ namespace Tides
         /// grupo, tira fotos no disparo, com a area armada, de lado e na explosao, e confere que o
         /// servidor aceitou o disparo, que o grosso do dano so vem na explosao e que ela acerta quem
         /// ficou dentro do raio.</summary>
-        private IEnumerator SkDelayedBlast(SkillDef sk, int slot, string tag)
+        private IEnumerator SkBomb(SkillDef sk, int slot, string tag)
         {
             string id = sk.Id;
             float dmg = SkBase();

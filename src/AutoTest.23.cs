@@ -9,7 +9,7 @@ namespace Tides
 {
     public sealed partial class AutoTest : MonoBehaviour
     {
-        IEnumerator<object> SkillsScenario()
+        IEnumerator<object> SkillsRun()
         {
             EntryUi entry = game.GetComponent<EntryUi>();
             int createDone = 2;
@@ -124,7 +124,7 @@ namespace Tides
         }
 
         
-        IEnumerator<object> SkMonsterAtMaxHp(SkillDef sk, int slot, string tag)
+        IEnumerator<object> SkLine(SkillDef sk, int slot, string tag)
         {
             float baseDmg = SkBase();
             Check(Mathf.Abs(sk.Range - SkSurgeRange) < 0.01f && Mathf.Abs(sk.Width - 4f) < 0.01f,
@@ -135,7 +135,7 @@ namespace Tides
                 + " s, conjuração de " + sk.Cast.ToString("0.0")
                 + " s e debuff \"" + (sk.TargetBuff ?? "-") + "\" (esperado: 130%, 3,0 s, 0,5 s e \"frostsurge\")");
             yield return SkPair(baseDmg * sk.Mult * 1.15f);
-            EMon a = skA, b = skB;
+            EntityView a = skA, b = skB;
             if (!a || !b) { Check(false, sk.Id + ": achar dois monstros vivos a ~6 m um do outro"); yield break; }
             int ida = a.Id, idb = b.Id;
             string aName = a.Name + " #" + ida, bName = b.Name + " #" + idb;
@@ -154,8 +154,8 @@ namespace Tides
             // Aims at the midpoint of both monsters, each led 7 m along its current direction. If
             // either monster is lost, it falls back to the midpoint of the starting positions.
             System.Func<Vector3> aim = () => net.Connected && skA && skB
-                ? (la + (Vector3)net.entities[ida].dir * 7f
-                    + lb + (Vector3)net.entities[idb].dir * 7f) * 0.5f
+                ? (la + game.Entities.Get(ida).transform.forward * 7f
+                    + lb + game.Entities.Get(idb).transform.forward * 7f) * 0.5f
                 : (la + lb) * 0.5f;
             // Events logged before this index belong to earlier steps and are ignored.
             int mark = skEvs.Count;
@@ -169,10 +169,10 @@ namespace Tides
             // The camera follows the monsters' ground midpoint. It falls back to halfway along the
             // strip when either is lost.
             System.Func<Vector3> formation = () => net.Connected && skA && skB
-                ? new Vector3((net.entities[ida].pos.x + net.entities[idb].pos.x) * 0.5f,
-                    ZoneRuntime.GroundY((net.entities[ida].pos.x + net.entities[idb].pos.x) * 0.5f,
-                        (net.entities[ida].pos.z + net.entities[idb].pos.z) * 0.5f, front.y + 3f) + 0.5f,
-                    (net.entities[ida].pos.z + net.entities[idb].pos.z) * 0.5f)
+                ? new Vector3((game.Entities.Get(ida).transform.position.x + game.Entities.Get(idb).transform.position.x) * 0.5f,
+                    ZoneRuntime.GroundY((game.Entities.Get(ida).transform.position.x + game.Entities.Get(idb).transform.position.x) * 0.5f,
+                        (game.Entities.Get(ida).transform.position.z + game.Entities.Get(idb).transform.position.z) * 0.5f, front.y + 3f) + 0.5f,
+                    (game.Entities.Get(ida).transform.position.z + game.Entities.Get(idb).transform.position.z) * 0.5f)
                 : front;
             yield return SkUntilT(skFireT + 0.15f, formation);
             yield return Shot(tag + "_disparo");
@@ -205,7 +205,7 @@ namespace Tides
                 + (debuff != null ? " por " + (debuff.B / 1000f).ToString("0.0") + " s" : ""));
         }
 
-        IEnumerator<object> SkChannelVolley(SkillDef sk, int slot, string tag)
+        IEnumerator<object> SkVolley(SkillDef sk, int slot, string tag)
         {
             float baseDmg = SkBase();
             // A floor of 0.5 s keeps the later timing windows (dur × 0.5, dur − 0.15) positive.
@@ -217,7 +217,7 @@ namespace Tides
             // The value passed is the damage of all waves plus 0.6 of the base, with 10% on top.
             // For example, 7 waves at TickMult 0.3 give (2.1 + 0.6) × 1.1 = 2.97 × base.
             yield return SkAcquire(baseDmg * (waves * sk.TickMult + 0.6f) * 1.1f);
-            EMon m = skTarget;
+            EntityView m = skTarget;
             if (!m) { Check(false, sk.Id + ": achar um monstro vivo para servir de alvo"); yield break; }
             int mid = m.Id;
             string mName = m.Name + " #" + mid;

@@ -141,7 +141,7 @@ namespace Tides
             // Monsters only (Type 1), state 4 excluded, at most two levels above the player, never
             // a boss key.
             Func<EntityView, bool> range = v => v.Type == 1 && v.State != 4 && v.Hp > 0 && v.Lvl <= net.Self.Lvl + 2 && !IsBossKey(v.Key);
-            var cand = net.Ents.Where(v => range(v) && v.Hp >= needHp).ToList();
+            var cand = game.Entities.Views.Values.Where(v => range(v) && v.Hp >= needHp).ToList();
             if (cand.Count == 0)
             {
                 var spotInfo = "marco \"skill\", caminho andado de " + net.Self.MaxHp + " em " + net.Self.MaxHp + " HP, limite nv. " + (net.Self.Lvl + 2);
@@ -152,7 +152,7 @@ namespace Tides
                 {
                     Qa("/tp back " + R(d));
                     yield return new WaitForSeconds(0.25f);
-                    cand = net.Ents.Where(range).ToList();
+                    cand = game.Entities.Views.Values.Where(range).ToList();
                     cand = cand.Where(v => v.Hp >= needHp).ToList();
                 }
                 if (cand.Count == 0)

@@ -103,7 +103,7 @@ public sealed partial class AutoTest : MonoBehaviour {
 	/// Timing out looks the same as success, so callers check the condition again afterwards.
 	/// Unscaled time keeps the timeout independent of Time.timeScale.
 	/// </summary>
-	IEnumerator Until(Func<bool> cond, float timeout) {
+	IEnumerator Until(Func<bool> cond, float timeout = 5f) {
 		float t = 0;
 		while (!cond() && t < timeout) { t += Time.unscaledDeltaTime; yield return null; }
 	}
@@ -127,7 +127,7 @@ public sealed partial class AutoTest : MonoBehaviour {
 	/// Põe o bot a <paramref name="dist"/> do alvo, do lado em que ele já
 	/// está, um pouco acima do chão.
 	/// </summary>
-	IEnumerator TeleportNear(Vector3 target, float dist) {
+	IEnumerator TeleportNear(Vector3 target, float dist = 3.5f) {
 		var away = Pc.transform.position - target; away.y = 0;
 		// When the bot is within about 0.32 of the target, the direction is too short to
 		// normalize, so a fixed one is used.

@@ -3,6 +3,9 @@ using UnityEngine;
 
 namespace Tides
 {
+    // Gênero do avatar: 0 feminino, qualquer outro masculino (campo 5 do CSV da aparência).
+    public enum AvatarGender { Female = 0, Male = 1, fem = Female, masc = Male }
+
     // Dados do avatar criado pelo jogador.
     [Serializable]
     public sealed class AvatarData

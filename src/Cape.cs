@@ -1,4 +1,3 @@
-using Tides.Social;
 using UnityEngine;
 
 namespace Tides

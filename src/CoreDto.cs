@@ -4,14 +4,14 @@ using System.Collections.Generic;
 namespace Tides
 {
     // ====== Itens e sacos ======
-    [Serializable] public class ItemStack { public string Id = ""; public int N, Q; public int D = 100, E; public ItemStack() { } public ItemStack(string id, int n, int q = 0) { Id = id; N = n; Q = q; } public bool Empty { get { return string.IsNullOrEmpty(Id) || N <= 0; } }  }
+    [Serializable] public class ItemStack { public string Id = ""; public int N, Q; public int D = 100, E; public ItemStack() { } public ItemStack(string id, int n = 1, int q = 0) { Id = id; N = n; Q = q; } public bool Empty { get { return string.IsNullOrEmpty(Id) || N <= 0; } }  }
 
     [Serializable] public class BankTab { public string Name = ""; public List<ItemStack> Items = new List<ItemStack>(); }
 
     /// <summary>
     /// A new entry starts at Lv 1 with Xp 0.
     /// </summary>
-    [Serializable] public class MasteryEntry { public string Id, Pick = ""; public int Xp, Lv = 1; }
+    [Serializable] public class MasteryEntry { public string Id, Pick = ""; public int Xp, Lv = 1; public string Weapon => Id; }   // maestria de arma: Id = família
 
     // Buffs do personagem (poção, alimento): pra atravessar de mapa
     // e morte - tempo corrente + pra mostrar na faixa da HUD

@@ -39,7 +39,7 @@ namespace Tides
         }
     }
 
-    public sealed class SkillDef
+    public class SkillDef
     {
         public string Id, Name, Desc, Kind;
         public float Cd, Mult, Radius, Range, Angle, Width, Heal, Cast, HpCost, Leech;
@@ -145,7 +145,7 @@ namespace Tides
         public string Role = "";
         public List<LootEntry> Loot = new List<LootEntry>();
         public string Throw;
-        public float LeapCd, SlamCd, BarrageCd, SprintCd, RecoilCd, PullCd, NetCd, ShoutCd, BlinkCd;
+        public float LeapCd, SlamCd, BarrageCd, SprintCd, RecoilCd, PullCd, NetCd, ShoutCd, BlinkCd, VolleyCd;
         public string Fallback;
         public bool Leader, AggroFar;
         public float HealCd, SootCd, ChargeCd;
@@ -153,6 +153,7 @@ namespace Tides
         public bool Titan;
         public string Element;
         public bool Guard;
+        public bool Stun;                  // o golpe atordoa
         public string Prey = "";
         public string Family = "";
         public string Track = "";

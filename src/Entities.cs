@@ -61,6 +61,7 @@ public sealed class Entities : MonoBehaviour
     }
 
     public EntityView Get(int id) => Views.TryGetValue(id, out var v) ? v : null;
+    public IEnumerable<EntityView> All => Views.Values;
 
     /// <summary>
     /// Returns the closest attackable view within `range`, measured on the ground plane only;

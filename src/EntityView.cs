@@ -45,5 +45,18 @@ namespace Tides
         /// </summary>
         public Vector3 Center => transform.position + Vector3.up * (Height * 0.55f);
         public Vector3 Top => transform.position + Vector3.up * (Height + 0.35f);
+
+        // Outros nomes para o que a vista já tem (lidos pelos casos do AutoTest).
+        public Vector3 Pos => transform.position;
+        public int Lvl => Tier;                                    // nível do monstro = seu tier
+        public string Server => Key;                               // chave que o servidor manda (Ent.K)
+        public string Behavior => Mob != null ? Mob.Role : "";     // papel do monstro ("prop", "prey", ...)
+        public int Back => Mob != null ? Mob.Rank : 0;             // 0 comum, 1 elite, 2 chefe
+        public int Mark => Hud.HostileTo(this) ? 1 : 0;            // 0 aliado, 1 inimigo
+        /// <summary>Type and key as a definition pair: Def.Id is the key (mob, node or chest id).</summary>
+        public DefRef Def => new DefRef { Type = Type, Id = Key };
+        public sealed class DefRef { public int Type; public string Id; }
+        /// <summary>Marks the view as a target for <paramref name="seconds"/>: the HUD shows its bar as if just hit.</summary>
+        public void Target(int seconds) { LastHit = Time.time + seconds; }
     }
 }

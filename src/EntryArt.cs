@@ -162,7 +162,7 @@ public static class EntryArt {
     }
 
     //campo de texto estilizado
-    public static string Field (Rect r, string ctrl, string value, int max, bool secret) {
+    public static string Field (Rect r, string ctrl, string value, int max, bool secret = false) {
         Init ();
         // Focus is found by control name, so ctrl must be unique among fields drawn together.
         bool focused = GUI.GetNameOfFocusedControl () == ctrl;

@@ -1057,6 +1057,9 @@ private void Go(string m) { mode = m; message = ""; GUI.FocusControl(null); }
 			});
 		}
 
+		// Só os dígitos do texto (códigos de e-mail); nulo vira "".
+		private static string Digits(string s) => new string((s ?? "").Where(c => c >= '0' && c <= '9').ToArray());
+
 		private void DoChangeEmail()
 		{
 			if (acEmailPw == "") { acMsgEmail = "Digite a senha da conta."; return; }

@@ -7,6 +7,9 @@ namespace Tides
     /// clarões e ondas de choque.
     public static class Fx
     {
+        /// Tipos de evento de efeito (Bot.Fx): buff aplicado num corpo, ricochete.
+        public const int Buff = 1, Bounce = 2;
+
         /// Toca um efeito escalável de vida curta na posição. Sem o prefab, cria um clarão breve de luz
         /// que dura no máximo um quarto de segundo.
         public static GameObject Play(string key, Vector3 pos, Quaternion rot, float life = 3f, float scale = 1f, Transform parent = null)

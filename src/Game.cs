@@ -23,6 +23,13 @@ namespace Tides
         public string LoadingText = "";
         public string LoadingZone = "";
 
+        public SelfState Self => Net.I != null ? Net.I.Self : null;
+        /// <summary>The weapon family (class) by id, or null.</summary>
+        public WeaponFamily Family(string id) => id != null && GameData.Weapons.TryGetValue(id, out var f) ? f : null;
+        /// <summary>Skill effects still alive in the scene (SkillFxTimer roots).</summary>
+        public FxLive Fx { get; } = new FxLive();
+        public sealed class FxLive { public System.Collections.Generic.List<SkillFxTimer> Live => SkillFxTimer.Live; }
+
         public const int LayerPlayer = 2, LayerActor = 11, LayerFx = 12, LayerPreview = 29;
         public static int GroundMask => ~((1 << 1) | (1 << LayerPlayer) | (1 << 5) | (1 << LayerActor) | (1 << LayerFx) | (1 << LayerPreview));
 

@@ -142,9 +142,9 @@ namespace Tides
         static void BuildExpZone(ExpDef ex)
         {   // Layout da dungeon do grupo.
             var t = ex.MobTier;
-            // FindIndex returns -1 when no template's Biome equals the theme, and indexing with -1
-            // then throws. Every expedition theme needs a matching entry in DungeonTpls.
-            var tplIdx = Array.FindIndex(DungeonTpls, dt => dt.Biome == ex.Theme); // Tema de dungeon do mapa.
+            // FindIndex returns -1 when no template's Id equals ex.Tpl, and indexing with -1
+            // then throws. Every expedition's Tpl needs a matching entry in DungeonTpls.
+            var tplIdx = Array.FindIndex(DungeonTpls, dt => dt.Id == ex.Tpl); // Tema de dungeon do mapa.
             var z = Z(new ZoneDef { Id = ex.Zone, Name = ex.Name, Kind = "dungeon", Tier = t, Instance = "party",
                 Biome = DungeonTpls[tplIdx].Biome, Tpl = ex.Tpl, Pvp = false, Seed = 401 + ex.Id.Length*17 + ex.Tier, Size = 300f });
             z.Desc = $"Expedição T{ex.Tier} (1 a "+Rules.ExpMax+" jogadores, sem perda de itens). " + ex.Desc;

@@ -160,7 +160,7 @@ namespace Tides
             };
 
             // CAMPO COM LÍDER: orcs e goblins moram em acampamentos/fortins que defendem
-            CampComp = new Dictionary<string, (string, int)[]>
+            CampComp = new Dictionary<string, (string role, int count)[]>
             {
                 // Counts sum to 9 for goblin, 10 for orc and 14 for orcfort, and each list ends
                 // with a single leader.

@@ -162,10 +162,10 @@ namespace Tides
             return a;
         }
 
-        internal static void adc(string id, string name, string pack, int faction, bool female, bool coversHead, int price = 0)
+        internal static void adc(string id, string name, string pack, int faction, bool female, bool hat = false, int price = 0)
         {
             // A duplicate id replaces the dictionary entry but is added to SkinList a second time.
-            var s = new SkinDef { Id = id, Name = name, Pack = pack, Faction = faction, Female = female, CoversHead = coversHead, Price = price, Listed = true };
+            var s = new SkinDef { Id = id, Name = name, Pack = pack, Faction = faction, Female = female, CoversHead = hat, Price = price, Listed = true };
             Skins[id] = s;
             SkinList.Add(s);
         }

@@ -24,6 +24,7 @@ namespace Tides
             var zA = Z(new ZoneDef { Id = AncientZone, Name = "Masmorra Ancestral T6", Kind = "dungeon", Tier = mt, Instance = "ancient",
                 Biome = "dg_polygon", Tpl = "catacumbas", Pvp = true, Seed = 977, Size = 800f,
                 Desc = "Salões Ancestrais (T6, 5 a 10 jogadores, grupo de ataque): 3 andares de 6 salas grandes, um chefe por andar. Com menos de 5 nos primeiros 10 min, só o 1º andar abre." });
+            void AncSpawn(string mob, float x, float zz, float r, int n) => Camp(zA, mob, x, zz, r, n, 99999f);
             var floorsA = new List<FloorDef>();
             float[] cxA = { -200f, 0f, 200f };
             for (int f = 0; f < 3; f++)
@@ -356,8 +357,8 @@ namespace Tides
             Buff("mount_fed", "Montaria Alimentada (+10% velocidade montado)", 1200f, b => { });
         }
 
-        private static SkillDef S(string name, string kind, float cd, float mult, float range, float radius, string fx, string desc, string tbuff = null, string buff = null, float angle = 0f, float width = 0f, float heal = 0f, float cast = 0f, string tbuff2 = null, string ally = null, float hp = 0f, float leech = 0f, bool cleanse = false, float dur = 0f, float tick = 0f, float tickMult = 0f, float speed = 0f, int stacks = 0, string stackBuff = null) =>
-            new SkillDef { Name = name, Kind = kind, Cd = cd, Mult = mult, Range = range, Radius = radius, Fx = fx, Desc = desc, TargetBuff = tbuff, Buff = buff, Angle = angle, Width = width, Heal = heal, Cast = cast, TargetBuff2 = tbuff2, AllyBuff = ally, HpCost = hp, Leech = leech, Cleanse = cleanse, Dur = dur, Tick = tick, TickMult = tickMult, Speed = speed, Stacks = stacks, StackBuff = stackBuff };
+        private static SkillDef S(string name, string kind, float cd, float mult, float range, float radius, string fx, string desc, string tbuff = null, string buff = null, float arc = 0f, float width = 0f, float heal = 0f, float cast = 0f, string debuff2 = null, string ally = null, float pvCost = 0f, float drain = 0f, bool cleanse = false, float fieldDur = 0f, float interval = 0f, float fieldFrac = 0f, float speed = 0f, int stacks = 0, string stackBuff = null) =>
+            new SkillDef { Name = name, Kind = kind, Cd = cd, Mult = mult, Range = range, Radius = radius, Fx = fx, Desc = desc, TargetBuff = tbuff, Buff = buff, Angle = arc, Width = width, Heal = heal, Cast = cast, TargetBuff2 = debuff2, AllyBuff = ally, HpCost = pvCost, Leech = drain, Cleanse = cleanse, Dur = fieldDur, Tick = interval, TickMult = fieldFrac, Speed = speed, Stacks = stacks, StackBuff = stackBuff };
 
         /// <summary>
         /// The radius grows from 40% to 100% of k.Radius, and t01 is clamped first. Radius 10 with

@@ -109,8 +109,8 @@ namespace Tides
             Add(new ItemDef { Id = "mount_mule", Name = "Mula de Carga", Kind = "mount", Slot = "mount", Tier = 1, Stack = false, Value = 400, MountSpeed = 1.35f, Carry = 220f, MountHp = 250, Model = "mule", Weight = 0, Desc = "+35% velocidade, +220 kg de carga." });
             Add(new ItemDef { Id = "mount_horse", Name = "Cavalo de Montaria", Kind = "mount", Slot = "mount", Tier = 2, Stack = false, Value = 1500, MountSpeed = 1.65f, Carry = 110f, MountHp = 400, Model = "horse", Weight = 0, Desc = "+65% velocidade, +110 kg de carga." });
             Add(new ItemDef { Id = "mount_warhorse", Name = "Cavalo de Guerra", Kind = "mount", Slot = "mount", Tier = 3, Stack = false, Value = 5200, MountSpeed = 1.55f, Carry = 160f, MountHp = 1100, Model = "warhorse", Weight = 0, Desc = "+55% velocidade, +160 kg, muita vida: aguenta emboscadas." });
-            Add(new ItemDef { Id = "mount_stag", Name = "Cervo Ancestral", Kind = "mount", Slot = "mount", Tier = 4, Faction = Fac.Alliance, Stack = false, Value = 15000, MountSpeed = 1.85f, Carry = 90f, MountHp = 700, Regen = 2f, Model = "stag", Weight = 0, Desc = "Montaria da Aliança: +85% velocidade e regenera 2% de vida/s montado." });
-            Add(new ItemDef { Id = "mount_bear", Name = "Urso Corsário", Kind = "mount", Slot = "mount", Tier = 4, Faction = Fac.Outlaws, Stack = false, Value = 15000, MountSpeed = 1.6f, Carry = 260f, MountHp = CalfHonorBuffalo, Model = "bear", Weight = 0, Desc = "Montaria da Irmandade: +60% velocidade, +260 kg e couraça enorme." });
+            Add(new ItemDef { Id = "mount_stag", Name = "Cervo Ancestral", Kind = "mount", Slot = "mount", Tier = 4, Faction = Fac.Elves, Stack = false, Value = 15000, MountSpeed = 1.85f, Carry = 90f, MountHp = 700, Regen = 2f, Model = "stag", Weight = 0, Desc = "Montaria da Aliança: +85% velocidade e regenera 2% de vida/s montado." });
+            Add(new ItemDef { Id = "mount_bear", Name = "Urso Corsário", Kind = "mount", Slot = "mount", Tier = 4, Faction = Fac.Pirates, Stack = false, Value = 15000, MountSpeed = 1.6f, Carry = 260f, MountHp = CalfHonorBuffalo, Model = "bear", Weight = 0, Desc = "Montaria da Irmandade: +60% velocidade, +260 kg e couraça enorme." });
             // Cultivo
             aca("seed_carrot", "Semente de Cenoura", 6, "Plante na fazenda. Colheita em 8 h (60–120 cenouras).", "seed");
             aca("carrot", "Cenoura", 5, "Cultivo T1.", "mat");
@@ -283,6 +283,22 @@ namespace Tides
             // This runs after the rank defaults so a per-mob setter can override them.
             set?.Invoke(m);
             Mobs[id] = m; return m;
+        }
+        /// <summary>
+        /// Mini-boss of a scaled dungeon: the tier comes from the id's "_tN" suffix, the stats are
+        /// those of min(N, 4) times HighTierMul(N), and the model falls back to <paramref name="fallback"/>.
+        /// </summary>
+        static MobDef M(string id, string name, string model, string fallback, float scale, Action<MobDef> set)
+        {
+            int t = int.Parse(id.Substring(id.LastIndexOf("_t", StringComparison.Ordinal) + 2));
+            float k = Rules.HighTierMul(t);
+            return M(id, name, model, Math.Min(t, 4), 1, m =>
+            {
+                m.Hp = (int)(m.Hp * k); m.Dmg = (int)(m.Dmg * k); m.Xp = (int)(m.Xp * k);
+                m.SilverMin = (int)(m.SilverMin * k); m.SilverMax = (int)(m.SilverMax * k);
+                m.Fallback = fallback; m.Scale = scale;
+                set?.Invoke(m);
+            });
         }
         static MobDef L(this MobDef m, string id, float chance, int min = 1, int max = 1)
         {

@@ -27,6 +27,7 @@ namespace Tides
         public static readonly Dictionary<string, string> RiftNatural;
         public static readonly int[][] RiftKinds;
         public static readonly Dictionary<string, WeaponFamily> Weapons;
+        public static WeaponFamily Claymore => Weapons["sword"];     // a espada do Guardião (ClassId.Warrior)
         public static readonly Dictionary<string, ItemDef> Items;
         public static readonly Dictionary<string, RecipeDef> Recipes;
         public static readonly Dictionary<string, MobDef> Mobs;
@@ -70,7 +71,7 @@ namespace Tides
         public static readonly Dictionary<string, SkillDef> Skills;
         public const float RollStart = 0.4f;
         public static readonly CapeType[] Capes;
-        private static readonly Dictionary<string, (string, int)[]> CampComp;
+        private static readonly Dictionary<string, (string role, int count)[]> CampComp;
         public static readonly Dictionary<string, SkillDef> ArmorSkills;
         public static readonly string[] ArmorSkillSlots;
         public static readonly List<TerrDef> Terrs;
@@ -592,15 +593,17 @@ namespace Tides
         {
             int mt = Math.Min(t, 4);
             float k = Rules.HighTierMul(t);
+            // Papel: 0 a, 1 b, 2 e(lite), 3 chefe, 4 m(ini-chefe); ex.: "dg_grp_crypt_boss_t5".
+            string GroupMob(string tpl, int role) => "dg_grp_" + tpl + "_" + (role == 0 ? "a" : role == 1 ? "b" : role == 2 ? "e" : role == 3 ? "boss" : "m") + "_t" + t;
             for (int r = 0; r < 5; r++)
             { int r0 = r;
                 // Role 4 is built from the rank 2 template and made tougher on top of k: 1.6× HP,
                 // 1.2× damage, and double XP and silver. The Mobs indexer throws if the template
-                // id is missing, and DgRole needs five names.
+                // id is missing. Names come from the template; role 4 is its "Veterano".
                 CloneMob(Mobs[DungeonMob(tp.Id, r == 4 ? 2 : r, mt)],
                     GroupMob(tp.Id, r), m =>
                 {
-                    m.Name = DgRole[r0];
+                    if (r0 == 4) m.Name = tp.MobNames[2] + " Veterano";
                     m.Hp = (int)(m.Hp * k * (r0 < 4 ? 1f : 1.6f));
                     m.Dmg = (int)(m.Dmg * k * (r0 < 4 ? 1f : 1.2f));
                     m.Xp = (int)(m.Xp * k * (r0 < 4 ? 1f : 2f));

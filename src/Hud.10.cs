@@ -45,7 +45,7 @@ namespace Tides
             if (now - shopAsked > (cur != null && ShopOpen(cur) ? 3f : 8f))
             {
                 shopAsked = now;
-                net.Send("shop_view", val: needsQr ? 1 : 0);
+                net.Send("shop_view", a: needsQr ? 1 : 0);
             }
 
             // This check comes after the poll so the first shop_view is sent even while nothing
@@ -418,7 +418,7 @@ namespace Tides
                     gxArmed == 1, valid))
             {
                 if (gxArmed == 1)
-                { net.Send("gx_order", val: qty, val2: price, str: gxBuy ? "buy" : "sell"); gxArmed = 0; gxAsked = now; Sfx.Play("trade", 0.6f); }
+                { net.Send("gx_order", a: qty, b: price, s: gxBuy ? "buy" : "sell"); gxArmed = 0; gxAsked = now; Sfx.Play("trade", 0.6f); }
                 else { gxArmed = 1; gxArmedAt = now; Sfx.Play("pick", 0.5f); }
             }
             GoldNowButton(new(tx, ty + 72f, ticketW, 108f), m, me, qty, price, canAct);
@@ -485,7 +485,7 @@ namespace Tides
                     $"<size=15>{(o.Buy ? "<color=#8fd0ff>COMPRA</color>" : "<color=#ffd27a>VENDA</color>")} {Num(o.Left)}{(o.Left != o.Amount ? "/" + Num(o.Amount) : "")} ouro\n<color=#bbbbbb>a {Num(o.Price)} • {o.Owner}</color></size>", Ui.Body);
                 // Cancelling is disabled while the market is in read-only mode.
                 if (Ui.Button(new(row.xMax - 128f, row.y + 4f, 124f, 44f), "Cancelar", false, canAct))
-                { net.Send("gx_cancel", val: o.Id); gxAsked = now; Sfx.Play("pick"); }
+                { net.Send("gx_cancel", a: o.Id); gxAsked = now; Sfx.Play("pick"); }
             }
             GUI.EndScrollView();
         }

@@ -369,7 +369,7 @@ namespace Tides
             // frame.
             int bankTake = SlotGrid("bank100", new Rect(b.x, ry, iw, ih), self.House, cap, 8, -1, DragKind.Bank, 100);
             if (bankTake >= 0) { Net.I.Send("bank_take", "", bankTake, 100); Sfx.Play("pick", 0.6f); }
-            InvHeader(new Rect(rx, b.y - 4f, b.xMax - rx, SmallSlot), self, showMaterials: true);
+            InvHeader(new Rect(rx, b.y - 4f, b.xMax - rx, SmallSlot), self, twoLines: true);
             // A tapped backpack slot is sent as bank_put.
             int put = SlotGrid("binv", new Rect(rx, ry, iw, ih), self.Inv, InvMaxOf(self), 8, -1, DragKind.Inv, 0);
             if (put >= 0) { Net.I.Send("bank_put", "", put, 100); Sfx.Play("pick", 0.6f); }

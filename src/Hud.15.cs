@@ -390,32 +390,32 @@ public sealed partial class Hud : MonoBehaviour
                     // 18 m or more gives 0.6 s.
                     pc.Charge(dash, dash.magnitude, Mathf.Clamp(dash.magnitude / 30f, 0.25f, 0.6f));
                 }
-                PlayMountFx("FX_Dust_Small_01", from, 1.4f, 1.5f, "fx_dust");
-                PlayMountFx("GroundSlamRed", at, 0.7f, 2f, "fx_dust");
+                FieldOrBurst("FX_Dust_Small_01", from, 1.4f, 1.5f, "fx_dust");
+                FieldOrBurst("GroundSlamRed", at, 0.7f, 2f, "fx_dust");
                 Sfx.PlayAt("boom", at, 0.9f);
                 break;
             case "msk_stomp":            // RPG: feixe de impacto CELESTE (maçã v10) — INVOCAÇÃO DA NATUREZA (BUGS v47 inv.1)
-                PlayMountFx("GroundSlamYellow", from, 1.1f, 2f, "fx_dust");
+                FieldOrBurst("GroundSlamYellow", from, 1.1f, 2f, "fx_dust");
                 Fx.Ring(from, new Color(0.75f, 0.55f, 0.3f), msk.Radius, 0.6f);   // ondas de choque antigas = sprites estourados (fotosset2) → anel 3D
                 Sfx.PlayAt("boom", from, 1f);
                 break;
             case "msk_ram":              // piruet v11 (GroundSlamRed) + clarão da batida na ponta da lança (Flash)
-                PlayMountFx("GroundSlamRed", at, 0.8f, 2f, "fx_dust");
+                FieldOrBurst("GroundSlamRed", at, 0.8f, 2f, "fx_dust");
                 Fx.Flash(at + Vector3.up, MountRed, 6f, 0.2f);
                 Sfx.PlayAt("hit", at, 1f);
                 break;
             case "msk_sweep":            // RPG (BUGS v46): o rasante é VENTO varrendo o campo (Storm Sweeper), não poeira
-                PlayMountFx("FX_Wind_01", from, 1.2f, 2f, "fx_dust");
+                FieldOrBurst("FX_Wind_01", from, 1.2f, 2f, "fx_dust");
                 Fx.Ring(from, MountGold, msk.Range, 0.5f);
                 Sfx.PlayAt("swing", from, 1f);
                 break;
             case "msk_banner":           // estandarte na anim da montaria (v7): MAÇÃ — HOLY NOVA dourado
-                PlayMountFx("HolyNova", from, 1f, TipStick, "fx_magic_hit");   // RPG: KB_HolyNova_1_1s
+                FieldOrBurst("HolyNova", from, 1f, TipStick, "fx_magic_hit");   // RPG: KB_HolyNova_1_1s
                 Fx.Ring(from, MountGold, msk.Radius, 0.8f);
                 if (ev || mine) FloatNumber(mine && pc ? pc.transform.position + Vector3.up * 3f : ev.Top, "Estandarte de Guerra", MountGold, 1f);
                 break;
             case "msk_roar":             // BUGS-v39 #5 (b): "Chamado de Guerra" NÃO é sopro nem montaria — é feitiço de mago (MISTERIOSOS vol.2 Icefield → fx_magic_hit, sem montaria no frame), domínio Wind, BEM MAIOR que o golpe (BUGS-v39 alcance #12)
-                PlayMountFx("GroundSlamBlue", from, 1.2f, 2f, "fx_magic_hit");
+                FieldOrBurst("GroundSlamBlue", from, 1.2f, 2f, "fx_magic_hit");
                 Fx.Ring(from, new Color(0.7f, 0.4f, 1f), msk.Radius, 0.7f);   // sopro AMEAÇADOR roxo (domínio Wind, icefield mv2)
                 Sfx.PlayAt("boom", from, 1f);
                 break;

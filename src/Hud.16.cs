@@ -306,7 +306,7 @@ namespace Tides
                 string thm = ex.Theme;
                 if (!Art2D.DrawFit(exic, "ic_exp_" + thm))
                 { Art2D.Panel(exic, Art2D.HudSlot, 8); Ui.Shadow(exic, "<b>" + (thm == "pirate" ? "☠" : thm == "elf" ? "❦" : "✝") + "</b>", Ui.Center,
-                    thm == "pirate" ? Ui.FactionColor(Faction.Pirate) : thm == "elf" ? Ui.FactionColor(Faction.Elf) : new Color(.75f, .8f, .95f)); }
+                    thm == "pirate" ? Ui.FactionColor(Fac.Pirates) : thm == "elf" ? Ui.FactionColor(Fac.Elves) : new Color(.75f, .8f, .95f)); }
                 Ui.Label(new Rect(row.x + 94, row.y + 8, row.width - 360, 30),
                     "<b>" + ex.Name + "</b>  <size=15><color=#f2c75c>T" + ex.Tier + "</color>  •  1 a " + Rules.ExpMax + L.T(" jogadores") + "  •  " +
                         (thm == "pirate" ? L.T("piratas") : thm == "elf" ? L.T("elfos") : L.T("mortos-vivos")) + "</size>", Ui.Body);
@@ -318,17 +318,17 @@ namespace Tides
                 // name in the party.
                 bool soloOk = size <= Rules.ExpMax && (self.Party.Count == 0 || self.Party[0] == self.Name);
                 bool inQueue = self.Arena != null && self.Arena.Queue != "";
-                string key = QueueEv.ExpPrefix + ex.Id;
+                string key = ArenaProto.ExpPrefix + ex.Id;
                 bool onThis = inQueue && self.Arena.Queue == key;
                 if (Ui.Button(new Rect(row.xMax - 240, row.y + 8, 220, 40), "<size=18>" + L.T("Entrar agora") + "</size>", false, soloOk && !inQueue))
-                { Net.I.Send("exp_start", ex.Id); Panel = ""; Sfx.Play(Tag.Magic, .7f); }
+                { Net.I.Send("exp_start", ex.Id); Panel = ""; Sfx.Play("magic", .7f); }
                 // A full group can only start directly, since joining the queue needs room for
                 // someone else.
                 if (onThis)
                 { if (Ui.Button(new Rect(row.xMax - 240, row.y + 52, 220, 36), "<size=16>" + L.T("Sair da fila") + "</size>", false, true))
-                      Net.I.Send(Sv.QueueLeave); }
+                      Net.I.Send("queue_leave"); }
                 else if (Ui.Button(new Rect(row.xMax - 240, row.y + 52, 220, 36), "<size=16>" + L.T("Entrar na fila") + "</size>", false, soloOk && size < Rules.ExpMax && !inQueue))
-                { Net.I.Send(Sv.QueueJoin, key); Sfx.Play(Tag.Pick, .6f); }
+                { Net.I.Send("queue_join", key); Sfx.Play("pick", .6f); }
                 // Inside the scroll view, mousePosition is in content coordinates, the same space
                 // as row.
                 if (row.Contains(Event.current.mousePosition)) Ui.Tooltip =

@@ -181,7 +181,7 @@ namespace Tides {
         Ui.ItemSlot(new Rect(R.x, y, 42, 42), s.Inv[i]);
         if (Ui.Button(new Rect(R.x + 50, y, colW - 50f, 42f), $"<size=16>Usar {d.Name}  (x{s.Inv[i].N})</size>", false, can)) {
           // Clearing Panel closes the panel once the kit is used.
-          Net.I.Send("use", index: i); Panel = ""; Sfx.Play("pick", 1f);
+          Net.I.Send("use", a: i); Panel = ""; Sfx.Play("pick", 1f);
         }
         if (!can && new Rect(R.x + 50, y, colW - 50f, 42f).Contains(Ui.Mouse))
           Ui.Tooltip = trT < d.Tier ? $"Este kit é T{d.Tier}: precisa de um mapa aberto T{d.Tier} ou maior." : (Rules.TrackMaxTier(hm.Lv) >= d.Tier ? "Você já está seguindo uma trilha." : $"Exige maestria de Rastreio {Rules.TrackMastery(d.Tier)}.");
@@ -294,7 +294,7 @@ namespace Tides {
       }
       // Only the first character of Letter is used, so Letter must not be empty.
       string want = GameData.WithPick(WeaponSystem.PickOf(s, w.Id), slot, k.Letter[0]);
-      Net.I.Send("pick", w.Id, pick: want);
+      Net.I.Send("pick", w.Id, s: want);
       // "aaaa-" is kept as "" to mean the family default. StepPicks compares both sides through
       // NormPick, so the two forms must normalize alike.
       pickWantFam = w.Id; pickWant = want == "aaaa-" ? "" : want;  // "" = back to the family default

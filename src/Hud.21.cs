@@ -593,7 +593,7 @@ namespace Tides
         }
 
         public int MasteryTabForTest => masteryTab;
-        public void ArmLearnForTest(string id, bool spec)
+        public void ArmLearnForTest(string id, bool spec = false)
         {
             learnArm = (spec ? "s:" : "m:") + id;
             learnArmT0 = Time.unscaledTime; // the timer is real seconds, so a test arms it against unscaledTime
@@ -688,7 +688,7 @@ namespace Tides
 
         // Spend learning banked from fame to finish a level. Double tap is the confirm. The tooltip carries what the
         // points buy, and the button disables visibly with too few.
-        void LearnButton(Rect r, string id, bool spec, MasteryEntry me, SelfState self, string what)
+        void LearnButton(Rect r, string id, bool spec, MasteryEntry me, SelfState self, string what = null)
         {
             // No button is drawn when the level cannot be finished with points. The cap is SpecCap
             // for specializations and 100 for masteries.

@@ -111,7 +111,7 @@ namespace Tides
                     if (n <= 0) break;
                     if (Ui.Button(new Rect(bx, y, 230, 42), "+" + n + "  (" + (n * Rules.RepBailSilver) + " prata)",
                         false, judge && s.Silver >= n * Rules.RepBailSilver))
-                        Net.I.Send("rep_bail", qty: n * Rules.RepBailSilver);
+                        Net.I.Send("rep_bail", a: n * Rules.RepBailSilver);
                     bx += 240;
                 }
                 y += 50;
@@ -306,7 +306,7 @@ namespace Tides
         }
 
         // Estilos de texto cacheados: "new GUIStyle..." a cada frame era a principal fonte de lixo do GC
-        private GUIStyle ClipLine(bool right)
+        private GUIStyle ClipLine(bool right = false)
         {
             // Rebuilt whenever Ui.Body is a different style object, so the cached styles follow
             // skin changes.
@@ -455,7 +455,7 @@ namespace Tides
         }
 
         /// <summary>Abre o painel de Atividades em uma aba e pede agenda e conquistas.</summary>
-        public void ShowActivities(int tab)
+        public void ShowActivities(int tab = 0)
         {
             Panel = "activities"; actTab = Mathf.Clamp(tab, 0, 2); npc = null;
             selected = -1;

@@ -204,9 +204,9 @@ namespace Tides
         /// The side bars are shortened by 2·t so the corners are not painted twice. With
         /// translucent colours, overlapping corners would look darker.
         /// </summary>
-        static void TintFrame(Rect r, Color c, float t) { Tint(new Rect(r.x, r.y, r.width, t), c); Tint(new Rect(r.x, r.yMax - t, r.width, t), c); Tint(new Rect(r.x, r.y + t, t, r.height - 2 * t), c); Tint(new Rect(r.xMax - t, r.y + t, t, r.height - 2 * t), c); }
+        static void TintFrame(Rect r, Color c, float t = 1f) { Tint(new Rect(r.x, r.y, r.width, t), c); Tint(new Rect(r.x, r.yMax - t, r.width, t), c); Tint(new Rect(r.x, r.y + t, t, r.height - 2 * t), c); Tint(new Rect(r.xMax - t, r.y + t, t, r.height - 2 * t), c); }
         // Arrasto e roda para barras/listas: o arrasto só rola depois de passar de uns 8 px (como fazem os apps); conteúdo curto (max = 0) não rola
-        float DragScroll(string id, Rect hit, float viewH, float scroll, float content, float sign)
+        float DragScroll(string id, Rect hit, float viewH, float scroll, float content, float sign = 1f)
         {
             Event e = Event.current;
             float max = Mathf.Max(0f, content - viewH);
@@ -460,6 +460,14 @@ namespace Tides
         }
         // ------------------------------------------------------------------
         static string Num(int n) { return n.ToString("N0", CultureInfo.GetCultureInfo("pt-BR")); }
+        // Texto de um campo → número entre min e max: só os dígitos contam ("1.000" vale 1000); sem dígitos vale min.
+        static int Num(string text, int min, int max)
+        {
+            long v = -1;
+            foreach (char ch in text ?? "")
+                if (ch >= '0' && ch <= '9') v = System.Math.Min((v < 0 ? 0 : v * 10) + (ch - '0'), int.MaxValue);
+            return v < 0 ? min : v < min ? min : v > max ? max : (int)v;
+        }
         // 25920 → "7 h 12 min"
         static string Dur(float sec)
         {

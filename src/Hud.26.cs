@@ -389,6 +389,6 @@ namespace Tides
         }
 
         // Escolhe a receita e se ela gasta Foco
-        public void ShowCraft(string recipe, bool focus) { recipeSel = recipe; UseFocus = focus; }
+        public void ShowCraft(string recipe, bool focus = false) { recipeSel = recipe; UseFocus = focus; }
     }
 }

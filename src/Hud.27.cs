@@ -437,6 +437,8 @@ namespace Tides
             // The inverse of the click mapping above.
             Vector2 Dvl(Vector2 w) => new Vector2(area.center.x + (w.x - center.x) / span * area.width,
                                                    area.center.y - (w.y - center.y) / span * area.height);
+            // The dashes stay inside the map square.
+            bool InSquare(Vector2 p) => area.Contains(p);
             TreasureOnMap(area, center, span, true);
             if (WpActive)
             {

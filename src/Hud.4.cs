@@ -221,23 +221,23 @@ namespace Tides
             // already set.
             if (stylesMade && sName != null) return;
             stylesMade = true;
-            sName = G(27, FontStyle.Normal, TextAnchor.MiddleLeft, Ivory, true, false);
-            sTitle = G(29, FontStyle.Normal, TextAnchor.MiddleLeft, Ivory, true, false);
-            sZone = G(28, FontStyle.Normal, TextAnchor.MiddleCenter, Ivory, true, false);
-            sWeapon = G(25, FontStyle.Normal, TextAnchor.MiddleCenter, Color.white, true, false);
-            sCaps = G(15, FontStyle.Bold, TextAnchor.MiddleLeft, Color.white, false, false);
-            sCapsC = G(15, FontStyle.Bold, TextAnchor.MiddleCenter, Color.white, false, false);
-            sStat = G(18, FontStyle.Normal, TextAnchor.MiddleLeft, Color.white, false, false);
-            sNum = G(20, FontStyle.Bold, TextAnchor.MiddleCenter, Color.white, false, false);
-            sKey = G(15, FontStyle.Bold, TextAnchor.MiddleCenter, Ivory, false, false);
-            sTiny = G(13, FontStyle.Normal, TextAnchor.MiddleLeft, Dim, false, false);
-            sTinyC = G(14, FontStyle.Normal, TextAnchor.MiddleCenter, Color.white, false, false);
-            sTinyR = G(13, FontStyle.Bold, TextAnchor.UpperRight, Color.white, false, false);
-            sDesc = G(17, FontStyle.Normal, TextAnchor.UpperLeft, Ivory, false, true);
+            sName = MakeLabel(27, FontStyle.Normal, TextAnchor.MiddleLeft, Ivory, true, false);
+            sTitle = MakeLabel(29, FontStyle.Normal, TextAnchor.MiddleLeft, Ivory, true, false);
+            sZone = MakeLabel(28, FontStyle.Normal, TextAnchor.MiddleCenter, Ivory, true, false);
+            sWeapon = MakeLabel(25, FontStyle.Normal, TextAnchor.MiddleCenter, Color.white, true, false);
+            sCaps = MakeLabel(15, FontStyle.Bold, TextAnchor.MiddleLeft, Color.white, false, false);
+            sCapsC = MakeLabel(15, FontStyle.Bold, TextAnchor.MiddleCenter, Color.white, false, false);
+            sStat = MakeLabel(18, FontStyle.Normal, TextAnchor.MiddleLeft, Color.white, false, false);
+            sNum = MakeLabel(20, FontStyle.Bold, TextAnchor.MiddleCenter, Color.white, false, false);
+            sKey = MakeLabel(15, FontStyle.Bold, TextAnchor.MiddleCenter, Ivory, false, false);
+            sTiny = MakeLabel(13, FontStyle.Normal, TextAnchor.MiddleLeft, Dim, false, false);
+            sTinyC = MakeLabel(14, FontStyle.Normal, TextAnchor.MiddleCenter, Color.white, false, false);
+            sTinyR = MakeLabel(13, FontStyle.Bold, TextAnchor.UpperRight, Color.white, false, false);
+            sDesc = MakeLabel(17, FontStyle.Normal, TextAnchor.UpperLeft, Ivory, false, true);
             // Of these styles, sDesc is the only one that clips overflowing text.
             sDesc.clipping = TextClipping.Clip;
-            sScore = G(36, FontStyle.Normal, TextAnchor.MiddleCenter, Color.white, true, false);
-            sBig = G(26, FontStyle.Bold, TextAnchor.MiddleCenter, Color.white, false, false);
+            sScore = MakeLabel(36, FontStyle.Normal, TextAnchor.MiddleCenter, Color.white, true, false);
+            sBig = MakeLabel(26, FontStyle.Bold, TextAnchor.MiddleCenter, Color.white, false, false);
         }
 
         private void Layout()

@@ -70,7 +70,7 @@ namespace Tides
 
         public float BlockedAt => blockedT0;
 
-        public void FloatNumber(Vector3 pos, string text, Color col, float scale)
+        public void FloatNumber(Vector3 pos, string text, Color col, float scale = 1f)
         {
             // Beyond 60 live numbers new ones are dropped, not queued.
             if (floats.Count >= 60) return;

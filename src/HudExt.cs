@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Tides
 {
-    // Extensões do HUD por atributo: métodos estáticos de Hud marcados com estes
+    // Extensões do HUD por atributo: métodos de instância de Hud marcados com estes
     // atributos viram painéis, respostas a eventos, passos de Update e desenho por cima.
 
     [AttributeUsage(AttributeTargets.Method)]
@@ -15,13 +15,13 @@ namespace Tides
         public string Id, Title;
         public HudPanelAttribute(string id, string title) { Id = id; Title = title; }
     }
-    /// Responde a um evento do jogo: `[HudEv("wallet")] static void X(Hud h, Tides.Ev e)`.
+    /// Responde a um evento do jogo: `[HudEv("wallet")] void X(Tides.Ev e)`, chamado no Hud.
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public sealed class HudEvAttribute : Attribute { public string K; public HudEvAttribute(string k) { K = k; } }
-    /// Todo frame, por fora da janela (popup inerte, tooltip): `static void X(Hud h)`.
+    /// Todo frame, por fora da janela (popup inerte, tooltip): `void X()`.
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class HudUpdateAttribute : Attribute { }
-    /// No fim do OnGUI, por cima de tudo: `static void X(Hud h)`.
+    /// No fim do OnGUI, por cima de tudo: `void X()`.
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class HudDrawAttribute : Attribute { public int Order = 100; }
 
@@ -47,7 +47,7 @@ namespace Tides
             evs = new Dictionary<string, List<MethodInfo>>();
             updates = new List<MethodInfo>();
             var paint = new List<(int, MethodInfo)>();
-            const BindingFlags F = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly | BindingFlags.Static;
+            const BindingFlags F = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly | BindingFlags.Instance;
             // GetMethods gives no fixed order. Sorting by ordinal name keeps the handler order and
             // duplicate resolution the same on every run.
             foreach (var m in typeof(Hud).GetMethods(F).OrderBy(x => x.Name, StringComparer.Ordinal))

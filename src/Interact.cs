@@ -15,5 +15,6 @@ namespace Tides
         public int Index;
         public NpcDef Npc;
         public PortalDef Portal;
+        public string Service => Kind;   // o que a interação oferece: "npc" ou "portal"
     }
 }

@@ -75,7 +75,7 @@ namespace Tides
             return Color.white;
         }
 
-        public static void Apply(GameObject model, int quality, Color unused, bool firstPerson)
+        public static void Apply(GameObject model, int quality, Color unused = default, bool firstPerson = false)
         {
             if (!model) return;
             var old = model.GetComponent<ItemAura>();

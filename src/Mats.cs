@@ -46,13 +46,14 @@ namespace Tides
             return m;
         }
 
-        public static GameObject Prim(PrimitiveType type, Transform parent, Vector3 pos, Vector3 scale, Material mat, bool collider = false)
+        public static GameObject Prim(PrimitiveType type, Transform parent, Vector3 pos, Vector3 scale, Material mat, bool collider = false, bool castShadow = true)
         {
             var go = GameObject.CreatePrimitive(type);
             go.transform.SetParent(parent, false);
             go.transform.localPosition = pos;
             go.transform.localScale = scale;
             go.GetComponent<Renderer>().sharedMaterial = mat;
+            if (!castShadow) go.GetComponent<Renderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             // Primitives lose their collider unless one is asked for. The Destroy is deferred to
             // the end of the frame.
             if (!collider) Object.Destroy(go.GetComponent<Collider>());

@@ -232,6 +232,18 @@ namespace Tides
             }
         }
 
+        public int SelfId => MyId;
+
+        /// <summary>The monster definition of a visible entity (by its key), or null.</summary>
+        public MobDef Find(int id)
+        {
+            var e = Ents.Find(x => x.Id == id);
+            return e != null && GameData.Mobs.TryGetValue(e.K ?? "", out var m) ? m : null;
+        }
+
+        /// <summary>Kills an entity through the server's admin chat command (test worlds only).</summary>
+        public void AdminKill(int id) => Send("chat", null, 0, 0, "/kill " + id);
+
         /// <summary>Põe um comando na fila do próximo tick. Comandos urgentes apressam o envio.</summary>
         public void Send(string k, string id = null, int a = 0, int b = 0, string s = null, string s2 = null, Vector3 p = default)
         {

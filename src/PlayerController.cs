@@ -28,6 +28,8 @@ namespace Tides
         float leapT = -1f;
         string mountBuilt = "";          // animal da montaria construída
         public float BobPhase { get { return bob; } }
+        /// <summary>Seconds until every skill slot is ready again (0 when all are).</summary>
+        public float skT => Weapons ? Mathf.Max(0f, Mathf.Max(Weapons.ReadyAt) - Time.time) : 0f;
         // Altura dos olhos; ao montar acompanha o animal.
         float eye = 1.62f;
 
@@ -86,7 +88,7 @@ namespace Tides
             dash = dir.normalized * (Mathf.Abs(dist) / 0.22f);
             dashLeft = 0.22f;
         }
-        public void Leap(Vector3 target, float time, float height, System.Action onLand)
+        public void Leap(Vector3 target, float time, float height, System.Action onLand = null)
         {
             SetMounted(false);
             leapFrom = transform.position;

@@ -85,6 +85,12 @@ namespace Tides
 
         public int SpecOf(string id) { return GameData.SpecLv(Spec, id); }
 
+        // Lidos de fora do contrato (não vêm no JSON): o id da minha entidade, o "nível" (tier
+        // da arma vestida) e o estado de movimento ("Crippled" quando não pode andar).
+        public int Id => Net.I != null ? Net.I.MyId : 0;
+        public int Lvl => GameData.Item(Weapon?.Id)?.Tier ?? 1;
+        public string State => Dead ? "Dead" : SpeedMul <= 0.01f ? "Crippled" : "";
+
         /// <summary>
         /// With no entry the level is 1. If an id appears twice, the first match wins.
         /// </summary>

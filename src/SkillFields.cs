@@ -536,7 +536,9 @@ public static class SkillFields {
     public const float LightRange = 28f;    // além disso a luz embutida do prefab nasce desligada
     public const float CullRange = 75f;
 
-    internal static GameObject Spawn(string name, Vector3 pos, Quaternion rot, float scale, float life, bool prefabRot = true, Transform parent = null) {
+    // track: efeito de vida longa, a luz embutida segue a distância do jogador (FxTrack).
+    // flyHeadless: solto do jogador (clima), a luz não depende da distância dele.
+    internal static GameObject Spawn(string name, Vector3 pos, Quaternion rot, float scale, float life = 0f, bool prefabRot = true, Transform parent = null, bool track = false, bool flyHeadless = false) {
         GameObject prefab = FxLib.Prefab(name);
         if (!prefab) return null;
         // With prefabRot, the prefab's own rotation is kept under the requested one.
@@ -561,7 +563,8 @@ public static class SkillFields {
             foreach (LineRenderer lr in go.GetComponentsInChildren<LineRenderer>(true)) lr.widthMultiplier *= scale;
         }
         // Luz embutida do asset longe do jogador não vale o custo.
-        if (FarFromPlayer(pos, LightRange)) foreach (Light lit in go.GetComponentsInChildren<Light>(true)) lit.enabled = false;
+        if (!flyHeadless && FarFromPlayer(pos, LightRange)) foreach (Light lit in go.GetComponentsInChildren<Light>(true)) lit.enabled = false;
+        if (track && !flyHeadless) go.AddComponent<FxTrack>();
         // Parented after scaling and keeps its world transform, so the parent's scale does not add
         // to the scale given here.
         if (parent) go.transform.SetParent(parent, true);
@@ -634,6 +637,17 @@ public static class SkillFields {
         // keep their height.
         if (Physics.Raycast(p + Vector3.up * 2f, Vector3.down, out RaycastHit hit, 6f, Game.GroundMask, QueryTriggerInteraction.Ignore) && p.y - hit.point.y < 0.6f) p.y = hit.point.y + 1.1f;
         return p;
+    }
+}
+
+// Liga a luz embutida de um efeito de vida longa só com o jogador perto (SkillFields.LightRange).
+sealed class FxTrack : MonoBehaviour {
+    float next;
+    void Update() {
+        if (Time.time < next) return;
+        next = Time.time + 0.5f;
+        bool near = !SkillFields.FarFromPlayer(transform.position, SkillFields.LightRange);
+        foreach (Light lit in GetComponentsInChildren<Light>(true)) lit.enabled = near;
     }
 }
 }   // namespace Tides

@@ -52,6 +52,12 @@ namespace Tides
         public Action<Vector3> OnEnd;
         private float age;
         private bool faded, ended;
+        /// <summary>Timers not yet ended, in the order they started.</summary>
+        public static readonly System.Collections.Generic.List<SkillFxTimer> Live = new System.Collections.Generic.List<SkillFxTimer>();
+        public Vector3 Pos => transform.position;
+
+        private void OnEnable() { if (!ended && !Live.Contains(this)) Live.Add(this); }
+        private void OnDisable() { Live.Remove(this); }
 
         private void LateUpdate()
         {
@@ -82,6 +88,7 @@ namespace Tides
         private void End(bool natural)
         {
             ended = true;
+            Live.Remove(this);
             if (Cut)
                 Destroy(Cut);
             if (!faded)
@@ -103,7 +110,7 @@ namespace Tides
         private bool done;
         private Action<Vector3> onEnd;
 
-        public static void Launch(GameObject visual, Vector3 from, Vector3 to, float dur, Action<Vector3> onEnd)
+        public static void Launch(GameObject visual, Vector3 from, Vector3 to, float dur, Action<Vector3> onEnd = null)
         {
             visual.transform.position = from;
             SkillBoltFx fx = visual.AddComponent<SkillBoltFx>();

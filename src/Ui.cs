@@ -58,7 +58,7 @@ namespace Tides
         /// achar e corrigir na hora sem abrir uma foto. Chame no frame de
         /// desenho, com o mesmo rect/style/wordWrap do GUI.Label.
         /// </summary>
-        public static void CheckFit(Rect r, string text, GUIStyle s, char kind, string fixNote = null, bool edgeOnly = false)
+        public static void CheckFit(Rect r, string text, GUIStyle s, char kind = 'L', string fixNote = null, bool edgeOnly = false)
         {
             if (!CutCheck || s == null || string.IsNullOrEmpty(text)) return;
             var e = Event.current;

@@ -68,7 +68,7 @@ namespace Tides
             {
                 // The reference is spawned far below the scene only to be measured. Its length is
                 // cached per file name, so each file is spawned at most once.
-                GameObject ghost = Art.Spawn(fileName, new Vector3(0f, -500f, 0f), Quaternion.identity, null, anchored: false);
+                GameObject ghost = Art.Spawn(fileName, new Vector3(0f, -500f, 0f), Quaternion.identity, null, strip: true);
                 if (!ghost) return;
                 Fx.Axes(ghost, out Vector3 ghostBack, out Vector3 _, out Bounds ghostBox);
                 // Length along the back axis. Abs because the dot product is negative when that

@@ -47,6 +47,10 @@ namespace Tides
         public readonly float[] CdTotal = new float[4];
         public readonly float[] ArmorReadyAt = new float[3];
         public readonly float[] ArmorCdTotal = new float[3];
+        /// <summary>My bombs still in flight, by throw number, until they land. Caster 0 = me.</summary>
+        public readonly Dictionary<int, BombMark> Bombs = new Dictionary<int, BombMark>();
+        public sealed class BombMark { public int Caster; public Transform Body; public Vector3 Pos => Body ? Body.position : Vector3.zero; }
+        private int bombSeq;
         /// <summary>
         /// "~" can never equal an "id|enchant" key, so setting builtFor to it forces Rebuild on the
         /// next Update.
@@ -1808,6 +1812,8 @@ namespace Tides
                 ?? Mats.Prim(PrimitiveType.Sphere, null, start, Vector3.one * 0.3f, Mats.Lit(Color.black), false);
             bomb.transform.localScale *= size;
             if (!flask) Art.Spawn("fx_fuse", start, Quaternion.identity, bomb.transform, false);
+            int bid = ++bombSeq;
+            Bombs[bid] = new BombMark { Body = bomb.transform };
             // The throw is lifted by adding 0.28 up before normalising.
             Vector3 dir = (ray.direction + Vector3.up * 0.28f).normalized;
             float speed = (Fam.ProjSpeed > 0f ? Fam.ProjSpeed : 20f) * power;
@@ -1817,6 +1823,7 @@ namespace Tides
             // velocity, so the preview lands where the bomb does.
             Projectile.Launch(bomb, start, dir * speed, 17f, 4f, (point, ev) =>
             {
+                Bombs.Remove(bid);
                 Net.I.Send("atk", slot, 0, 0, null, null, point);
                 // Skill throws use the skill's impact effect instead of the basic one.
                 if (sk != null)

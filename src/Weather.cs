@@ -152,7 +152,7 @@ namespace Tides
             {
                 // The old emitter stops emitting and is destroyed after 7 s, so particles already
                 // falling can finish.
-                SkillFields.StopEmitting(Emitter, destroyWhenDone: false);
+                SkillFields.StopEmitting(Emitter, clearLocal: false);
                 Destroy(Emitter, 7f);
                 Emitter = null;
             }

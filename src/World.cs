@@ -45,5 +45,7 @@ namespace Tides
         public int Color = -1;
         public List<WaterArea> Water = new List<WaterArea>();
         public List<SchoolDef> Schools = new List<SchoolDef>();
+        public List<SocDef> Sockets = new List<SocDef>();
+        public Vector3 Origin => Vector3.zero;          // as zonas são montadas na origem do mundo
     }
 }

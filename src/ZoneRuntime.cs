@@ -1645,6 +1645,10 @@ namespace Tides
             return !tc.Raycast(new Ray(from, d / len), out RaycastHit _, len - 0.4f);
         }
 
+        /// <summary>The loaded zone's walk grid (GameData.Cells, 5 m cells): its radius in cells.</summary>
+        public static PackInfo Pack => new PackInfo { RadiusCells = Mathf.CeilToInt((Game.I && Game.I.Zone && Game.I.Zone.Def != null ? Game.I.Zone.Def.Size : 600f) / 2f / 5f) };
+        public sealed class PackInfo { public int RadiusCells; }
+
         public static float GroundY(float x, float z, float fromY = 600f)
         {
             ZoneRuntime zone = Game.I ? Game.I.Zone : null;
