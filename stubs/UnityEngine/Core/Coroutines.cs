@@ -74,7 +74,7 @@ namespace UnityEngine
         bool done;
         Action<AsyncOperation> handlers;
 
-        public bool isDone { get { if (!done) Poll(); return done; } }
+        public bool isDone => done;   // the player loop polls the work and completes it
         public event Action<AsyncOperation> completed
         {
             add { if (isDone) value?.Invoke(this); else handlers += value; }
