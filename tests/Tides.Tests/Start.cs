@@ -148,3 +148,10 @@ namespace Tides.Tests
         }
     }
 }
+
+namespace Tides.Tests
+{
+    /// <summary>Tests that boot the engine in this process share its global state: they never run in parallel.</summary>
+    [CollectionDefinition("Engine", DisableParallelization = true)]
+    public class EngineCollection { }
+}
