@@ -80,6 +80,11 @@ namespace Tides.Tests
     /// <summary>The server stand-in hosted in the test's own process on a free loopback port.</summary>
     public sealed class Server : IDisposable
     {
+        // The game data is static and its Build marks itself done before it runs: build it once,
+        // before any test, so parallel tests never read it half built.
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void BuildData() => GameData.Build();
+
         public readonly GameServer Game;
         public string Url => "http://127.0.0.1:" + Game.Port;
 
