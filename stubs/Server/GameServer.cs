@@ -89,7 +89,15 @@ namespace Tides.Server
             }
         }
 
+        // A client killed in the middle of a request leaves a broken or empty body: that request is
+        // dropped, and the server goes on.
         void Handle(HttpListenerContext ctx)
+        {
+            try { Answer(ctx); }
+            catch (Exception) { try { ctx.Response.Abort(); } catch (Exception) { } }
+        }
+
+        void Answer(HttpListenerContext ctx)
         {
             string path = ctx.Request.Url.AbsolutePath, body;
             using (var r = new StreamReader(ctx.Request.InputStream, Encoding.UTF8)) body = r.ReadToEnd();
@@ -254,7 +262,7 @@ namespace Tides.Server
             return new SelfState
             {
                 Ver = s.SelfVer, Name = ch.Name, Appearance = ch.Appearance, Faction = ch.Faction, Hp = 1000, MaxHp = 1000,
-                Weapon = new ItemStack(ch.Weapon, 1)
+                Weapon = new ItemStack(ch.Weapon, 1), HostileTo = -1
             };
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): Resources (text assets from the Resources folder beside the game's assembly; art isn't there, so other types load as null), TextAsset and ScriptableObject; only the members the client calls.
+// Stand-in for the Unity engine (UnityEngine): Resources (text assets from the Resources folder beside the game's assembly; art isn't there, so other types load as null or a blank placeholder, Resources.Placeholders.cs), TextAsset and ScriptableObject; only the members the client calls.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -33,7 +33,8 @@ namespace UnityEngine
         public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type systemTypeInstance)
         {
-            if (path == null || !systemTypeInstance.IsAssignableFrom(typeof(TextAsset))) return null;
+            if (path == null) return null;
+            if (!systemTypeInstance.IsAssignableFrom(typeof(TextAsset))) return Placeholder(path, systemTypeInstance);
             if (cache.TryGetValue(path, out var t) && t) return t;
             foreach (var ext in textExtensions)
             {
