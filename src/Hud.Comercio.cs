@@ -275,7 +275,7 @@ namespace Tides
           bool inBoth=Panel=="market"||Panel=="mail";
           // Opening the market or mail drops text focus, so these keys work until a field is
           // clicked.
-          if (inBoth&&GUIUtility.keyboardControl!=0) return;   // numa caixa de texto, as teclas escrevem
+          if (GUIUtility.keyboardControl!=0) return;   // numa caixa de texto, as teclas escrevem
           // From outside these two panels, keys act only with no panel or one of the listed panels
           // open.
           if (!inBoth&&Panel!=""&&Panel!="inv"&&Panel!="mastery"&&Panel!="party"&&Panel!="map"&&Panel!="pass"&&Panel!="premium"&&Panel!="skins"&&Panel!="guild") return;

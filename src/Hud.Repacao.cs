@@ -39,7 +39,7 @@ namespace Tides {
             // The craft panel at a "juiz" station opens the reputation panel instead.
             if (Panel == "craft" && Station == "juiz") Panel = "rep";
             // O modo hostil tambem e tecla direta.
-            if (!Chatting && !s.Dead && Keys.Act("hostile")) ToggleHostile();
+            if (!Chatting && !s.Dead && GUIUtility.keyboardControl == 0 && Keys.Act("hostile")) ToggleHostile();
         }
         public void ToggleHostile() {
             var s = Net.I.Self;

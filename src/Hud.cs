@@ -238,8 +238,9 @@ namespace Tides
                     else Panel = Panel != "" ? "" : "menu";
                 }
                 // Atalhos de painel só valem sem painel aberto ou com um destes painéis de
-                // alternância; o Tab não conta durante a captura de atalho.
-                if (Panel == "" || Panel == "inv" || Panel == "mastery" || Panel == "party" || Panel == "map" || Panel == "pass" || Panel == "premium" || Panel == "skins" || Panel == "guild")
+                // alternância, e nunca numa caixa de texto (lá as teclas escrevem); o Tab não
+                // conta durante a captura de atalho.
+                if ((Panel == "" || Panel == "inv" || Panel == "mastery" || Panel == "party" || Panel == "map" || Panel == "pass" || Panel == "premium" || Panel == "skins" || Panel == "guild") && GUIUtility.keyboardControl == 0)
                 {
                     if (Keys.Act("skins")) { Toggle("skins"); wardSel = null; }   // guarda-roupa
                     // Passes false when the guild panel is already open, so the key closes it.

@@ -97,6 +97,7 @@ namespace UnityEngine
             if (e == null) return text;
             string before = text;
             bool focus = GUIUtility.keyboardControl == id;
+            if (focus) GuiHost.focusDrawn = true;
             if (focus && GuiHost.editId != id)
             {
                 // focus given without a click (FocusControl): a single line is all selected, a text area starts at the top

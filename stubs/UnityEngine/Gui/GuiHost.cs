@@ -182,6 +182,7 @@ namespace UnityEngine.StandIn
         {
             List<Event> evs;
             lock (sync) evs = new List<Event>(frameEvents);
+            focusDrawn = false;
             RunPass(NewEvent(EventType.Layout), callOnGUI);
             foreach (var e in evs)
             {
@@ -192,6 +193,7 @@ namespace UnityEngine.StandIn
             try { RunPass(NewEvent(EventType.Repaint), callOnGUI); shown = drawing; }
             finally { drawing = null; }
             pendingFocus = null;
+            if (!focusDrawn) GUIUtility.keyboardControl = 0;   // a field that is no longer drawn loses keyboard focus
             if (GUIUtility.keyboardControl != editId) editId = 0;   // a field that gets focus again starts editing anew
         }
 
@@ -272,6 +274,7 @@ namespace UnityEngine.StandIn
 
         // the text being edited: one field at a time, like Unity's keyboard focus
         internal static int editId;
+        internal static bool focusDrawn;   // the field holding keyboard focus was drawn this frame
         internal static int cursor, select;
 
         // scroll views keep their pending wheel scroll between events, by control id
