@@ -18,6 +18,7 @@ static class Program
     //   type TEXT            types TEXT into the focused text field
     //   key KEYCODE [SECS]   presses a key (a KeyCode name: Return, Escape, A, Mouse0, ...), or holds it SECS seconds
     //   mouse X Y            moves the mouse (screen pixels, origin top-left as the GUI)
+    //   drag X Y SECS        presses Mouse0 where the mouse is, moves it to X Y while held, releases after SECS seconds
     //   scroll X Y LINES     turns the mouse wheel over X Y (LINES > 0 scrolls down)
     //   wait SECS            lets SECS seconds of frames run
     //   quit                 Application.Quit(0)
@@ -128,6 +129,18 @@ static class Program
                     { c.Err = "usage: mouse X Y"; yield break; }
                     GuiHost.MouseMove(x, y);
                     while (GuiHost.Busy) yield return null;
+                    yield break;
+                }
+
+            case "drag":
+                {
+                    if (a.Length < 3 || !float.TryParse(a[0], NumberStyles.Float, inv, out float x) || !float.TryParse(a[1], NumberStyles.Float, inv, out float y)
+                        || !float.TryParse(a[2], NumberStyles.Float, inv, out float secs))
+                    { c.Err = "usage: drag X Y SECONDS"; yield break; }
+                    GuiHost.PressKey(KeyCode.Mouse0, secs);
+                    GuiHost.MouseMove(x, y);
+                    while (GuiHost.Busy) yield return null;
+                    yield return null;
                     yield break;
                 }
 

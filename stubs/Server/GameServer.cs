@@ -63,7 +63,9 @@ namespace Tides.Server
             System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
         }
 
-        public float Now => (float)clock.Elapsed.TotalSeconds;
+        /// <summary>The game clock's reading when the server started (a test may start it at another hour of the game day).</summary>
+        public float Clock0;
+        public float Now => Clock0 + (float)clock.Elapsed.TotalSeconds;
 
         public void Start()
         {

@@ -1,0 +1,640 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Tides.Server;
+using Xunit;
+
+namespace Tides.Tests
+{
+    /// <summary>A character in the world: the server stand-in, the start program signed in and entered
+    /// (in its zone, an open one unless told), and its server session.</summary>
+    public sealed class World : IDisposable
+    {
+        public readonly Server Srv = new Server();
+        public readonly Client C;
+        public readonly Session S;
+        public readonly string Screen;
+
+        public World(string login, string zone = "costa")
+        {
+            Flows.Seed(Srv.Game, login).Chars[0].Zone = zone;
+            C = new Client("-server", Srv.Url);
+            Screen = Flows.EnterWorld(C, login);
+            S = Srv.Game.SessionOf(login);
+        }
+
+        /// <summary>The server's next Self (a newer Ver than the client's), as the stand-in builds it, then edited.</summary>
+        public void Self(Action<SelfState> edit)
+        {
+            lock (Srv.Game)
+            {
+                var ch = S.Char;
+                var self = new SelfState
+                {
+                    Ver = ++S.SelfVer, Name = ch.Name, Appearance = ch.Appearance, Faction = ch.Faction, Hp = 1000, MaxHp = 1000,
+                    Weapon = new ItemStack(ch.Weapon, 1), HostileTo = -1
+                };
+                edit(self);
+                (S.Views ??= new TickReply()).Self = self;
+            }
+            C.Do("wait 0.4");
+        }
+
+        public void Push(params Ev[] evs) { foreach (var e in evs) S.Push(e); C.Do("wait 0.4"); }
+
+        /// <summary>An entity placed in the session's zone, at an offset from the player.</summary>
+        public Ent Place(int id, int type, string k, float dx, float dz, int state = 0)
+        {
+            var e = new Ent { Id = id, T = type, K = k, N = k, S = state, Hp = 100, Mx = 100, X = S.X + dx, Y = S.Y, Z = S.Z + dz };
+            lock (Srv.Game)
+            {
+                if (!Srv.Game.ZoneEnts.TryGetValue(S.Zone, out var l)) Srv.Game.ZoneEnts[S.Zone] = l = new List<Ent>();
+                l.Add(e);
+            }
+            C.Do("wait 0.5");
+            return e;
+        }
+
+        public List<Cmd> Sent(string k) { lock (Srv.Game) return S.Received.Where(c => c.K == k).ToList(); }
+
+        /// <summary>Lets the game run until the client has sent a command of that kind.</summary>
+        public Cmd WaitSent(string k, int seconds = 10)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (true)
+            {
+                var l = Sent(k);
+                if (l.Count > 0) return l[^1];
+                if (DateTime.UtcNow > until) throw new TimeoutException("the client sent no " + k);
+                C.Do("wait 0.1");
+            }
+        }
+
+        /// <summary>x, y, w, h of the first control on the screen whose text contains the text.</summary>
+        public static float[] At(string screen, string text)
+        {
+            var line = screen.Split('\n').First(l => l.Contains(text));
+            return line.Substring(line.LastIndexOf('"') + 1).Trim().Split(' ').Take(4).Select(float.Parse).ToArray();
+        }
+
+        public void Dispose() { C.Dispose(); Srv.Dispose(); }
+    }
+
+    public class WorldTests
+    {
+        [Fact]
+        public void D1_WalkLookAndJumpStayOnTheGround()
+        {
+            using var w = new World("d1_a");
+            float x0 = w.S.X, y0 = w.S.Y, z0 = w.S.Z;
+            w.C.Do("key W 1");
+            w.C.Do("wait 0.3");
+            Assert.True(w.S.Z > z0 + 3f, "forward (yaw 0 is +Z): " + z0 + " -> " + w.S.Z);
+            Assert.InRange(w.S.Y, y0 - 1f, y0 + 1f);
+            w.C.Do("mouse 960 540");
+            w.C.Do("wait 0.3");
+            float yaw = w.S.Yaw;
+            w.C.Do("mouse 1160 540");
+            w.C.Do("wait 0.3");
+            // 200 px right at the default sensitivity (2.2 x 0.1 a pixel) turns 44° right
+            Assert.InRange(w.S.Yaw - yaw, 43f, 45f);
+            float ground = w.S.Y, top = ground;
+            w.C.Do("key Space");
+            for (int i = 0; i < 8; i++) { w.C.Do("wait 0.05"); top = Math.Max(top, w.S.Y); }
+            Assert.True(top > ground + 0.5f, "the jump is sent: " + ground + " -> " + top);
+            w.C.Do("wait 1");
+            Assert.InRange(w.S.Y, ground - 0.3f, ground + 0.3f);
+        }
+
+        [Fact]
+        public void D2_DodgeDashesBackAndWaitsItsCooldown()
+        {
+            using var w = new World("d2_a");
+            float z0 = w.S.Z;
+            w.C.Do("key C");
+            w.WaitSent("dodge");
+            w.C.Do("wait 0.5");
+            Assert.InRange(z0 - w.S.Z, 5f, 7f);
+            Assert.Matches("Label \"[45]s\"", w.C.Do("screen"));
+            w.C.Do("key C");
+            w.C.Do("wait 0.5");
+            Assert.Single(w.Sent("dodge"));
+        }
+
+        [Fact]
+        public void D3_AttacksReachTheServerAndHitsShowTheirNumbers()
+        {
+            using var w = new World("d3_a");
+            // look 10° down (the view stops at 85° up) at a wolf 6 m ahead
+            w.C.Do("mouse 960 1080");
+            w.C.Do("mouse 960 0");
+            w.C.Do("mouse 960 432");
+            w.C.Do("wait 0.3");
+            float yaw = w.S.Yaw * MathF.PI / 180f;
+            var wolf = w.Place(5001, 1, "wolf", 6f * MathF.Sin(yaw), 6f * MathF.Cos(yaw));
+            w.C.Do("key Mouse0");
+            var atk = w.WaitSent("atk");
+            Assert.Equal(("b", 5001), (atk.Id, atk.A));
+            Assert.InRange(Math.Abs(atk.X - wolf.X) + Math.Abs(atk.Z - wolf.Z), 0f, 2f);
+            w.C.Do("key Alpha1");
+            var cast = w.WaitSent("cast");
+            Assert.Equal("1", cast.Id);
+            w.C.Do("key R");
+            Assert.Contains("Recarregando...", w.C.Do("screen"));
+            w.Push(new Ev { K = "dmg", A = 5001, B = 123, C = w.S.Id }, new Ev { K = "crit", A = 5001 }, new Ev { K = "heal", A = 5001, B = 45 });
+            var s = w.C.Do("screen");
+            Assert.Contains("\"123\"", s);
+            Assert.Contains("CRÍTICO!", s);
+            Assert.Contains("\"+45\"", s);
+            Assert.Contains("Lobo", s);
+            lock (w.Srv.Game) { wolf.S = 4; wolf.Hp = 0; }
+            w.Push(new Ev { K = "die", A = 5001 });
+            w.C.Do("wait 1.5");
+            Assert.DoesNotContain("Lobo", w.C.Do("screen"));
+            // a bow: holding the attack charges the shot
+            w.Self(s => s.Weapon = new ItemStack("w_bow_t1", 1));
+            w.C.Do("key Mouse0 1.2");
+            w.C.Do("wait 0.3");
+            Assert.Equal(("b", 100), (w.Sent("atk")[^1].Id, w.Sent("atk")[^1].B));
+        }
+
+        [Fact]
+        public void D4_ArmourSkillsGoOutAndCoolDown()
+        {
+            using var w = new World("d4_a");
+            w.Self(s => { s.Chest = new ItemStack("a_leather_chest_t1", 1); s.Boots = new ItemStack("a_cloth_boots_t1", 1) { D = 0 }; });
+            w.C.Do("key Alpha5");
+            Assert.Equal(0, w.WaitSent("armor").A);
+            w.C.Do("wait 0.3");
+            Assert.Matches("Label \"(29|30)s\"", w.C.Do("screen"));
+            w.C.Do("key Alpha6");
+            Assert.Contains("Sem peça de armadura na cabeça.", w.C.Do("screen"));
+            w.C.Do("key Alpha7");
+            Assert.Contains("Peça quebrada: repare na Forja para usar Passo Arcano.", w.C.Do("screen"));
+            w.C.Do("key Alpha5");
+            w.C.Do("wait 0.3");
+            Assert.Single(w.Sent("armor"));
+        }
+
+        [Fact]
+        public void D5_PotionAndFood()
+        {
+            using var w = new World("d5_a");
+            w.C.Do("key Q");
+            Assert.Contains("Você não tem poções.", w.C.Do("screen"));
+            w.C.Do("key E");
+            Assert.Contains("Você não tem comida.", w.C.Do("screen"));
+            w.Self(s => { s.Inv.Add(new ItemStack("food_soup_t1", 1)); s.Inv.Add(new ItemStack("potion_t1", 3)); });
+            w.C.Do("key Q");
+            Assert.Equal(1, w.WaitSent("use").A);
+            w.C.Do("key Q");
+            Assert.Contains("Poção em recarga.", w.C.Do("screen"));
+            w.C.Do("key E");
+            w.C.Do("wait 0.3");
+            Assert.Equal(new[] { 1, 0 }, w.Sent("use").Select(c => c.A));
+            // holding Q opens the picker of the potion that Q drinks
+            w.C.Do("key Q 0.7");
+            var s = w.C.Do("screen");
+            Assert.Contains("Qual poção o Q usa?", s);
+            Assert.Contains("Automática (a que mais cura)", s);
+            w.C.Do("click " + GameData.Item("potion_t1").Name);
+            Assert.DoesNotContain("Qual poção o Q usa?", w.C.Do("screen"));
+            Assert.Equal(2, w.Sent("use").Count);
+        }
+
+        [Fact]
+        public void D6_BattleMountChecksZoneAndWoundsThenRides()
+        {
+            using var w = new World("d6_a");
+            w.C.Do("key Z");
+            Assert.Contains("Equipe uma montaria no inventário.", w.C.Do("screen"));
+            w.Self(s => { s.Mount = new ItemStack("mount_rhino", 1) { D = 0 }; s.MountHp = s.MountMax = 6000; });
+            w.C.Do("key Z");
+            Assert.Contains("Rinoceronte de Cerco só entra nos mapas vermelhos e no preto.", w.C.Do("screen"));
+            w.Place(7001, 6, "charco", 0f, 3f);
+            w.C.Do("key F");
+            w.C.WaitFor("Zona disputada T3", 30);
+            w.Self(s => { s.Mount = new ItemStack("mount_rhino", 1) { D = 0 }; s.MountHp = s.MountMax = 6000; });
+            w.C.Do("key Z");
+            Assert.Contains("Rinoceronte de Cerco está ferida: conserte no Estábulo.", w.C.Do("screen"));
+            w.Self(s => { s.Mount = new ItemStack("mount_rhino", 1); s.MountHp = s.MountMax = 6000; });
+            w.C.Do("key Z");
+            w.WaitSent("mount_up");
+            w.C.WaitFor("6.000 / 6.000", 10);
+        }
+
+        [Fact]
+        public void D7_RecallChannelsCancelsAndArrivesInTheCapital()
+        {
+            using var w = new World("d7_a");
+            w.C.Do("key B");
+            Assert.Equal(1, w.WaitSent("recall").A);
+            w.C.WaitFor("Retorno à Cidade  ", 5);
+            w.C.Do("key B");
+            w.C.Do("wait 0.5");
+            Assert.Equal(new[] { 1, 0 }, w.Sent("recall").Select(c => c.A));
+            Assert.DoesNotContain("Retorno à Cidade  ", w.C.Do("screen"));
+            w.C.Do("key B");
+            w.C.WaitFor("Retorno à Cidade  ", 5);
+            w.C.WaitFor("Capital da Irmandade da Maré Negra", 30);
+            Assert.Equal("porto", w.S.Zone);
+        }
+
+        [Fact]
+        public void D8_PortalAndGateChangeTheZone()
+        {
+            using var w = new World("d8_a");
+            // a gate (entity type 6) that the server placed in front of the player, to the Charco
+            w.Place(7002, 6, "charco", 0f, 3f);
+            w.C.Do("key F");
+            Assert.Equal(7002, w.WaitSent("gate").A);
+            w.C.WaitFor("Zona disputada T3", 30);
+            // the way back to the Costa is a portal 25 m to the west of the spawn: walk to it and use it
+            for (int i = 0; i < 40 && w.S.X > -273.3f; i++) w.C.Do("key A 0.25");
+            Assert.Contains("Atravessar: Costa dos Náufragos", w.C.Do("screen"));
+            w.C.Do("key F");
+            Assert.Equal("p_costa", w.WaitSent("portal").Id);
+            w.C.WaitFor("Zona inicial pirata", 30);
+            Assert.Equal("costa", w.S.Zone);
+            w.Push(new Ev { K = "gate", S = "Cripta Submersa", X = 40f, Z = 80f });
+            Assert.Contains("Mundo e controles", w.C.Do("screen"));
+        }
+
+        [Fact]
+        public void D9_GatherKeepsHittingTheNodeUntilItIsEmpty()
+        {
+            using var w = new World("d9_a");
+            var node = w.Place(6001, 2, "wood_t1", 0f, 2f);
+            w.C.Do("key F");
+            Assert.Equal(6001, w.WaitSent("gather").A);
+            w.C.Do("wait 1.5");
+            Assert.True(w.Sent("gather").Count >= 2, "a tap keeps gathering the node");
+            lock (w.Srv.Game) node.S = 1;
+            w.Push(new Ev { K = "loot", S = "wood_t1", A = 3 }, new Ev { K = "lvl", S = "g_wood", A = 2 });
+            var s = w.C.Do("screen");
+            Assert.Contains("+3 " + GameData.Item("wood_t1").Name, s);
+            Assert.Contains("Lenhador — Maestria 2", s);
+            int n = w.Sent("gather").Count;
+            w.C.Do("wait 1.5");
+            Assert.Equal(n, w.Sent("gather").Count);
+        }
+
+        [Fact]
+        public void D10_ChestHoldLootWindowAndBags()
+        {
+            using var w = new World("d10_a");
+            var chest = w.Place(6101, 3, "chest", 0f, 2f, 1);
+            w.C.Do("key E 2.4");
+            Assert.Equal(6101, w.WaitSent("open_start").A);
+            Assert.Equal(6101, w.WaitSent("open").A);
+            Assert.Empty(w.Sent("use"));
+            lock (w.Srv.Game) chest.S = 11;
+            w.Place(6102, 4, "bag", 1.5f, 2.5f, 2);
+            w.C.Do("key F");
+            Assert.Equal(6102, w.WaitSent("loot_open").A);
+            w.Self(s => s.Loot = new LootView { Id = 6102, Title = "Corpo do Lobo", Items = { new ItemStack("wood_t1", 5) }, Price = { 4 } });
+            var screen = w.C.Do("screen");
+            Assert.Contains("Corpo do Lobo", screen);
+            Assert.Contains("Valor estimado 20", screen);
+            w.C.Do("click Pegar tudo");
+            Assert.Equal(6102, w.WaitSent("pickup").A);
+            w.C.Do("click Fechar");
+            w.WaitSent("loot_close");
+            w.Place(6103, 4, "bag", -1f, 1f, 1);
+            w.C.Do("wait 0.5");
+            Assert.Contains(w.Sent("pickup"), c => c.A == 6103);
+        }
+
+        [Fact]
+        public void D11_NpcOpensItsPanel()
+        {
+            // the island's Mestre de Obras stands 9 m east and 5 m north of its spawn
+            using var w = new World("d11_a", "ilha");
+            for (int i = 0; i < 20 && w.S.X < 8.6f; i++) w.C.Do("key D 0.2");
+            for (int i = 0; i < 10 && w.S.Z < -42.3f; i++) w.C.Do("key W 0.2");
+            var s = w.C.Do("screen");
+            Assert.Contains("Falar: Mestre de Obras", s);
+            int named = s.Split('\n').Count(l => l.StartsWith("Label \"Mestre de Obras\""));
+            w.C.Do("key F");
+            s = w.C.Do("screen");
+            Assert.True(s.Split('\n').Count(l => l.StartsWith("Label \"Mestre de Obras\"")) > named, "a panel titled with the NPC's name");
+            Assert.Contains("Button \"✕\"", s);
+            Assert.DoesNotContain("Enter para falar", s);
+        }
+
+        [Fact]
+        public void D12_DeathScreenAndRespawn()
+        {
+            using var w = new World("d12_a");
+            w.Self(s => { s.Dead = true; s.Hp = 0; });
+            var screen = w.C.Do("screen");
+            Assert.Contains("VOCÊ MORREU", screen);
+            Assert.Contains("Seu equipamento perdeu durabilidade.", screen);
+            w.C.Do("key R");
+            w.WaitSent("respawn");
+            w.C.Do("click Renascer");
+            w.C.Do("wait 0.3");
+            Assert.Equal(2, w.Sent("respawn").Count);
+            w.Self(s => { });
+            Assert.DoesNotContain("VOCÊ MORREU", w.C.Do("screen"));
+        }
+
+        [Fact]
+        public void D13_DownedGiveUpAndReviveAnAlly()
+        {
+            using var w = new World("d13_a");
+            var ally = new Ent { Id = 8001, T = 0, N = "Aliada", F = Fac.Pirates, S = 5, Hp = 0, Mx = 1000, X = w.S.X, Y = w.S.Y, Z = w.S.Z + 1.5f };
+            lock (w.Srv.Game) w.Srv.Game.ZoneEnts["costa"] = new List<Ent> { ally };
+            w.Self(s => { s.Dead = s.Down = s.DownFinish = true; s.DownLeft = s.DownMax = 30f; });
+            w.Push(new Ev { K = "chan", A = 8001, B = 5000, C = w.S.Id, S = "revive" });
+            var screen = w.C.Do("screen");
+            Assert.Contains("DERRUBADO", screen);
+            Assert.Contains("Aliada está levantando você", screen);
+            w.C.Do("key R");
+            Assert.Contains("Aperte R de novo para confirmar.", w.C.Do("screen"));
+            Assert.Empty(w.Sent("giveup"));
+            w.C.Do("key R");
+            w.WaitSent("giveup");
+            // up again, with the ally downed beside: holding F revives her
+            w.Self(s => { });
+            // the server echoes the channel (1 s); once it is done the client sends the revive
+            w.S.Push(new Ev { K = "chan", A = w.S.Id, B = 1000, C = 8001, S = "revive" });
+            w.C.Do("key F 1.8");
+            Assert.Equal(8001, w.Sent("revive_start")[0].A);
+            Assert.Equal(8001, w.WaitSent("revive").A);
+            Assert.Equal(0, w.WaitSent("revive_start").A);
+        }
+
+        [Fact]
+        public void D14_HostileModeAndTheReputationPanel()
+        {
+            using var w = new World("d14_a");
+            w.C.Do("key V");
+            Assert.Equal(1, w.WaitSent("hostile").A);
+            w.Self(s => { s.HostileTo = 1; s.HostileIn = 10f; s.Rep = -40; s.RepBand = 3; });
+            w.C.Do("click Modo Hostil em 1");
+            var s = w.C.Do("screen");
+            Assert.Contains("Reputação", s);
+            Assert.Contains("Modo Hostil ligando em", s);
+            Assert.Contains("Fiança", s);
+            w.C.Do("click Cancelar Modo Hostil [V]");
+            w.C.Do("wait 0.3");
+            Assert.Equal(new[] { 1, 0 }, w.Sent("hostile").Select(c => c.A));
+        }
+
+        [Fact]
+        public void E1_TheHudShowsStatusZoneAndServerNews()
+        {
+            using var w = new World("e1_a");
+            var s = w.C.WaitFor("Online 1  •  ");
+            foreach (var t in new[] { "Pe1_a", "1000 / 1000", "Costa dos Náufragos", "ZONA SEGURA", "MISSÃO 1 / 11", "Leque de Chumbo", "Label \"NE\"", " FPS" })
+                Assert.Contains(t, s);
+            Assert.Matches("Label \"09:[0-5][0-9]\"", s);
+            w.Push(new Ev { K = "announce", S = "O chefe despertou!" }, new Ev { K = "kill", S = "Ana derrotou Bia" },
+                new Ev { K = "quest", S = "Missão cumprida", A = 50 }, new Ev { K = "msg", S = "Mensagem do servidor" });
+            s = w.C.Do("screen");
+            foreach (var t in new[] { "O chefe despertou!", "Ana derrotou Bia", "Missão cumprida   +50 prata", "Mensagem do servidor" })
+                Assert.Contains(t, s);
+        }
+
+        [Fact]
+        public void E2_WorldMapSetsAndClearsAWaypoint()
+        {
+            using var w = new World("e2_a");
+            w.C.Do("key M");
+            var s = w.C.Do("screen");
+            Assert.Contains("Mundo e controles", s);
+            Assert.Contains("Como progredir", s);
+            var hint = World.At(s, "Clique no mapa para marcar um destino");
+            float side = hint[2] + 8f, x = hint[0] + side * 0.75f, y = hint[1] - side / 2f;
+            w.C.Do($"mouse {x} {y}");
+            w.C.Do("key Mouse0");
+            s = w.C.Do("screen");
+            Assert.Contains("botão direito apaga", s);
+            Assert.Matches("Destino  •  [0-9]+ m", s);
+            w.C.Do("key Mouse1");
+            Assert.DoesNotContain("Destino  •", w.C.Do("screen"));
+            w.C.Do("key M");
+            Assert.DoesNotContain("Mundo e controles", w.C.Do("screen"));
+        }
+
+        [Fact]
+        public void E3_ChatTabsShortcutsLimitAndGlobalCooldown()
+        {
+            using var w = new World("e3_a");
+            Flows.Seed(w.Srv.Game, "e3_b").Chars[0].Zone = "costa";
+            using var b = new Client("-server", w.Srv.Url);
+            Flows.EnterWorld(b, "e3_b");
+            void Say(string text) { w.C.Do("key Return"); w.C.Do("type " + text); w.C.Do("key Return"); }
+            Say("Olá pessoal");
+            Assert.Equal(0, w.WaitSent("chat").A);
+            var s = b.WaitFor("Olá pessoal", 10);
+            Assert.Contains("[Local] Pe3_a: Olá pessoal", s);
+            Assert.Contains("Button \"Local  1\"", s);
+            Say("/g Bom dia a todos");
+            Say("/g de novo");
+            var sent = w.Sent("chat");
+            Assert.Equal(2, sent.Count);
+            Assert.Equal((4, "Bom dia a todos"), (sent[1].A, sent[1].S));
+            s = w.C.Do("screen");
+            Assert.Contains("Global: aguarde 5 s (1 mensagem a cada 5 s).", s);
+            Assert.Contains("TextField \"de novo\"", s);
+            s = b.WaitFor("Bom dia a todos", 10);
+            Assert.Contains("Button \"Global  1\"", s);
+            b.Do("click Global  1");
+            s = b.Do("screen");
+            Assert.Contains("[Global] Pe3_a: Bom dia a todos", s);
+            Assert.DoesNotContain("Olá pessoal", s);
+            // the field takes 160 characters at most
+            w.C.Do("key Escape");
+            w.C.Do("click Local");
+            Say(new string('x', 170));
+            Assert.Equal(160, w.Sent("chat")[^1].S.Length);
+        }
+
+        [Fact]
+        public void E4_SlashCommandsGoOutUnchanged()
+        {
+            using var w = new World("e4_a");
+            void Say(string text) { w.C.Do("key Return"); w.C.Do("type " + text); w.C.Do("key Return"); }
+            Say("/g");
+            Assert.Contains("Canal de envio: Global", w.C.Do("screen"));
+            Assert.Empty(w.Sent("chat"));
+            w.C.Do("key Escape");
+            Say("/hp 500");
+            Say("/spawn wolf");
+            Assert.Equal(new[] { (0, "/hp 500"), (0, "/spawn wolf") }, w.Sent("chat").Select(c => (c.A, c.S)));
+            w.Push(new Ev { K = "msg", S = "Vida ajustada para 500." });
+            Assert.Contains("Vida ajustada para 500.", w.C.Do("screen"));
+        }
+
+        [Fact]
+        public void E5_MenuSensitivityVolumeAndQuit()
+        {
+            using var w = new World("e5_a");
+            w.C.Do("key Escape");
+            var s = w.C.Do("screen");
+            Assert.Contains("Continuar", s);
+            Assert.Contains("Sensibilidade do mouse: 2,2", s);
+            // the sliders in drawing order: sensitivity, then general, music and effects volume
+            var sliders = s.Split('\n').Where(l => l.StartsWith("Slider")).Select(l => World.At(l, "Slider")).ToList();
+            Assert.Equal(4, sliders.Count);
+            w.C.Do($"mouse {sliders[0][0] + sliders[0][2] * 0.5f} {sliders[0][1] + 15}");
+            w.C.Do("key Mouse0");
+            w.C.Do($"mouse {sliders[1][0] + sliders[1][2] * 0.25f} {sliders[1][1] + 15}");
+            w.C.Do("key Mouse0");
+            s = w.C.Do("screen");
+            Assert.Contains("Sensibilidade do mouse: 3,3", s);
+            Assert.Contains("Volume geral: 25%", s);
+            w.C.Do("click Sair do jogo");
+            Assert.Equal(0, w.C.WaitExit());
+        }
+
+        [Fact]
+        public void E6_InterfaceScaleIsKeptAcrossARestart()
+        {
+            using var w = new World("e6_a");
+            w.C.Do("key Escape");
+            w.C.Do("click Interface");
+            var s = w.C.Do("screen");
+            Assert.Contains("Tamanho da interface", s);
+            Assert.Contains("Barra de habilidades:  100%", s);
+            var bar = World.At(s.Substring(s.IndexOf("Barra de habilidades:")), "Slider");
+            w.C.Do($"mouse {bar[0] + bar[2] * 0.75f} {bar[1] + bar[3] / 2}");
+            w.C.Do("key Mouse0");
+            w.C.Do("click Mostrar bússola");
+            s = w.C.Do("screen");
+            Assert.Contains("Barra de habilidades:  125%", s);
+            Assert.DoesNotContain("✓ Mostrar bússola", s);
+            w.C.Do("click Voltar ao menu");
+            w.C.Do("click Sair do jogo");
+            Assert.Equal(0, w.C.WaitExit());
+            // a restart with the same data folder keeps the choices (and the last login)
+            using var again = new Client(w.C.Data, new[] { "-server", w.Srv.Url });
+            s = again.WaitFor("Entrar");
+            Assert.Contains("TextField \"e6_a\"", s);
+            Flows.Fill(again, s, "Senha", Flows.Pass);
+            again.Do("click Entrar");
+            again.WaitFor("Trocar de conta");
+            again.Do("click ENTRAR NO MUNDO");
+            s = again.WaitFor("Enter para falar", 120);
+            Assert.DoesNotContain("Label \"NE\"", s);
+            Assert.True(World.At(s, "Leque de Chumbo")[2] > World.At(w.Screen, "Leque de Chumbo")[2] * 1.2f, "the skill bar is drawn larger");
+            again.Do("key Escape");
+            again.Do("click Interface");
+            Assert.Contains("Barra de habilidades:  125%", again.Do("screen"));
+        }
+
+        [Fact]
+        public void E7_RebindSwapsATakenKeyAndTheNewKeyWorks()
+        {
+            using var w = new World("e7_a");
+            w.C.Do("key Escape");
+            w.C.Do("click Controles");
+            var s = w.C.Do("screen");
+            // the action's button is the one on the row of its name
+            var name = World.At(s, "Esquiva (dash)");
+            var btn = s.Split('\n').Where(l => l.StartsWith("Button")).Select(l => World.At(l, "Button"))
+                .First(r => r[0] > name[0] + name[2] && Math.Abs(r[1] + r[3] / 2 - (name[1] + name[3] / 2)) < 6);
+            w.C.Do($"mouse {btn[0] + btn[2] / 2} {btn[1] + btn[3] / 2}");
+            w.C.Do("key Mouse0");
+            Assert.Contains("aperte...", w.C.Do("screen"));
+            w.C.Do("key X");
+            s = w.C.Do("screen");
+            Assert.Contains("Fendas Infernais (Infâmia, Hora da Fenda)\\\" usava X e passou para C.", s);
+            Assert.Contains("Button \"X •\"", s);
+            Assert.Contains("Button \"C •\"", s);
+            w.C.Do("click Voltar");
+            w.C.Do("click Continuar");
+            w.C.Do("key C");
+            w.C.Do("wait 0.3");
+            Assert.Empty(w.Sent("dodge"));
+            w.C.Do("key Escape");
+            w.C.Do("key X");
+            w.WaitSent("dodge");
+        }
+    }
+
+    /// <summary>The rules the world jobs rest on that the client computes itself.</summary>
+    public class WorldRules
+    {
+        [Theory]
+        [InlineData("/l", Social.Local)] [InlineData("/S", Social.Local)] [InlineData("/local", Social.Local)]
+        [InlineData("/p", Social.Party)] [InlineData("/gr", Social.Party)] [InlineData("/party", Social.Party)]
+        [InlineData("/gu", Social.Guild)] [InlineData("/guilda", Social.Guild)]
+        [InlineData("/g", Social.Global)] [InlineData("/GLOBAL", Social.Global)]
+        [InlineData("/f", Social.Faction)] [InlineData("/facção", Social.Faction)]
+        [InlineData("/hp", -1)] [InlineData("l", -1)] [InlineData(null, -1)]
+        public void ChatShortcutsNameTheirChannel(string token, int channel) => Assert.Equal(channel, Social.ParseChannel(token));
+
+        [Theory]
+        [InlineData("  olá \t\n  mundo  ", "olá mundo")]
+        [InlineData("a\u0001b", "a b")]
+        [InlineData("<color=red>x</color>", "‹color=red›x‹/color›")]
+        [InlineData("", "")]
+        [InlineData(null, "")]
+        public void ChatTextIsCleaned(string text, string clean) => Assert.Equal(clean, Social.CleanChat(text));
+
+        [Fact]
+        public void ChatKeeps160CharactersAndNoHalfEmoji()
+        {
+            Assert.Equal(new string('a', 160), Social.CleanChat(new string('a', 200)));
+            Assert.Equal(new string('a', 159), Social.CleanChat(new string('a', 159) + "😀"));
+            Assert.Equal(5f, Social.ChatCooldown(Social.Global));
+            Assert.Equal(3f, Social.ChatCooldown(Social.Faction));
+            Assert.Equal(1f, Social.ChatCooldown(Social.Local));
+            Assert.Equal(0.5f, Social.ChatCooldown(Social.Guild));
+            Assert.False(Social.IsChannel(Social.Sys));
+            Assert.Equal("Sistema", Social.ChannelName(Social.Sys));
+        }
+    }
+
+    [Collection("Engine")]
+    public class WorldPrefRules
+    {
+        // PlayerPrefs live under TIDES_DATA: a folder of the test's own, never the user's
+        public WorldPrefRules()
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TIDES_DATA")))
+                Environment.SetEnvironmentVariable("TIDES_DATA", System.IO.Directory.CreateTempSubdirectory("tides-world").FullName);
+        }
+
+        [Fact]
+        public void RebindSwapsTheTakenKeyExceptFoodAndChest()
+        {
+            Binds.ResetAll();
+            Binds.Set("dash", UnityEngine.KeyCode.X);
+            Assert.Equal((UnityEngine.KeyCode.X, UnityEngine.KeyCode.C), (Binds.Get("dash"), Binds.Get("fendas")));
+            Assert.Equal((int)UnityEngine.KeyCode.X, UnityEngine.PlayerPrefs.GetInt("tides.bind.dash"));
+            // food and chest may keep one key; anything else that had it takes the old one
+            Binds.Set("chest", UnityEngine.KeyCode.G);
+            Assert.Equal(UnityEngine.KeyCode.E, Binds.Get("skins"));
+            Binds.Set("chest", UnityEngine.KeyCode.E);
+            Assert.Equal((UnityEngine.KeyCode.E, UnityEngine.KeyCode.E, UnityEngine.KeyCode.G), (Binds.Get("chest"), Binds.Get("food"), Binds.Get("skins")));
+            Assert.True(Binds.Changed);
+            Binds.ResetAll();
+            Assert.False(Binds.Changed);
+            Assert.Equal(UnityEngine.KeyCode.None, Binds.Get("nada"));
+            Assert.Equal(("5", "Num 3", "Mouse esq.", "Shift"), (Binds.Name(UnityEngine.KeyCode.Alpha5), Binds.Name(UnityEngine.KeyCode.Keypad3),
+                Binds.Name(UnityEngine.KeyCode.Mouse0), Binds.Short(UnityEngine.KeyCode.RightShift)));
+            Assert.True(Binds.Reserved(UnityEngine.KeyCode.Return) && !Binds.Reserved(UnityEngine.KeyCode.F));
+        }
+
+        [Fact]
+        public void QuickPotionDrinksTheChosenOrTheStrongest()
+        {
+            GameData.Build();
+            var self = new SelfState();
+            foreach (var id in new[] { "food_soup_t1", "potion_t1", "potion_t3", "potion_t3" }) self.Inv.Add(new ItemStack(id, 1));
+            WeaponSystem.PotionPick = "";
+            Assert.Equal(2, WeaponSystem.PotionIndex(self));
+            WeaponSystem.PotionPick = "potion_t1";
+            Assert.Equal(1, WeaponSystem.PotionIndex(self));
+            WeaponSystem.PotionPick = "potion_t2";
+            Assert.Equal(2, WeaponSystem.PotionIndex(self));
+            self.Inv.RemoveRange(1, 3);
+            Assert.Equal(-1, WeaponSystem.PotionIndex(self));
+            WeaponSystem.PotionPick = "";
+        }
+    }
+}
