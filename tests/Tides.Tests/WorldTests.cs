@@ -113,9 +113,11 @@ namespace Tides.Tests
             float z0 = w.S.Z;
             w.C.Do("key C");
             w.WaitSent("dodge");
-            w.C.Do("wait 0.5");
-            Assert.InRange(z0 - w.S.Z, 5f, 7f);
             Assert.Matches("Label \"[45]s\"", w.C.Do("screen"));
+            // the dash lasts a moment and the position reaches the server with the next ticks
+            for (int i = 0; i < 30 && z0 - w.S.Z < 5f; i++) w.C.Do("wait 0.1");
+            w.C.Do("wait 0.3");
+            Assert.InRange(z0 - w.S.Z, 5f, 7f);
             w.C.Do("key C");
             w.C.Do("wait 0.5");
             Assert.Single(w.Sent("dodge"));
