@@ -14,81 +14,6 @@ using Xunit;
 
 namespace Tides.Tests
 {
-    /// <summary>The start with environment variables for the game (Client passes none): commands in, every
-    /// output line kept in Log.</summary>
-    sealed class EnvClient : IDisposable
-    {
-        readonly Process proc;
-        readonly BlockingCollection<string> lines = new BlockingCollection<string>();
-        public readonly StringBuilder Log = new StringBuilder();
-
-        public EnvClient(IDictionary<string, string> env, params string[] args)
-        {
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
-            foreach (var a in args) psi.ArgumentList.Add(a);
-            psi.Environment["TIDES_DATA"] = Directory.CreateTempSubdirectory("tides-data").FullName;
-            foreach (var kv in env) psi.Environment[kv.Key] = kv.Value;
-            psi.StandardOutputEncoding = Encoding.UTF8;
-            proc = Process.Start(psi);
-            proc.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); else lines.CompleteAdding(); };
-            proc.BeginOutputReadLine();
-        }
-
-        public string Do(string command)
-        {
-            proc.StandardInput.WriteLine(command);
-            proc.StandardInput.Flush();
-            var sb = new StringBuilder();
-            var until = DateTime.UtcNow.AddSeconds(60);
-            for (string l; (l = Take(until)) != "#ok"; sb.AppendLine(l))
-                if (l.StartsWith("#err")) throw new InvalidOperationException(command + ": " + l);
-            Log.Append(sb);
-            return sb.ToString();
-        }
-
-        string Take(DateTime until)
-        {
-            var left = until - DateTime.UtcNow;
-            if (left <= TimeSpan.Zero || !lines.TryTake(out var l, left)) throw new TimeoutException(Log.ToString());
-            return l;
-        }
-
-        public string WaitFor(string text, int seconds = 60)
-        {
-            var until = DateTime.UtcNow.AddSeconds(seconds);
-            string s;
-            while (!(s = Do("screen")).Contains(text))
-            {
-                if (DateTime.UtcNow > until) throw new TimeoutException("no \"" + text + "\" on screen:\n" + s);
-                Do("wait 0.5");
-            }
-            return s;
-        }
-
-        /// <summary>Types into the field right below the label.</summary>
-        public void Fill(string screen, string label, string text)
-        {
-            var n = screen.Split('\n').First(l => l.StartsWith("Label \"" + label + "\"")).Split('"')[2].Trim().Split(' ')
-                .Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
-            Do(FormattableString.Invariant($"mouse {n[0] + n[2] / 2} {n[1] + n[3] + 20}"));
-            Do("key Mouse0");
-            Do("type " + text);
-        }
-
-        public int WaitExit(int seconds = 60)
-        {
-            Assert.True(proc.WaitForExit(seconds * 1000), "the client did not quit");
-            return proc.ExitCode;
-        }
-
-        public void Dispose()
-        {
-            try { if (!proc.HasExited) proc.Kill(true); } catch (InvalidOperationException) { }
-            proc.Dispose();
-        }
-    }
-
     /// <summary>A slow road to the server: each tick request waits 0.4 s on the way, and the most tick
     /// requests in flight at once is kept.</summary>
     sealed class SlowRoad : IDisposable
@@ -184,8 +109,8 @@ namespace Tides.Tests
         public void GalleryShotsWritesPicturesAndLogThenQuits()
         {
             var dir = Directory.CreateTempSubdirectory("tides-fx").FullName;
-            using var c = new EnvClient(new Dictionary<string, string> { ["TIDES_FX_PAGES"] = "1", ["TIDES_FX_SOLO"] = "IceMissile" },
-                "-fxgallery", "-fxshots", dir);
+            using var c = new Client(Directory.CreateTempSubdirectory("tides-data").FullName, new[] { "-fxgallery", "-fxshots", dir },
+                new Dictionary<string, string> { ["TIDES_FX_PAGES"] = "1", ["TIDES_FX_SOLO"] = "IceMissile" });
             Assert.Equal(0, c.WaitExit());
 
             var pngs = Directory.GetFiles(dir, "*.png").Select(Path.GetFileName).OrderBy(x => x, StringComparer.Ordinal).ToArray();
@@ -286,15 +211,9 @@ namespace Tides.Tests
         {
             using var srv = new Server();
             Flows.Seed(srv.Game, "chave1");
-            using var c = new EnvClient(new Dictionary<string, string> { ["TIDES_LIGHTFIX"] = "0", ["TIDES_CITYTUNE"] = "0", ["TIDES_CORPO"] = "sidekick" },
-                "-server", srv.Url, "-mobilegfx");
-            var s = c.WaitFor("Entrar");
-            c.Fill(s, "Login ou e-mail", "chave1");
-            c.Fill(s, "Senha", Flows.Pass);
-            c.Do("click Entrar");
-            c.WaitFor("ENTRAR NO MUNDO");
-            c.Do("click ENTRAR NO MUNDO");
-            c.WaitFor("Enter para falar", 120);
+            using var c = new Client(Directory.CreateTempSubdirectory("tides-data").FullName, new[] { "-server", srv.Url, "-mobilegfx" },
+                new Dictionary<string, string> { ["TIDES_LIGHTFIX"] = "0", ["TIDES_CITYTUNE"] = "0", ["TIDES_CORPO"] = "sidekick" });
+            Flows.EnterWorld(c, "chave1");
             c.Do("wait 1");
             var log = c.Log.ToString();
             Assert.Contains("[Gfx] perfil do celular: luzes=cruas ", log);

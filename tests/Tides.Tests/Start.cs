@@ -18,16 +18,20 @@ namespace Tides.Tests
         readonly BlockingCollection<string> lines = new BlockingCollection<string>();
         /// <summary>The client's persistentDataPath (PlayerPrefs); a restart passes the same folder.</summary>
         public readonly string Data;
+        /// <summary>Every line the client printed in answer to the commands so far.</summary>
+        public readonly StringBuilder Log = new StringBuilder();
 
         public Client(params string[] args) : this(Directory.CreateTempSubdirectory("tides-data").FullName, args) { }
 
-        public Client(string data, string[] args)
+        /// <summary>A client with its data folder and, where given, environment variables for the game.</summary>
+        public Client(string data, string[] args, System.Collections.Generic.IDictionary<string, string> env = null)
         {
             Data = data;
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
             psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
             foreach (var a in args) psi.ArgumentList.Add(a);
             psi.Environment["TIDES_DATA"] = Data;
+            if (env != null) foreach (var kv in env) psi.Environment[kv.Key] = kv.Value;
             psi.StandardOutputEncoding = Encoding.UTF8;
             proc = Process.Start(psi);
             proc.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); else lines.CompleteAdding(); };
@@ -45,7 +49,7 @@ namespace Tides.Tests
             {
                 var left = until - DateTime.UtcNow;
                 if (left <= TimeSpan.Zero || !lines.TryTake(out var l, left)) throw new TimeoutException(command + " -> " + sb);
-                if (l == "#ok") return sb.ToString();
+                if (l == "#ok") { Log.Append(sb); return sb.ToString(); }
                 if (l.StartsWith("#err")) throw new InvalidOperationException(command + ": " + l + "\n" + sb);
                 sb.AppendLine(l);
             }
