@@ -258,7 +258,8 @@ namespace Tides.Server
             if (s.Char != null) s.Char.Zone = zone;
         }
 
-        SelfState SelfOf(Session s)
+        /// <summary>The character sheet sent to a session, at its current Self version.</summary>
+        public static SelfState SelfOf(Session s)
         {
             var ch = s.Char;
             return new SelfState

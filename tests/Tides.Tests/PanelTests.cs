@@ -28,9 +28,8 @@ namespace Tides.Tests
         /// <summary>A newer Self than the client's, built from the character and then edited.</summary>
         public void Self(Action<SelfState> edit) => Views(r =>
         {
-            var ch = S.Char;
-            r.Self = new SelfState { Ver = ++S.SelfVer, Name = ch.Name, Appearance = ch.Appearance, Faction = ch.Faction,
-                Hp = 1000, MaxHp = 1000, Weapon = new ItemStack(ch.Weapon, 1), HostileTo = -1 };
+            S.SelfVer++;
+            r.Self = GameServer.SelfOf(S);
             edit(r.Self);
         });
 

@@ -28,12 +28,8 @@ namespace Tides.Tests
         {
             lock (Srv.Game)
             {
-                var ch = S.Char;
-                var self = new SelfState
-                {
-                    Ver = ++S.SelfVer, Name = ch.Name, Appearance = ch.Appearance, Faction = ch.Faction, Hp = 1000, MaxHp = 1000,
-                    Weapon = new ItemStack(ch.Weapon, 1), HostileTo = -1
-                };
+                S.SelfVer++;
+                var self = GameServer.SelfOf(S);
                 edit(self);
                 (S.Views ??= new TickReply()).Self = self;
             }
