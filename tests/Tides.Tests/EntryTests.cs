@@ -6,7 +6,7 @@ using System.Text;
 using Tides.Server;
 using Xunit;
 
-[assembly: CollectionBehavior(MaxParallelThreads = 2)]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tides.Tests
 {

@@ -447,6 +447,7 @@ namespace Tides.Tests
             w.C.Do("key Escape");
             w.C.Do("click Local");
             Say(new string('x', 170));
+            for (int i = 0; i < 50 && w.Sent("chat").Count < 3; i++) w.C.Do("wait 0.1");
             Assert.Equal(160, w.Sent("chat")[^1].S.Length);
         }
 
