@@ -446,7 +446,7 @@ namespace Tides
                 }
                 Tag(0f, -44f, "Chegada", new Color(1f, 0.8f, 0.75f));
                 Tag(0f, -57f, "Portal", new Color(0.7f, 0.9f, 1f));
-                Tag(18f, -39f, "Mestre de Obras", new Color(1f, 0.8f, 0.75f));
+                Tag(GameData.FarmBuilderX, GameData.FarmBuilderZ, "Mestre de Obras", new Color(1f, 0.8f, 0.75f));
 
                 Vector3 at = cam.WorldToScreenPoint(placer.Point);
                 float px = at.x / Ui.Scale;
