@@ -16,7 +16,8 @@ static class Program
     //   screen               the controls of the last frame, one a line: Kind "text" x y w h [off] [focus]
     //   click TEXT           clicks the control whose text contains TEXT (any case); answers with that control
     //   type TEXT            types TEXT into the focused text field
-    //   key KEYCODE [SECS]   presses a key (a KeyCode name: Return, Escape, A, Mouse0, ...), or holds it SECS seconds
+    //   key KEYCODE [SECS]   presses a key (a KeyCode name: Return, Escape, A, Mouse0, ...), or holds it SECS seconds;
+    //                        KEY+KEY presses keys together (LeftShift+W)
     //   mouse X Y            moves the mouse (screen pixels, origin top-left as the GUI)
     //   drag X Y SECS        presses Mouse0 where the mouse is, moves it to X Y while held, releases after SECS seconds
     //   scroll X Y LINES     turns the mouse wheel over X Y (LINES > 0 scrolls down)
@@ -114,10 +115,15 @@ static class Program
             case "key":
                 {
                     float secs = 0f;
-                    if (a.Length < 1 || !Enum.TryParse(a[0], true, out KeyCode k) || !Enum.IsDefined(typeof(KeyCode), k) || char.IsDigit(a[0][0]))
-                    { c.Err = "unknown key \"" + (a.Length > 0 ? a[0] : "") + "\""; yield break; }
+                    var keys = new List<KeyCode>();
+                    foreach (var name in (a.Length > 0 ? a[0] : "").Split('+'))
+                    {
+                        if (name == "" || !Enum.TryParse(name, true, out KeyCode k) || !Enum.IsDefined(typeof(KeyCode), k) || char.IsDigit(name[0]))
+                        { c.Err = "unknown key \"" + name + "\""; yield break; }
+                        keys.Add(k);
+                    }
                     if (a.Length > 1 && !float.TryParse(a[1], NumberStyles.Float, inv, out secs)) { c.Err = "bad seconds \"" + a[1] + "\""; yield break; }
-                    GuiHost.PressKey(k, secs);
+                    GuiHost.PressKeys(keys.ToArray(), secs);
                     while (GuiHost.Busy) yield return null;
                     yield return null;
                     yield break;

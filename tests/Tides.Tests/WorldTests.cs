@@ -87,6 +87,11 @@ namespace Tides.Tests
             w.C.Do("wait 0.3");
             Assert.True(w.S.Z > z0 + 3f, "forward (yaw 0 is +Z): " + z0 + " -> " + w.S.Z);
             Assert.InRange(w.S.Y, y0 - 1f, y0 + 1f);
+            // sprint: the same second with Shift held goes farther
+            float walked = w.S.Z - z0, z1 = w.S.Z;
+            w.C.Do("key LeftShift+W 1");
+            w.C.Do("wait 0.3");
+            Assert.True(w.S.Z - z1 > walked * 1.2f, "sprint: " + walked + " then " + (w.S.Z - z1));
             w.C.Do("mouse 960 540");
             w.C.Do("wait 0.3");
             float yaw = w.S.Yaw;

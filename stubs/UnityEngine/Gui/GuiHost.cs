@@ -58,8 +58,11 @@ namespace UnityEngine.StandIn
         }
 
         /// <summary>Presses a key (or a mouse button, Mouse0..) next frame and releases it after holdSeconds (0: the frame after).</summary>
-        public static void PressKey(KeyCode key, float holdSeconds = 0f)
-            => Enqueue(new Act { Kind = 1, Key = key, Ch = CharOf(key), Hold = Math.Max(0f, holdSeconds) });
+        public static void PressKey(KeyCode key, float holdSeconds = 0f) => PressKeys(new[] { key }, holdSeconds);
+
+        /// <summary>Presses the keys together next frame, and holds them for the seconds given.</summary>
+        public static void PressKeys(KeyCode[] keys, float holdSeconds)
+            => Enqueue(Array.ConvertAll(keys, key => new Act { Kind = 1, Key = key, Ch = CharOf(key), Hold = Math.Max(0f, holdSeconds) }));
 
         /// <summary>Types the text next frame: one key press per character (a KeyDown event with its character).</summary>
         public static void Type(string text)
