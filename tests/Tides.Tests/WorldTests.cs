@@ -365,7 +365,9 @@ namespace Tides.Tests
             w.C.Do("key F 1.8");
             Assert.Equal(8001, w.Sent("revive_start")[0].A);
             Assert.Equal(8001, w.WaitSent("revive").A);
-            Assert.Equal(0, w.WaitSent("revive_start").A);
+            // letting go of F cancels the channel (a revive_start with no target)
+            for (int i = 0; i < 30 && w.Sent("revive_start")[^1].A != 0; i++) w.C.Do("wait 0.1");
+            Assert.Equal(0, w.Sent("revive_start")[^1].A);
         }
 
         [Fact]
