@@ -152,6 +152,36 @@ namespace Tides.Tests
             Assert.Equal(("potion_t1", 1, 5), (t.Id, t.A, t.B));
         }
 
+        // F1: dragging arranges the bag, equips on the item's own slot (another slot only says where it
+        // goes), takes gear off into the bag and asks before the bin destroys.
+        [Fact]
+        public void F1_InventoryDragsBetweenBagSlotsEquipmentAndTheBin()
+        {
+            using var d = new Desk("inv_drag", s => s.Inv.AddRange(new[] { It("a_leather_chest_t2", 1, 1), It("potion_t1", 5), It("wood_t1", 30) }));
+            d.C.Do("key I");
+            var s = d.C.WaitFor("Mochila  3/48");
+            var (chest, pot, wood, gun) = (Desk.Spot(s, "PEI"), Desk.Spot(s, "POÇ"), Desk.Spot(s, "MAD"), Desk.Spot(s, "PIS"));
+            float row = Desk.Spot(s, "Label \"Peito\"").y - Desk.Spot(s, "Label \"Arma\"").y;
+            void Drag((float x, float y) from, float x, float y)
+            {
+                d.C.Do(FormattableString.Invariant($"mouse {from.x} {from.y}"));
+                d.C.Do(FormattableString.Invariant($"drag {x} {y} 0.3"));
+                d.C.Do("wait 0.4");
+            }
+            Drag(pot, wood.x, wood.y);
+            var m = d.Sent("inv_move");
+            Assert.Equal((1, 2), (m.A, m.B));
+            Drag(chest, gun.x, gun.y);
+            d.C.WaitFor("Esse item vai no espaço Peito.");
+            Drag(chest, gun.x, gun.y + row);
+            Assert.Equal(0, d.Sent("equip").A);
+            Drag(gun, wood.x + 3 * (wood.x - pot.x), wood.y);
+            var u = d.Sent("unequip");
+            Assert.Equal(("weapon", "5"), (u.Id, u.S));
+            Drag(chest, Desk.Spot(s, "LIXEIRA").x, Desk.Spot(s, "LIXEIRA").y);
+            d.C.WaitFor("Destruir Gibão de Couro Reforçado");
+        }
+
         // F2: a saved set shows its pieces, a click or its key wears it, a right click saves the next one
         // (with the bag's potions and food), and a wear that came up short offers to buy what was missing.
         [Fact]
