@@ -7,122 +7,6 @@ using Xunit;
 
 namespace Tides.Tests
 {
-    /// <summary>A character in the world (its capital unless told) through the start program, with the
-    /// server's side at hand: the next Self and views, events, and the commands the client sent.</summary>
-    public sealed class Desk : IDisposable
-    {
-        public readonly Server Srv = new Server();
-        public readonly Client C;
-        public readonly Session S;
-
-        public Desk(string login, Action<SelfState> self = null, string zone = null)
-        {
-            var a = Flows.Seed(Srv.Game, login);
-            if (zone != null) a.Chars[0].Zone = zone;
-            C = new Client("-server", Srv.Url);
-            Flows.EnterWorld(C, login);
-            S = Srv.Game.SessionOf(login);
-            if (self != null) Self(self);
-        }
-
-        /// <summary>A newer Self than the client's, built from the character and then edited.</summary>
-        public void Self(Action<SelfState> edit) => Views(r =>
-        {
-            S.SelfVer++;
-            r.Self = GameServer.SelfOf(S);
-            edit(r.Self);
-        });
-
-        /// <summary>Views that go out with the next tick.</summary>
-        public void Views(Action<TickReply> edit)
-        {
-            lock (Srv.Game) edit(S.Views ??= new TickReply());
-            C.Do("wait 0.4");
-        }
-
-        /// <summary>Waits for the next command of that kind the client sends, and takes it.</summary>
-        public Cmd Sent(string k, Func<Cmd, bool> match = null, int seconds = 10)
-        {
-            var until = DateTime.UtcNow.AddSeconds(seconds);
-            while (true)
-            {
-                lock (Srv.Game)
-                {
-                    var c = S.Received.FirstOrDefault(x => x.K == k && (match == null || match(x)));
-                    if (c != null) { S.Received.Remove(c); return c; }
-                }
-                if (DateTime.UtcNow > until) throw new TimeoutException("the client sent no " + k);
-                C.Do("wait 0.2");
-            }
-        }
-
-        /// <summary>Walks to a capital's NPC (steering by the position the client reports) and talks to it
-        /// with F once its prompt shows. The capitals' streets are scene art that isn't here, so the
-        /// walk happens in the air: the prompt shows while the fall passes the NPC's height.</summary>
-        public string Talk(string role)
-        {
-            var n = GameData.Zones[S.Zone].Npcs.First(x => x.Role == role);
-            string label = "Falar: " + n.Name.Substring(n.Name.IndexOf('—') + 1).Trim();
-            for (int i = 0; i < 60; i++)
-            {
-                float dx, dz;
-                lock (Srv.Game) { dx = n.X - S.X; dz = n.Z - 2f - S.Z; }
-                if (Math.Abs(dx) < 0.6f && Math.Abs(dz) < 0.6f) break;
-                string k = Math.Abs(dx) > Math.Abs(dz) ? (dx > 0 ? "D" : "A") : (dz > 0 ? "W" : "S");
-                float t = Math.Min(0.3f, Math.Max(Math.Abs(dx), Math.Abs(dz)) / 6f);
-                C.Do(FormattableString.Invariant($"key {k} {t:0.00}"));
-                C.Do("wait 0.1");
-            }
-            for (int i = 0; i < 100; i++)
-            {
-                var s = C.Do("screen");
-                if (s.Contains("Button \"✕\"")) return s;
-                if (s.Contains(label)) C.Do("key F");
-                C.Do("wait 0.1");
-            }
-            throw new TimeoutException("no " + label);
-        }
-
-        public void Forget() { lock (Srv.Game) S.Received.Clear(); }
-
-        /// <summary>The middle of the nth control whose text holds <paramref name="text"/>, or whose line starts with
-        /// it when it has a quote (<c>TextField ""</c>).</summary>
-        public static (float x, float y) Spot(string screen, string text, int nth = 0)
-        {
-            foreach (var line in screen.Split('\n'))
-                if (line.Contains("\"") && (text.Contains("\"") ? line.StartsWith(text) : line.Substring(line.IndexOf('"'), line.LastIndexOf('"') - line.IndexOf('"')).Contains(text)) && nth-- == 0)
-                {
-                    var n = line.Substring(line.LastIndexOf('"') + 1).Trim().Split(' ').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-                    return (n[0] + n[2] / 2, n[1] + n[3] / 2);
-                }
-            throw new InvalidOperationException("no \"" + text + "\" on:\n" + screen);
-        }
-
-        /// <summary>Whether the first control holding the text is drawn disabled.</summary>
-        public static bool Off(string screen, string text) => screen.Split('\n').First(l => l.Contains("\"" + text)).TrimEnd().EndsWith(" off");
-
-        /// <summary>Points at a control found by its text and clicks there.</summary>
-        public string Tap(string text, int nth = 0)
-        {
-            var (x, y) = Spot(C.Do("screen"), text, nth);
-            C.Do(FormattableString.Invariant($"mouse {x} {y}"));
-            C.Do("key Mouse0");
-            C.Do("wait 0.2");
-            return C.Do("screen");
-        }
-
-        /// <summary>Clicks a text field found by its line, empties it and types.</summary>
-        public void Type(string field, string text)
-        {
-            var len = field.Length - field.IndexOf('"') - 2;
-            Tap(field);
-            for (int i = 0; i < len; i++) C.Do("key Backspace");
-            if (text != "") C.Do("type " + text);
-        }
-
-        public void Dispose() { C.Dispose(); Srv.Dispose(); }
-    }
-
     public class PanelTests
     {
         static ItemStack It(string id, int n = 1, int q = 0) => new ItemStack(id, n, q);
@@ -131,7 +15,7 @@ namespace Tides.Tests
         [Fact]
         public void F1_InventoryEquipsUsesAndTrashesAfterAsking()
         {
-            using var d = new Desk("inv_f1", s => { s.Silver = 1200; s.Inv.AddRange(new[] { It("a_leather_chest_t2", 1, 1), It("potion_t1", 5), It("wood_t1", 30) }); });
+            using var d = new World("inv_f1", s => { s.Silver = 1200; s.Inv.AddRange(new[] { It("a_leather_chest_t2", 1, 1), It("potion_t1", 5), It("wood_t1", 30) }); });
             d.C.Do("key I");
             var s = d.C.WaitFor("Mochila  3/48");
             Assert.Contains("Pistola Rústico", s);
@@ -139,16 +23,16 @@ namespace Tides.Tests
             s = d.Tap("PEI");
             Assert.Contains("Gibão de Couro Reforçado", s);
             d.C.Do("click Equipar");
-            Assert.Equal(0, d.Sent("equip").A);
+            Assert.Equal(0, d.Take("equip").A);
             d.Tap("POÇ");
             d.C.Do("click Usar");
-            Assert.Equal(1, d.Sent("use").A);
+            Assert.Equal(1, d.Take("use").A);
             d.Tap("POÇ");
             d.C.Do("click Lixeira");
             d.C.WaitFor("Destruir Poção de Vida Rústico (você tem 5)?");
             d.C.Do("click Tudo");
             d.C.Do("click Destruir 5");
-            var t = d.Sent("trash");
+            var t = d.Take("trash");
             Assert.Equal(("potion_t1", 1, 5), (t.Id, t.A, t.B));
         }
 
@@ -157,11 +41,11 @@ namespace Tides.Tests
         [Fact]
         public void F1_InventoryDragsBetweenBagSlotsEquipmentAndTheBin()
         {
-            using var d = new Desk("inv_drag", s => s.Inv.AddRange(new[] { It("a_leather_chest_t2", 1, 1), It("potion_t1", 5), It("wood_t1", 30) }));
+            using var d = new World("inv_drag", s => s.Inv.AddRange(new[] { It("a_leather_chest_t2", 1, 1), It("potion_t1", 5), It("wood_t1", 30) }));
             d.C.Do("key I");
             var s = d.C.WaitFor("Mochila  3/48");
-            var (chest, pot, wood, gun) = (Desk.Spot(s, "PEI"), Desk.Spot(s, "POÇ"), Desk.Spot(s, "MAD"), Desk.Spot(s, "PIS"));
-            float row = Desk.Spot(s, "Label \"Peito\"").y - Desk.Spot(s, "Label \"Arma\"").y;
+            var (chest, pot, wood, gun) = (World.Spot(s, "PEI"), World.Spot(s, "POÇ"), World.Spot(s, "MAD"), World.Spot(s, "PIS"));
+            float row = World.Spot(s, "Label \"Peito\"").y - World.Spot(s, "Label \"Arma\"").y;
             void Drag((float x, float y) from, float x, float y)
             {
                 d.C.Do(FormattableString.Invariant($"mouse {from.x} {from.y}"));
@@ -169,16 +53,16 @@ namespace Tides.Tests
                 d.C.Do("wait 0.4");
             }
             Drag(pot, wood.x, wood.y);
-            var m = d.Sent("inv_move");
+            var m = d.Take("inv_move");
             Assert.Equal((1, 2), (m.A, m.B));
             Drag(chest, gun.x, gun.y);
             d.C.WaitFor("Esse item vai no espaço Peito.");
             Drag(chest, gun.x, gun.y + row);
-            Assert.Equal(0, d.Sent("equip").A);
+            Assert.Equal(0, d.Take("equip").A);
             Drag(gun, wood.x + 3 * (wood.x - pot.x), wood.y);
-            var u = d.Sent("unequip");
+            var u = d.Take("unequip");
             Assert.Equal(("weapon", "5"), (u.Id, u.S));
-            Drag(chest, Desk.Spot(s, "LIXEIRA").x, Desk.Spot(s, "LIXEIRA").y);
+            Drag(chest, World.Spot(s, "LIXEIRA").x, World.Spot(s, "LIXEIRA").y);
             d.C.WaitFor("Destruir Gibão de Couro Reforçado");
         }
 
@@ -187,35 +71,35 @@ namespace Tides.Tests
         [Fact]
         public void F2_LoadoutsWearSaveAndOfferWhatWasMissing()
         {
-            using var d = new Desk("lo_f2", s =>
+            using var d = new World("lo_f2", s =>
             {
                 s.LoadoutMax = 3; s.Chest = It("a_leather_chest_t2", 1, 2);
                 s.Loadouts.Add(new Loadout { Name = "Caça", Slots = { new LoadoutSlot { Slot = "weapon", Id = "w_pistol_t1" }, new LoadoutSlot { Slot = "chest", Id = "a_leather_chest_t2", Q = 1 } }, Extra = { It("potion_t1", 5) } });
                 s.Inv.AddRange(new[] { It("potion_t1", 5), It("food_soup_t1", 2), It("potion_t1", 3) });
             });
             d.C.Do("key I");
-            var (x, y) = Desk.Spot(d.C.WaitFor("Conjuntos"), "Conjuntos");
+            var (x, y) = World.Spot(d.C.WaitFor("Conjuntos"), "Conjuntos");
             d.C.Do(FormattableString.Invariant($"mouse {x + 59} {y}"));
             var s = d.C.WaitFor("Clique: vestir (F1)");
             Assert.Contains("Gibão de Couro Reforçado (Bom ou melhor)", s);
             d.C.Do("key Mouse0");
-            Assert.Equal(0, d.Sent("lo_equip").A);
+            Assert.Equal(0, d.Take("lo_equip").A);
             d.C.Do("key F2");
-            Assert.Equal(1, d.Sent("lo_equip").A);
+            Assert.Equal(1, d.Take("lo_equip").A);
 
             d.C.Do(FormattableString.Invariant($"mouse {x + 91} {y}"));
             d.C.Do("key Mouse1");
             d.C.WaitFor("Conjunto 2  (vazio)");
             d.Type("TextField \"\"", "Mergulho");
             d.C.Do("click Salvar");
-            var save = d.Sent("lo_save");
+            var save = d.Take("lo_save");
             Assert.Equal((1, 0, "Mergulho", "potion_t1:8,food_soup_t1:2"), (save.A, save.B, save.S, save.S2));
 
             d.S.Push(new Ev { K = "loadout", B = 1, S = "a_plate_head_t2" });
             d.C.WaitFor("Faltou no conjunto");
             d.Forget();
             d.C.Do("click Comprar");
-            Assert.Equal(2, d.Sent("mk_list", m => m.S == "Elmo de Placas").A);
+            Assert.Equal(2, d.Take("mk_list", m => m.S == "Elmo de Placas").A);
         }
 
         // F3: K shows the weapon tree with each family's mastery; a level far enough along is finished
@@ -223,7 +107,7 @@ namespace Tides.Tests
         [Fact]
         public void F3_MasteryTreeLearnsALevelWithPoints()
         {
-            using var d = new Desk("ms_f3", s =>
+            using var d = new World("ms_f3", s =>
             {
                 s.Learn = 1500; s.LearnMax = 5000; s.Fame = 120000;
                 s.Mastery.Add(new MasteryEntry { Id = "pistol", Lv = 12, Xp = 400 });
@@ -236,7 +120,7 @@ namespace Tides.Tests
             Assert.Contains("Maestria 4  •  50 / 320", s);
             d.C.Do("click Aprender Maestria (4 pontos)");
             d.C.Do("click Confirmar: 4 pontos");
-            var c = d.Sent("learn");
+            var c = d.Take("learn");
             Assert.Equal(("pistol", 0), (c.Id, c.A));
         }
 
@@ -245,11 +129,11 @@ namespace Tides.Tests
         [Fact]
         public void F4_SkillPickEditorSendsThePickString()
         {
-            using var d = new Desk("pk_f4", s => s.Mastery.Add(new MasteryEntry { Id = "pistol", Lv = 12, Xp = 300, Pick = "abab-" }));
+            using var d = new World("pk_f4", s => s.Mastery.Add(new MasteryEntry { Id = "pistol", Lv = 12, Xp = 300, Pick = "abab-" }));
             d.C.Do("key K");
             d.C.WaitFor("Bala de Sal  M12");
             d.Tap("Tiro Explosivo");
-            var c = d.Sent("pick");
+            var c = d.Take("pick");
             Assert.Equal(("pistol", "aaab-"), (c.Id, c.S));
             d.Tap("Coronhada");
             d.C.WaitFor("Coronhada libera na maestria 25 de Pistola.");
@@ -259,7 +143,7 @@ namespace Tides.Tests
         [Fact]
         public void F9_WardrobeShowsTheWornSkinAndTakesItOff()
         {
-            using var d = new Desk("wd_f9", s => { s.Skin = "fk_king"; s.Skins.AddRange(new[] { "fk_king", "fk_queen" }); s.Silver = 7000; });
+            using var d = new World("wd_f9", s => { s.Skin = "fk_king"; s.Skins.AddRange(new[] { "fk_king", "fk_queen" }); s.Silver = 7000; });
             d.C.Do("key G");
             var s = d.C.WaitFor("Guarda-Roupa");
             Assert.Contains("Coleção Reino", s);
@@ -267,21 +151,21 @@ namespace Tides.Tests
             Assert.Contains("Roupa de Camponês", s);
             Assert.Contains("Prata: 7.000", s);
             d.C.Do("click Tirar a skin");
-            Assert.Equal("", d.Sent("skin").Id);
+            Assert.Equal("", d.Take("skin").Id);
         }
 
         // F10: J lists the season's reward cards; a reached level is claimed, a claimed one says so.
         [Fact]
         public void F10_BattlePassClaimsAReachedLevel()
         {
-            using var d = new Desk("bp_f10", s => { s.PassXp = 2600; s.PassClaimed.Add(1); });
+            using var d = new World("bp_f10", s => { s.PassXp = 2600; s.PassClaimed.Add(1); });
             d.C.Do("key J");
             var s = d.C.WaitFor("Temporada 1 — nível 2 de 20");
             Assert.Contains("✔ Retirado", s);
             Assert.Contains("5× Poção de Vida Reforçado", s);
             Assert.Contains("Button \"Bloqueado\"", s);
             d.C.Do("click Retirar");
-            Assert.Equal(2, d.Sent("pass_claim").A);
+            Assert.Equal(2, d.Take("pass_claim").A);
         }
 
         // Island workshops: the lot of the given kind built three metres ahead of the island's spawn.
@@ -296,7 +180,7 @@ namespace Tides.Tests
         [Fact]
         public void F5_StationCraftsWithFocus()
         {
-            using var d = new Desk("cr_f5", s => { Workshop(s, "serraria"); s.Focus = 3000; s.FocusMax = 30000; s.Inv.AddRange(new[] { It("wood_t1", 30), It("plank_t1", 4) }); }, "ilha");
+            using var d = new World("cr_f5", s => { Workshop(s, "serraria"); s.Focus = 3000; s.FocusMax = 30000; s.Inv.AddRange(new[] { It("wood_t1", 30), It("plank_t1", 4) }); }, "ilha");
             d.C.WaitFor("Serraria — nível 1");
             d.C.Do("key F");
             var s = d.C.WaitFor("Tábua Etérea");
@@ -306,7 +190,7 @@ namespace Tides.Tests
             Assert.Contains("18 de Foco por refino (você tem 3000)", s);
             d.C.Do("click Usar Foco");
             d.C.Do("click Fabricar x5");
-            var c = d.Sent("craft");
+            var c = d.Take("craft");
             Assert.Equal(("plank_t1", 5, 1), (c.Id, c.A, c.B));
         }
 
@@ -315,7 +199,7 @@ namespace Tides.Tests
         [Fact]
         public void F6_ForgeSalvagesEnchantsConvertsAndMelds()
         {
-            using var d = new Desk("fg_f6", s =>
+            using var d = new World("fg_f6", s =>
             {
                 Workshop(s, "forja"); s.Silver = 25000; s.Weapon = It("w_pistol_t2", 1, 1);
                 s.Inv.AddRange(new[] { It("a_leather_chest_t2", 1, 1), It("w_sabre_t2", 1, 2), It("rune_t2", 32), It("artfrag_t2", 10) });
@@ -327,20 +211,20 @@ namespace Tides.Tests
             d.Tap("SAB");
             d.C.Do("click Desmanchar 1 (52 prata)");
             d.C.Do("click Confirmar: desmanchar 1 por 52 prata");
-            Assert.Equal("1", d.Sent("salvage").S);
+            Assert.Equal("1", d.Take("salvage").S);
             d.C.Do("click Encantar");
             var s = d.C.WaitFor("30× Runa Entalhada (você tem 32)   •   600 prata");
             Assert.Contains("Próximo nível: .1  — +5% de dano", s);
             d.C.Do("click Encantar para .1");
-            Assert.Equal("weapon", d.Sent("enchant").Id);
+            Assert.Equal("weapon", d.Take("enchant").Id);
             d.C.Do("click Converter");
             d.C.Do("click → Alma (6)");
-            var c = d.Sent("rune_conv");
+            var c = d.Take("rune_conv");
             Assert.Equal(("rune_t2", 6, 0), (c.Id, c.A, c.B));
             d.C.Do("click Fundir artefato");
             d.C.Do("click Sortear peça (10)");
             d.C.Do("click Confirmar: sortear peça");
-            c = d.Sent("art_meld");
+            c = d.Take("art_meld");
             Assert.Equal(("", 2), (c.Id, c.A));
         }
 
@@ -348,16 +232,16 @@ namespace Tides.Tests
         [Fact]
         public void F7_VendorBuysAndSells()
         {
-            using var d = new Desk("vd_f7", s => { s.Silver = 900; s.Inv.AddRange(new[] { It("a_leather_chest_t2", 1, 1), It("wood_t1", 30) }); });
+            using var d = new World("vd_f7", s => { s.Silver = 900; s.Inv.AddRange(new[] { It("a_leather_chest_t2", 1, 1), It("wood_t1", 30) }); });
             var s = d.Talk("mercado");
             Assert.Contains("Poção de Vida Rústico\\n48 prata", s);
             Assert.Contains("Vender — selecione um item da mochila (50% do valor)", s);
             d.Tap("Button \"x10\"", 1);
-            var c = d.Sent("buy");
+            var c = d.Take("buy");
             Assert.Equal(("potion_t1", 10), (c.Id, c.A));
             d.Tap("MAD");
             d.C.Do("click Vender tudo");
-            c = d.Sent("sell");
+            c = d.Take("sell");
             Assert.Equal((1, 30), (c.A, c.B));
         }
 
@@ -366,7 +250,7 @@ namespace Tides.Tests
         [Fact]
         public void F8_BankStoresTakesAndNamesTabs()
         {
-            using var d = new Desk("bk_f8", s =>
+            using var d = new World("bk_f8", s =>
             {
                 s.Silver = 9000; s.Inv.AddRange(new[] { It("potion_t1", 5), It("wood_t1", 30) });
                 s.Tabs.Add(new BankTab { Name = "Geral", Items = { It("ore_t1", 9), It("bar_t1", 2) } }); s.Tabs.Add(new BankTab());
@@ -375,20 +259,20 @@ namespace Tides.Tests
             Assert.Contains("Cofre  2/96 no total  •  2/6 abas", s);
             Assert.Contains("+ Aba 3", s);
             d.Tap("MAD");
-            var c = d.Sent("bank_put");
+            var c = d.Take("bank_put");
             Assert.Equal((1, 0), (c.A, c.B));
             d.Tap("MIN");
-            c = d.Sent("bank_take");
+            c = d.Take("bank_take");
             Assert.Equal((0, 0), (c.A, c.B));
             d.Type("TextField \"Geral\"", "Minas");
             d.C.Do("click Renomear");
-            c = d.Sent("bank_name");
+            c = d.Take("bank_name");
             Assert.Equal((0, "Minas"), (c.B, c.S));
-            var (x, y) = Desk.Spot(d.C.Do("screen"), "+ Aba 3");
+            var (x, y) = World.Spot(d.C.Do("screen"), "+ Aba 3");
             d.C.Do(FormattableString.Invariant($"mouse {x} {y}"));
             d.C.Do("key Mouse0");
             d.C.Do("key Mouse0");
-            Assert.NotNull(d.Sent("bank_buy"));
+            Assert.NotNull(d.Take("bank_buy"));
         }
 
         // G3: the black market asks for its list on opening, shows what it wants at the day's prices and
@@ -396,20 +280,20 @@ namespace Tides.Tests
         [Fact]
         public void G3_BlackMarketShowsPricesAndBuysLoot()
         {
-            using var d = new Desk("bm_g3", s =>
+            using var d = new World("bm_g3", s =>
             {
                 s.Inv.AddRange(new[] { It("a_leather_chest_t2", 1, 1), It("w_sabre_t2", 1, 2), It("wood_t1", 30) });
                 s.Black = new BlackView { Ver = 1, AtNpc = true, Rows = { new BlackRow { Id = "w_sabre_t2", Price = 180, Want = 3 }, new BlackRow { Id = "a_leather_chest_t2", E = 1, Price = 260, Want = 2 } } };
             });
             var s = d.Talk("mercado_negro");
-            Assert.Equal(1, d.Sent("bm_view").A);
+            Assert.Equal(1, d.Take("bm_view").A);
             Assert.Contains("2 de 2 itens procurados", s);
             Assert.Contains("quer 3  •  você tem 1", s);
             Assert.Contains("Gibão de Couro Reforçado .1", s);
             Assert.Contains("260\\nprata (Normal)", s);
             d.C.Do("click Vender Excelente (~198)");
             d.C.Do("click Confirmar");
-            var c = d.Sent("bm_sell");
+            var c = d.Take("bm_sell");
             Assert.Equal(("w_sabre_t2", 1), (c.Id, c.A));
         }
 
@@ -430,15 +314,15 @@ namespace Tides.Tests
         [Fact]
         public void G1_MarketBuysNowAcrossTheBook()
         {
-            using var d = new Desk("mk_g1", s => s.Silver = 5000);
+            using var d = new World("mk_g1", s => s.Silver = 5000);
             d.C.Do("key N");
-            Assert.Equal("name,0", d.Sent("mk_list").S2);
+            Assert.Equal("name,0", d.Take("mk_list").S2);
             d.Views(r => { r.Market = Book(); r.Market.Item = ""; });
             var s = d.C.WaitFor("Madeira Bruta");
             Assert.Contains("Página 1 de 2  •  25 itens", s);
             Assert.Contains("Minhas ordens (1)", s);
             d.Tap("Poção de Vida Rústico");
-            Assert.Equal("potion_t1", d.Sent("mk_item").Id);
+            Assert.Equal("potion_t1", d.Take("mk_item").Id);
             d.Views(r => r.Market = Book());
             s = d.C.WaitFor("Vendendo (compre destes)");
             Assert.Contains("32  •  28 un. (3)", s);
@@ -449,7 +333,7 @@ namespace Tides.Tests
             d.C.WaitFor("Agora: 20 un. por 616 de prata");
             d.C.Do("click Comprar agora (20 un.)");
             d.C.Do("click Confirmar a compra?");
-            var c = d.Sent("mk_buy");
+            var c = d.Take("mk_buy");
             Assert.Equal(("potion_t1", 20, 32), (c.Id, c.A, c.B));
         }
 
@@ -458,7 +342,7 @@ namespace Tides.Tests
         [Fact]
         public void G2_MailShowsTheInboxAndSendsALetter()
         {
-            using var d = new Desk("ml_g2", s => { s.MailUnread = 1; s.MailItems = 1; s.Silver = 500; });
+            using var d = new World("ml_g2", s => { s.MailUnread = 1; s.MailItems = 1; s.Silver = 500; });
             d.Views(r => r.Mail = new MailView
             {
                 Ver = 2, Max = 50, SendCost = 20, Rows =
@@ -468,7 +352,7 @@ namespace Tides.Tests
                 }
             });
             d.C.Do("key U");
-            Assert.NotNull(d.Sent("mail_view"));
+            Assert.NotNull(d.Take("mail_view"));
             var s = d.C.WaitFor("Caixa de entrada  2 de 50  •  1 não lida");
             Assert.Contains("COMPRA", s);
             Assert.Contains("há 1 h  •  de Bia", s);
@@ -480,7 +364,7 @@ namespace Tides.Tests
             d.Type("TextArea \"\"", "Amanha cedo");
             d.Tap("Enviar carta");
             d.Tap("Confirmar o envio?");
-            var c = d.Sent("mail_send");
+            var c = d.Take("mail_send");
             Assert.Equal(("Bia", "Amanha cedo"), (c.S, c.S2));
         }
 
@@ -506,16 +390,16 @@ namespace Tides.Tests
         [Fact]
         public void G4_GoldShopShowsTheOrdersQrAndStaysUnpaid()
         {
-            using var d = new Desk("gs_g4", s => s.Gold = 40);
+            using var d = new World("gs_g4", s => s.Gold = 40);
             d.C.Do("key L");
             d.C.WaitFor("Loja de Ouro (Pix)");
             d.C.Do("click Loja de Ouro (Pix)");
-            Assert.Equal(0, d.Sent("shop_view").A);
+            Assert.Equal(0, d.Take("shop_view").A);
             d.Views(r => r.Shop = Shop());
             var s = d.C.WaitFor("Baú de ouro  +10% bônus");
             Assert.Contains("Escolha um pacote para gerar o Pix.", s);
             d.C.Do("click R$ 9,90");
-            Assert.Equal("p100", d.Sent("shop_buy").Id);
+            Assert.Equal("p100", d.Take("shop_buy").Id);
 
             var order = new ShopOrder { Id = "PX-1", Pack = "p100", Status = "pendente", Qr = "00020126pix", QrPng = "bm90IGEgcG5n", Gold = 100, Cents = 990, Left = 300 };
             d.Views(r => r.Shop = Shop(order));
@@ -535,14 +419,14 @@ namespace Tides.Tests
             order.Status = "aprovado";
             d.Views(r => r.Shop = Shop(order));
             s = d.C.WaitFor("Pago! +100 ouro");
-            Assert.True(Desk.Off(s, "Copiar código Pix"));
+            Assert.True(World.Off(s, "Copiar código Pix"));
         }
 
         // G4 (test orders): an order made in test mode shows the shop's red banner and a locally drawn code.
         [Fact]
         public void G4_TestOrderShowsTheBannerAndItsDrawnCode()
         {
-            using var d = new Desk("gt_g4", s => s.Gold = 0);
+            using var d = new World("gt_g4", s => s.Gold = 0);
             d.C.Do("key L");
             d.C.Do("click Loja de Ouro (Pix)");
             var v = Shop(new ShopOrder { Id = "T-9", Pack = "p550", Status = "pendente", Gold = 605, Cents = 4990, Left = 600, Test = true });
@@ -553,14 +437,14 @@ namespace Tides.Tests
             Assert.Contains("Label \"TESTE\"", s);
             Assert.DoesNotContain("Carregando o QR...", s);
             d.C.Do("click Cancelar");
-            Assert.Equal("T-9", d.Sent("shop_cancel").Id);
+            Assert.Equal("T-9", d.Take("shop_cancel").Id);
         }
 
         // G5: the exchange shows both ladders; selling gold shows the 3% fee and sells now into the bids.
         [Fact]
         public void G5_GoldExchangeSellsNowIntoTheBids()
         {
-            using var d = new Desk("gx_g5", s => { s.Gold = 300; s.Silver = 25000; });
+            using var d = new World("gx_g5", s => { s.Gold = 300; s.Silver = 25000; });
             d.Views(r => r.GoldMkt = new GoldMarketView
             {
                 Ver = 1, Last = 120, MaxOrders = 5, Volume24 = 3000, Chart = { 110, 115, 120 },
@@ -580,10 +464,10 @@ namespace Tides.Tests
             Assert.Contains("Agora: 10 ouro rendem 1.144 de prata (taxa 36)", s);
             d.C.Do("click Vender agora (10 ouro)");
             d.C.Do("click Confirmar?");
-            var c = d.Sent("gx_order");
+            var c = d.Take("gx_order");
             Assert.Equal((10, 118, "sell", 1f), (c.A, c.B, c.S, c.X));
             d.C.Do("click Cancelar");
-            Assert.Equal(5, d.Sent("gx_cancel").A);
+            Assert.Equal(5, d.Take("gx_cancel").A);
         }
 
         // G6: L shows Premium's state and prices (with the longer packs' discount); a seal is bought with
@@ -591,7 +475,7 @@ namespace Tides.Tests
         [Fact]
         public void G6_PremiumBuysASealAndActivatesOne()
         {
-            using var d = new Desk("pr_g6", s => { s.Gold = 400; s.Focus = 5000; s.FocusMax = 10000; s.Inv.AddRange(new[] { It("wood_t1", 3), It("premium_7") }); });
+            using var d = new World("pr_g6", s => { s.Gold = 400; s.Focus = 5000; s.FocusMax = 10000; s.Inv.AddRange(new[] { It("wood_t1", 3), It("premium_7") }); });
             d.C.Do("key L");
             var s = d.C.WaitFor("Premium inativo");
             Assert.Contains("45 por dia • −10%", s);
@@ -600,28 +484,28 @@ namespace Tides.Tests
             d.C.Do("click Receber Selo");
             d.C.Do("click 7 dias");
             d.C.Do("click Confirmar?");
-            var c = d.Sent("gold_premium");
+            var c = d.Take("gold_premium");
             Assert.Equal((7, 1), (c.A, c.B));
             d.Tap("Button \"Ativar\"");
-            Assert.Equal(1, d.Sent("use").A);
+            Assert.Equal(1, d.Take("use").A);
         }
 
         // G7: P lists the party; a name is invited, an invite is accepted, and the party is left.
         [Fact]
         public void G7_PartyInvitesAcceptsAndLeaves()
         {
-            using var d = new Desk("pt_g7", s => { s.Party.AddRange(new[] { "Ppt_g7", "Bia", "Caio" }); s.PartyInvite = "Duda"; });
+            using var d = new World("pt_g7", s => { s.Party.AddRange(new[] { "Ppt_g7", "Bia", "Caio" }); s.PartyInvite = "Duda"; });
             d.C.Do("key P");
             var s = d.C.WaitFor("Ppt_g7  (líder)");
             Assert.Contains("• Caio", s);
             Assert.Contains("Convite de Duda", s);
             d.C.Do("click Aceitar");
-            Assert.NotNull(d.Sent("party_accept"));
+            Assert.NotNull(d.Take("party_accept"));
             d.Type("TextField \"\"", " Eli ");
             d.Tap("Button \"Convidar\"");
-            Assert.Equal("Eli", d.Sent("party_invite").S);
+            Assert.Equal("Eli", d.Take("party_invite").S);
             d.C.Do("click Sair do grupo");
-            Assert.NotNull(d.Sent("party_leave"));
+            Assert.NotNull(d.Take("party_leave"));
         }
 
         // G8: F6 opens the raid panel: the leader asks another party's leader to link; once linked the
@@ -629,17 +513,17 @@ namespace Tides.Tests
         [Fact]
         public void G8_RaidLinksTwoPartiesAndUndoes()
         {
-            using var d = new Desk("rd_g8", s => s.Party.AddRange(new[] { "Prd_g8", "Bia" }));
+            using var d = new World("rd_g8", s => s.Party.AddRange(new[] { "Prd_g8", "Bia" }));
             d.C.Do("key F6");
             d.C.WaitFor("Seu grupo (2): Prd_g8, Bia");
             d.Type("TextField \"\"", "Duda");
             d.C.Do("click Pedir ligação");
-            Assert.Equal("Duda", d.Sent("raid_link").S);
+            Assert.Equal("Duda", d.Take("raid_link").S);
             d.Self(s => { s.Party.AddRange(new[] { "Prd_g8", "Bia" }); s.Raid.LinkWith = "Duda"; s.Raid.Linked.AddRange(new[] { "Duda", "Eli", "Fabi" }); });
             d.C.WaitFor("Ligado com o grupo de Duda (3): Duda, Eli, Fabi");
             Assert.Contains("Total: 5 de 10", d.C.Do("screen"));
             d.C.Do("click Desfazer o grupo de ataque");
-            Assert.NotNull(d.Sent("raid_unlink"));
+            Assert.NotNull(d.Take("raid_unlink"));
         }
 
         // G9: O without a guild offers founding with its checks (a name with digits is refused, the tag is
@@ -647,7 +531,7 @@ namespace Tides.Tests
         [Fact]
         public void G9_GuildFoundsWithItsChecksThenRunsItsTabs()
         {
-            using var d = new Desk("gd_g9", s => s.Silver = 25000);
+            using var d = new World("gd_g9", s => s.Silver = 25000);
             d.C.Do("key O");
             d.C.WaitFor("Fundar uma guilda");
             d.Type("TextField \"\"", "M4r Azul");
@@ -655,11 +539,11 @@ namespace Tides.Tests
             var s = d.C.WaitFor("TAG válida");
             Assert.Contains("• Nome: só letras e espaços entre palavras, 3–20 caracteres", s);
             Assert.Contains("Como fica: [MA] Pgd_g9", s);
-            Assert.True(Desk.Off(s, "Fundar guilda (10.000)"));
+            Assert.True(World.Off(s, "Fundar guilda (10.000)"));
             d.Type("TextField \"M4r Azul\"", "Mar  Azul");
             d.C.WaitFor("Nome válido");
             d.C.Do("click Fundar guilda");
-            var c = d.Sent("guild_create");
+            var c = d.Take("guild_create");
             Assert.Equal(("Mar Azul", "MA"), (c.S, c.S2));
 
             d.Self(x => { x.Silver = 25000; x.Guild = "Mar Azul"; x.GuildTag = "MA"; x.GuildLeader = true; x.GuildRank = 2; });
@@ -679,7 +563,7 @@ namespace Tides.Tests
             Assert.Contains("Bia  (oficial)", s);
             Assert.Contains("Caio\\ndesconectado", s);
             d.C.Do("click Fazer oficial");
-            c = d.Sent("guild_rank");
+            c = d.Take("guild_rank");
             Assert.Equal((1, "Caio"), (c.A, c.S));
 
             d.C.Do("click Cofre");
@@ -688,7 +572,7 @@ namespace Tides.Tests
             Assert.Contains("Caio sacou 1.000", s);
             d.Type("TextField \"1000\"", "3000");
             d.C.Do("click Depositar");
-            Assert.Equal(3000, d.Sent("guild_deposit").A);
+            Assert.Equal(3000, d.Take("guild_deposit").A);
 
             d.C.Do("click Territórios");
             s = d.C.WaitFor("Charco Disputado");
@@ -703,7 +587,7 @@ namespace Tides.Tests
         [Fact]
         public void G10_RankingsShowABoardAndAskForAnother()
         {
-            using var d = new Desk("rk_g10", s => { s.Guild = "Mar Azul"; s.GuildTag = "MA"; });
+            using var d = new World("rk_g10", s => { s.Guild = "Mar Azul"; s.GuildTag = "MA"; });
             d.Views(r =>
             {
                 r.Guild = new GuildView { Ver = 1, Faction = 1, Name = "Mar Azul", Tag = "MA", Leader = "Bia", Members = { new GuildMemberView { Name = "Bia", Leader = true } } };
@@ -712,7 +596,7 @@ namespace Tides.Tests
             d.C.Do("key O");
             d.C.Do("click Temporada");
             d.C.Do("click Rankings");
-            var c = d.Sent("rank_view");
+            var c = d.Take("rank_view");
             Assert.Equal(("guild", 0), (c.Id, c.A));
             d.Views(r => r.Rank = new RankView { Ver = 1, Board = "guild", Fac = 0, N = 2, MePos = 2, MePts = 1250, Rows = {
                 new RankRow { Pos = 1, Faction = 2, Pts = 9000, Name = "Lobos", Tag = "LOB" },
@@ -723,9 +607,9 @@ namespace Tides.Tests
             Assert.Contains("Corsários", s);
             Assert.Contains("9.000", s);
             d.C.Do("click Minha facção");
-            Assert.Equal(1, d.Sent("rank_view", x => x.A == 1).A);
+            Assert.Equal(1, d.Take("rank_view", x => x.A == 1).A);
             d.C.Do("click Honra");
-            Assert.Equal("honor", d.Sent("rank_view", x => x.Id == "honor").Id);
+            Assert.Equal("honor", d.Take("rank_view", x => x.Id == "honor").Id);
         }
     }
 }

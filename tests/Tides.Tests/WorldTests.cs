@@ -6,82 +6,12 @@ using Xunit;
 
 namespace Tides.Tests
 {
-    /// <summary>A character in the world: the server stand-in, the start program signed in and entered
-    /// (in its zone, an open one unless told), and its server session.</summary>
-    public sealed class World : IDisposable
-    {
-        public readonly Server Srv = new Server();
-        public readonly Client C;
-        public readonly Session S;
-        public readonly string Screen;
-
-        public World(string login, string zone = "costa")
-        {
-            Flows.Seed(Srv.Game, login).Chars[0].Zone = zone;
-            C = new Client("-server", Srv.Url);
-            Screen = Flows.EnterWorld(C, login);
-            S = Srv.Game.SessionOf(login);
-        }
-
-        /// <summary>The server's next Self (a newer Ver than the client's), as the stand-in builds it, then edited.</summary>
-        public void Self(Action<SelfState> edit)
-        {
-            lock (Srv.Game)
-            {
-                S.SelfVer++;
-                var self = GameServer.SelfOf(S);
-                edit(self);
-                (S.Views ??= new TickReply()).Self = self;
-            }
-            C.Do("wait 0.4");
-        }
-
-        public void Push(params Ev[] evs) { foreach (var e in evs) S.Push(e); C.Do("wait 0.4"); }
-
-        /// <summary>An entity placed in the session's zone, at an offset from the player.</summary>
-        public Ent Place(int id, int type, string k, float dx, float dz, int state = 0)
-        {
-            var e = new Ent { Id = id, T = type, K = k, N = k, S = state, Hp = 100, Mx = 100, X = S.X + dx, Y = S.Y, Z = S.Z + dz };
-            lock (Srv.Game)
-            {
-                if (!Srv.Game.ZoneEnts.TryGetValue(S.Zone, out var l)) Srv.Game.ZoneEnts[S.Zone] = l = new List<Ent>();
-                l.Add(e);
-            }
-            C.Do("wait 0.5");
-            return e;
-        }
-
-        public List<Cmd> Sent(string k) { lock (Srv.Game) return S.Received.Where(c => c.K == k).ToList(); }
-
-        /// <summary>Lets the game run until the client has sent a command of that kind.</summary>
-        public Cmd WaitSent(string k, int seconds = 10)
-        {
-            var until = DateTime.UtcNow.AddSeconds(seconds);
-            while (true)
-            {
-                var l = Sent(k);
-                if (l.Count > 0) return l[^1];
-                if (DateTime.UtcNow > until) throw new TimeoutException("the client sent no " + k);
-                C.Do("wait 0.1");
-            }
-        }
-
-        /// <summary>x, y, w, h of the first control on the screen whose text contains the text.</summary>
-        public static float[] At(string screen, string text)
-        {
-            var line = screen.Split('\n').First(l => l.Contains(text));
-            return line.Substring(line.LastIndexOf('"') + 1).Trim().Split(' ').Take(4).Select(float.Parse).ToArray();
-        }
-
-        public void Dispose() { C.Dispose(); Srv.Dispose(); }
-    }
-
     public class WorldTests
     {
         [Fact]
         public void D1_WalkLookAndJumpStayOnTheGround()
         {
-            using var w = new World("d1_a");
+            using var w = new World("d1_a", zone: "costa");
             float x0 = w.S.X, y0 = w.S.Y, z0 = w.S.Z;
             w.C.Do("key W 1");
             w.C.Do("wait 0.3");
@@ -110,7 +40,7 @@ namespace Tides.Tests
         [Fact]
         public void D2_DodgeDashesBackAndWaitsItsCooldown()
         {
-            using var w = new World("d2_a");
+            using var w = new World("d2_a", zone: "costa");
             float z0 = w.S.Z;
             w.C.Do("key C");
             w.WaitSent("dodge");
@@ -127,7 +57,7 @@ namespace Tides.Tests
         [Fact]
         public void D3_AttacksReachTheServerAndHitsShowTheirNumbers()
         {
-            using var w = new World("d3_a");
+            using var w = new World("d3_a", zone: "costa");
             // look 10° down (the view stops at 85° up) at a wolf 6 m ahead
             w.C.Do("mouse 960 1080");
             w.C.Do("mouse 960 0");
@@ -164,7 +94,7 @@ namespace Tides.Tests
         [Fact]
         public void D4_ArmourSkillsGoOutAndCoolDown()
         {
-            using var w = new World("d4_a");
+            using var w = new World("d4_a", zone: "costa");
             w.Self(s => { s.Chest = new ItemStack("a_leather_chest_t1", 1); s.Boots = new ItemStack("a_cloth_boots_t1", 1) { D = 0 }; });
             w.C.Do("key Alpha5");
             Assert.Equal(0, w.WaitSent("armor").A);
@@ -182,7 +112,7 @@ namespace Tides.Tests
         [Fact]
         public void D5_PotionAndFood()
         {
-            using var w = new World("d5_a");
+            using var w = new World("d5_a", zone: "costa");
             w.C.Do("key Q");
             Assert.Contains("Você não tem poções.", w.C.Do("screen"));
             w.C.Do("key E");
@@ -208,7 +138,7 @@ namespace Tides.Tests
         [Fact]
         public void D6_BattleMountChecksZoneAndWoundsThenRides()
         {
-            using var w = new World("d6_a");
+            using var w = new World("d6_a", zone: "costa");
             w.C.Do("key Z");
             Assert.Contains("Equipe uma montaria no inventário.", w.C.Do("screen"));
             w.Self(s => { s.Mount = new ItemStack("mount_rhino", 1) { D = 0 }; s.MountHp = s.MountMax = 6000; });
@@ -229,7 +159,7 @@ namespace Tides.Tests
         [Fact]
         public void D7_RecallChannelsCancelsAndArrivesInTheCapital()
         {
-            using var w = new World("d7_a");
+            using var w = new World("d7_a", zone: "costa");
             w.C.Do("key B");
             Assert.Equal(1, w.WaitSent("recall").A);
             w.C.WaitFor("Retorno à Cidade  ", 5);
@@ -246,14 +176,14 @@ namespace Tides.Tests
         [Fact]
         public void D8_PortalAndGateChangeTheZone()
         {
-            using var w = new World("d8_a");
+            using var w = new World("d8_a", zone: "costa");
             // a gate (entity type 6) that the server placed in front of the player, to the Charco
             w.Place(7002, 6, "charco", 0f, 3f);
             w.C.Do("key F");
             Assert.Equal(7002, w.WaitSent("gate").A);
             w.C.WaitFor("Zona disputada T3", 30);
             // the way back to the Costa is a portal 25 m to the west of the spawn: walk to it and use it
-            for (int i = 0; i < 40 && w.S.X > -273.3f; i++) w.C.Do("key A 0.25");
+            for (int i = 0; i < 80 && !w.C.Do("screen").Contains("Atravessar: Costa dos Náufragos"); i++) w.C.Do("key A 0.15");
             Assert.Contains("Atravessar: Costa dos Náufragos", w.C.Do("screen"));
             w.C.Do("key F");
             Assert.Equal("p_costa", w.WaitSent("portal").Id);
@@ -266,7 +196,7 @@ namespace Tides.Tests
         [Fact]
         public void D9_GatherKeepsHittingTheNodeUntilItIsEmpty()
         {
-            using var w = new World("d9_a");
+            using var w = new World("d9_a", zone: "costa");
             var node = w.Place(6001, 2, "wood_t1", 0f, 2f);
             w.C.Do("key F");
             Assert.Equal(6001, w.WaitSent("gather").A);
@@ -285,7 +215,7 @@ namespace Tides.Tests
         [Fact]
         public void D10_ChestHoldLootWindowAndBags()
         {
-            using var w = new World("d10_a");
+            using var w = new World("d10_a", zone: "costa");
             var chest = w.Place(6101, 3, "chest", 0f, 2f, 1);
             w.C.Do("key E 2.4");
             Assert.Equal(6101, w.WaitSent("open_start").A);
@@ -312,7 +242,7 @@ namespace Tides.Tests
         public void D11_NpcOpensItsPanel()
         {
             // the island's Mestre de Obras stands 9 m east and 5 m north of its spawn
-            using var w = new World("d11_a", "ilha");
+            using var w = new World("d11_a", zone: "ilha");
             for (int i = 0; i < 20 && w.S.X < 8.6f; i++) w.C.Do("key D 0.2");
             for (int i = 0; i < 10 && w.S.Z < -42.3f; i++) w.C.Do("key W 0.2");
             var s = w.C.Do("screen");
@@ -328,7 +258,7 @@ namespace Tides.Tests
         [Fact]
         public void D12_DeathScreenAndRespawn()
         {
-            using var w = new World("d12_a");
+            using var w = new World("d12_a", zone: "costa");
             w.Self(s => { s.Dead = true; s.Hp = 0; });
             var screen = w.C.Do("screen");
             Assert.Contains("VOCÊ MORREU", screen);
@@ -345,7 +275,7 @@ namespace Tides.Tests
         [Fact]
         public void D13_DownedGiveUpAndReviveAnAlly()
         {
-            using var w = new World("d13_a");
+            using var w = new World("d13_a", zone: "costa");
             var ally = new Ent { Id = 8001, T = 0, N = "Aliada", F = Fac.Pirates, S = 5, Hp = 0, Mx = 1000, X = w.S.X, Y = w.S.Y, Z = w.S.Z + 1.5f };
             lock (w.Srv.Game) w.Srv.Game.ZoneEnts["costa"] = new List<Ent> { ally };
             w.Self(s => { s.Dead = s.Down = s.DownFinish = true; s.DownLeft = s.DownMax = 30f; });
@@ -373,7 +303,7 @@ namespace Tides.Tests
         [Fact]
         public void D14_HostileModeAndTheReputationPanel()
         {
-            using var w = new World("d14_a");
+            using var w = new World("d14_a", zone: "costa");
             w.C.Do("key V");
             Assert.Equal(1, w.WaitSent("hostile").A);
             w.Self(s => { s.HostileTo = 1; s.HostileIn = 10f; s.Rep = -40; s.RepBand = 3; });
@@ -390,7 +320,7 @@ namespace Tides.Tests
         [Fact]
         public void E1_TheHudShowsStatusZoneAndServerNews()
         {
-            using var w = new World("e1_a");
+            using var w = new World("e1_a", zone: "costa");
             var s = w.C.WaitFor("Online 1  •  ");
             foreach (var t in new[] { "Pe1_a", "1000 / 1000", "Costa dos Náufragos", "ZONA SEGURA", "MISSÃO 1 / 11", "Leque de Chumbo", "Label \"NE\"", " FPS" })
                 Assert.Contains(t, s);
@@ -405,7 +335,7 @@ namespace Tides.Tests
         [Fact]
         public void E2_WorldMapSetsAndClearsAWaypoint()
         {
-            using var w = new World("e2_a");
+            using var w = new World("e2_a", zone: "costa");
             w.C.Do("key M");
             var s = w.C.Do("screen");
             Assert.Contains("Mundo e controles", s);
@@ -426,7 +356,7 @@ namespace Tides.Tests
         [Fact]
         public void E3_ChatTabsShortcutsLimitAndGlobalCooldown()
         {
-            using var w = new World("e3_a");
+            using var w = new World("e3_a", zone: "costa");
             Flows.Seed(w.Srv.Game, "e3_b").Chars[0].Zone = "costa";
             using var b = new Client("-server", w.Srv.Url);
             Flows.EnterWorld(b, "e3_b");
@@ -461,7 +391,7 @@ namespace Tides.Tests
         [Fact]
         public void E4_SlashCommandsGoOutUnchanged()
         {
-            using var w = new World("e4_a");
+            using var w = new World("e4_a", zone: "costa");
             void Say(string text) { w.C.Do("key Return"); w.C.Do("type " + text); w.C.Do("key Return"); }
             Say("/g");
             Assert.Contains("Canal de envio: Global", w.C.Do("screen"));
@@ -477,7 +407,7 @@ namespace Tides.Tests
         [Fact]
         public void E5_MenuSensitivityVolumeAndQuit()
         {
-            using var w = new World("e5_a");
+            using var w = new World("e5_a", zone: "costa");
             w.C.Do("key Escape");
             var s = w.C.Do("screen");
             Assert.Contains("Continuar", s);
@@ -499,7 +429,7 @@ namespace Tides.Tests
         [Fact]
         public void E6_InterfaceScaleIsKeptAcrossARestart()
         {
-            using var w = new World("e6_a");
+            using var w = new World("e6_a", zone: "costa");
             w.C.Do("key Escape");
             w.C.Do("click Interface");
             var s = w.C.Do("screen");
@@ -534,7 +464,7 @@ namespace Tides.Tests
         [Fact]
         public void E7_RebindSwapsATakenKeyAndTheNewKeyWorks()
         {
-            using var w = new World("e7_a");
+            using var w = new World("e7_a", zone: "costa");
             w.C.Do("key Escape");
             w.C.Do("click Controles");
             var s = w.C.Do("screen");
