@@ -18,24 +18,13 @@ namespace Tides.Tests
         public static string Line(string screen, string start)
             => screen.Split('\n').FirstOrDefault(l => l.StartsWith(start)) ?? throw new InvalidOperationException("no " + start + " on:\n" + screen);
 
-        static float[] Rect(string screen, string start)
-        {
-            var line = Line(screen, start);
-            return line.Substring(line.LastIndexOf('"') + 1).Trim().Split(' ').Take(4).Select(n => float.Parse(n, CultureInfo.InvariantCulture)).ToArray();
-        }
-
         /// <summary>Clicks the control whose line starts with the text (`click` takes the first that contains it).</summary>
-        public static void Press(Client c, string screen, string start)
-        {
-            var r = Rect(screen, start);
-            c.Do(FormattableString.Invariant($"mouse {r[0] + r[2] / 2} {r[1] + r[3] / 2}"));
-            c.Do("key Mouse0");
-        }
+        public static void Press(Client c, string screen, string start) => Flows.Press(c, Line(screen, start));
 
         /// <summary>Clicks the field under the label and erases n characters from its end.</summary>
         public static void Erase(Client c, string screen, string label, int n)
         {
-            var r = Rect(screen, "Label \"" + label + "\"");
+            var r = Flows.Box(Line(screen, "Label \"" + label + "\""));
             c.Do(FormattableString.Invariant($"mouse {r[0] + r[2] / 2} {r[1] + r[3] + 20}"));
             c.Do("key Mouse0");
             for (int i = 0; i < n; i++) c.Do("key Backspace");

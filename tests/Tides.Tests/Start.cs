@@ -126,15 +126,26 @@ namespace Tides.Tests
             return a;
         }
 
+        /// <summary>x, y, w, h of a screen line's control (the numbers after its text).</summary>
+        public static float[] Box(string line)
+            => line.Substring(line.LastIndexOf('"') + 1).Trim().Split(' ').Take(4).Select(n => float.Parse(n, CultureInfo.InvariantCulture)).ToArray();
+
+        /// <summary>Points at the middle of a screen line's control and clicks there.</summary>
+        public static void Press(Client c, string line)
+        {
+            var b = Box(line);
+            c.Do(FormattableString.Invariant($"mouse {b[0] + b[2] / 2} {b[1] + b[3] / 2}"));
+            c.Do("key Mouse0");
+        }
+
         /// <summary>Fills a text field found by its label (the field right below it) and types into it.</summary>
         public static void Fill(Client c, string screen, string label, string text)
         {
             foreach (var line in screen.Split('\n'))
                 if (line.StartsWith("Label \"" + label + "\""))
                 {
-                    var n = line.Substring(line.LastIndexOf('"') + 1).Trim().Split(' ');
-                    float x = float.Parse(n[0]) + float.Parse(n[2]) / 2, y = float.Parse(n[1]) + float.Parse(n[3]) + 20;
-                    c.Do($"mouse {x} {y}");
+                    var b = Box(line);
+                    c.Do(FormattableString.Invariant($"mouse {b[0] + b[2] / 2} {b[1] + b[3] + 20}"));
                     c.Do("key Mouse0");
                     c.Do("type " + text);
                     return;
@@ -276,10 +287,7 @@ namespace Tides.Tests
 
         /// <summary>x, y, w, h of the first control on the screen whose text contains the text.</summary>
         public static float[] At(string screen, string text)
-        {
-            var line = screen.Split('\n').First(l => l.Contains(text));
-            return line.Substring(line.LastIndexOf('"') + 1).Trim().Split(' ').Take(4).Select(float.Parse).ToArray();
-        }
+            => Flows.Box(screen.Split('\n').First(l => l.Contains(text)));
 
         public void Forget() { lock (Srv.Game) S.Received.Clear(); }
 
@@ -290,7 +298,7 @@ namespace Tides.Tests
             foreach (var line in screen.Split('\n'))
                 if (line.Contains("\"") && (text.Contains("\"") ? line.StartsWith(text) : line.Substring(line.IndexOf('"'), line.LastIndexOf('"') - line.IndexOf('"')).Contains(text)) && nth-- == 0)
                 {
-                    var n = line.Substring(line.LastIndexOf('"') + 1).Trim().Split(' ').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                    var n = Flows.Box(line);
                     return (n[0] + n[2] / 2, n[1] + n[3] / 2);
                 }
             throw new InvalidOperationException("no \"" + text + "\" on:\n" + screen);
