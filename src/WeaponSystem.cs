@@ -1093,7 +1093,7 @@ namespace Tides
                 bool key = !locked && !bot && Keys.Act("skill" + (s + 1));
                 bool asked = req == (s + 1).ToString();
                 // Slots 0–2 are skipped here when MountLook.Key takes the press.
-                if ((key || asked) && s < 3 && canAct && MountLook.Key(s)) continue;
+                if ((key || asked) && s < 3 && MountLook.Key(s)) continue;
                 if (!canAct || Blocking || !(key || asked)) continue;
                 // During a cast or channel only bot requests are queued, at most 4. Player presses
                 // are dropped.

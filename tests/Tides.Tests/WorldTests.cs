@@ -154,6 +154,13 @@ namespace Tides.Tests
             w.C.Do("key Z");
             w.WaitSent("mount_up");
             w.C.WaitFor("6.000 / 6.000", 10);
+            // riding, the hotbar holds the mount's skills and key 1 casts the first at the aim point
+            w.C.WaitFor("Investida", 10);
+            w.C.Do("key Alpha1");
+            var m = w.WaitSent("mount_skill");
+            Assert.Equal(0, m.A);
+            Assert.InRange(MathF.Sqrt((m.X - w.S.X) * (m.X - w.S.X) + (m.Z - w.S.Z) * (m.Z - w.S.Z)), 15f, 21f);
+            Assert.Contains("\"18s\"", w.C.Do("screen"));
         }
 
         [Fact]
