@@ -420,6 +420,8 @@ namespace Tides
         void WaypointOnBigMap(Rect area, Vector2 center, float span, PlayerController pc)
         {
             var ev = Event.current;
+            // The give-up button is drawn first so that it takes its own click.
+            TreasureOnMap(area, center, span, true);
             if (ev.type == EventType.MouseDown && area.Contains(ev.mousePosition))
             {
                 if (ev.button == 0)
@@ -439,7 +441,6 @@ namespace Tides
                                                    area.center.y - (w.y - center.y) / span * area.height);
             // The dashes stay inside the map square.
             bool InSquare(Vector2 p) => area.Contains(p);
-            TreasureOnMap(area, center, span, true);
             if (WpActive)
             {
                 Vector2 d = Dvl(wp);
