@@ -16,7 +16,7 @@ namespace Tides{
     Check(fxHuntDead,"monstros: matar um monstro comum ("+mobName+") com o ataque básico de "+fam.Name);
     if(fxHuntDead){
      EntityView bag=null;
-     yield return Until(()=>(bag=FindObjectsOfType<EntityView>().FirstOrDefault(v=>v.Type==EntityType.Loot))!=null,2.5f);
+     yield return Until(()=>(bag=FindObjectsOfType<EntityView>().FirstOrDefault(v=>v.Def!=null&&v.Def.Type==EntityType.Loot))!=null,2.5f);
      if(bag){
       var pos=bag.transform.position;
       Face(pos+Vector3.up*0.3f);
@@ -98,14 +98,14 @@ namespace Tides{
    // baú: o do elite ou um dos 2 primeiros pontos de baú da zona
    if(!net.Self.Dead&&game.LoadedZone==fxZone){
     EntityView chest=null;
-    yield return Until(()=>(chest=FindObjectsOfType<EntityView>().FirstOrDefault(v=>v.Type==EntityType.Chest&&!v.Opened))!=null,3f);
+    yield return Until(()=>(chest=FindObjectsOfType<EntityView>().FirstOrDefault(v=>v.Def!=null&&v.Def.Type==EntityType.Chest&&!v.Opened))!=null,3f);
     if(!chest){
      foreach(var cs in game.Zone.Def.Chests.Take(2)){
       var p=new Vector3(cs.X+4f,0f,cs.Z);
       p.y=ZoneRuntime.GroundY(p.x,p.z,600f)+0.2f;
       Pc.Teleport(p);
       Qa("/heal");
-      yield return Until(()=>(chest=FindObjectsOfType<EntityView>().FirstOrDefault(v=>v.Type==EntityType.Chest&&!v.Opened))!=null,2.5f);
+      yield return Until(()=>(chest=FindObjectsOfType<EntityView>().FirstOrDefault(v=>v.Def!=null&&v.Def.Type==EntityType.Chest&&!v.Opened))!=null,2.5f);
       if(chest)break;
      }
     }
@@ -143,7 +143,7 @@ namespace Tides{
      Pc.Teleport(p);
      Qa("/heal");
      EntityView node=null;
-     yield return Until(()=>(node=FindObjectsOfType<EntityView>().FirstOrDefault(v=>v.Key==key&&v.State==0))!=null,4f);
+     yield return Until(()=>(node=FindObjectsOfType<EntityView>().FirstOrDefault(v=>v.Def!=null&&v.Def.Id==key&&v.State==0))!=null,4f);
      if(!node){lines.Add("INFO coleta: nenhum nó de "+nc.Res+" disponível perto de ("+nc.X+", "+nc.Z+")");continue;}
      int have0=Have(item);
      int nodeId=node.Id;
@@ -197,7 +197,7 @@ namespace Tides{
     yield return Shot("jogador_pocao");
     Pc.Pitch=0f;
     yield return SkSideShot("jogador_pocao_lado",front(),3.4f,true);
-    Check(SkEvents(since,"heal").Any(e=>e.A==net.MyId),"poção: usada pelo atalho do jogo e o servidor curou (evento \"heal\" de +"+SkEvents(since,"heal").Where(e=>e.A==net.MyId).Sum(e=>e.B)+")");
+    Check(SkEvents(since,"heal").Any(e=>e.A==net.Self.Id),"poção: usada pelo atalho do jogo e o servidor curou (evento \"heal\" de +"+SkEvents(since,"heal").Where(e=>e.A==net.Self.Id).Sum(e=>e.B)+")");
     fxHold=false;
     w.UseFood();
     yield return new WaitForSeconds(0.35f);

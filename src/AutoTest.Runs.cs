@@ -56,7 +56,8 @@ namespace Tides
         }
 
         /// <summary>Roteiro "sys": o corpo original não está na árvore (só o iterador ly, sem
-        /// MoveNext). Entra no mundo como os outros roteiros e encerra.</summary>
+        /// MoveNext). Entra no mundo como os outros roteiros e encerra com uma FALHA que diz
+        /// que os passos do roteiro faltam.</summary>
         IEnumerator SystemsRun()
         {
             bool elf = scenario.EndsWith("elf");
@@ -73,6 +74,7 @@ namespace Tides
                 yield return Until(() => game.State == Game.St.World, 60f);
                 Check(game.State == Game.St.World, "entrar no mundo");
             }
+            Check(false, "sys: os passos deste roteiro não estão nesta versão (nada dos sistemas foi conferido)");
             Finish();
         }
 

@@ -16,7 +16,6 @@ public sealed partial class AutoTest : MonoBehaviour {
 	Net net;
 	Game game;
 	int pass, fail, errors, shot, mobSkills, mobThrows;
-	bool finished;
 	const float CidCell = 1.5f;
 	const int CidN = 81;
 	const int CidHalf = 40;
@@ -81,16 +80,7 @@ public sealed partial class AutoTest : MonoBehaviour {
 			// Throws are a subset of mob skills, so mobThrows never exceeds mobSkills.
 			if (e.K == "mskill") { mobSkills++; if (e.S == "throw") mobThrows++; }
 		};
-		StartCoroutine(Guarded());
-	}
-
-	/// <summary>
-	/// Roda o cenário pelo RunGuarded: uma exceção vira FALHA e o relatório sai mesmo assim (sem
-	/// isso a corrotina morre e o processo nunca termina).
-	/// </summary>
-	IEnumerator Guarded() {
-		yield return RunGuarded(scenario, Run());
-		if (!finished) Finish();
+		StartCoroutine(Run());
 	}
 
 	void Info(string what) { lines.Add("INFO " + what); Debug.Log("[AutoTest] INFO " + what); }
@@ -369,7 +359,6 @@ public sealed partial class AutoTest : MonoBehaviour {
 
 	/// <summary>Grava o relatório na pasta das fotos e fecha com 0 se nada falhou, senão 2.</summary>
 	void Finish() {
-		finished = true;
 		var sb = new StringBuilder();
 		sb.AppendLine("Cenário: " + scenario + "   PASS=" + pass + " FAIL=" + fail + " erros_de_log=" + errors);
 		foreach (var l in lines) sb.AppendLine(l);

@@ -40,5 +40,17 @@ namespace Tides.Tests
                 Assert.Contains(sent, m => m.K == "chat" && m.S == "/mail teste");
             }
         }
+
+        /// <summary>-autotest sys: its steps are lost, so its report says so as a FAIL and the run exits 2.</summary>
+        [Fact]
+        public void SysReportsItsMissingStepsAsAFailure()
+        {
+            using var srv = new Server();
+            var shots = Directory.CreateTempSubdirectory("tides-shots").FullName;
+            using var c = new Client("-server", srv.Url, "-autotest", "sys", "-shots", shots);
+            Assert.Equal(2, c.WaitExit(120));
+            var report = File.ReadAllLines(Path.Combine(shots, "report.txt"));
+            Assert.Contains(report, l => l.StartsWith("FAIL sys: os passos deste roteiro não estão nesta versão"));
+        }
     }
 }
