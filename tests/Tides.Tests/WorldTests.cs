@@ -468,6 +468,44 @@ namespace Tides.Tests
             Assert.Contains("Barra de habilidades:  125%", again.Do("screen"));
         }
 
+        // E6 (B3 in the world): the language chosen in the Interface panel turns the menu, the Interface and
+        // Controles panels and the HUD's labels whole; -semTraducao reports none of their texts.
+        [Fact]
+        public void E6_LanguageChosenInTheWorldTranslatesMenuPanelsAndHud()
+        {
+            using var srv = new Server();
+            Flows.Seed(srv.Game, "e6_l");
+            using var c = new Client("-server", srv.Url, "-semTraducao");
+            Flows.EnterWorld(c, "e6_l");
+            c.Do("key Escape");
+            c.Do("click Interface");
+            c.Do("click English");
+            var s = c.Do("screen");
+            Assert.Contains("Button \"Reset to default\"", s);
+            Assert.Contains("Label \"Skill bar:  100%\"", s);
+            c.Do("click Back to menu");
+            s = c.Do("screen");
+            Assert.Contains("Button \"Quit the game\"", s);
+            Assert.Contains("Label \"Master volume: 100%\"", s);
+            c.Do("click Controls");
+            s = c.Do("screen");
+            Assert.Contains("Label \"Move forward\"", s);
+            Assert.Contains("Button \"Left mouse\"", s);
+            c.Do("key Escape");
+            s = c.WaitFor("Channel: Local   Enter to talk");
+            foreach (var t in new[] { "\"Dodge\"", "\"Potion\"", "\"SAFE ZONE\"", "\"Focus 0 / 0\"", "QUEST 1 / ", "War of Conquest: the titan rises in" })
+                Assert.Contains(t, s);
+            c.Do("key Escape");
+            c.Do("click Interface");
+            c.Do("click Español");
+            Assert.Contains("Button \"Volver al menú\"", c.Do("screen"));
+            c.Do("key Escape");
+            Assert.Contains("Canal: Local   Enter para hablar", c.WaitFor("\"Poción\""));
+            var miss = c.Log.ToString().Split('\n').Where(l => l.StartsWith("[semtrad] ")).Select(l => l.Substring(l.IndexOf(" | ") + 3)).ToArray();
+            foreach (var pt in new[] { "Sair do jogo", "Voltar ao", "Interface", "Controles", "Andar para frente", "Esquiva", "Poção", "ZONA SEGURA", "Foco 0", "Canal:", "Guerra da Conquista" })
+                Assert.DoesNotContain(miss, m => m.StartsWith(pt));
+        }
+
         [Fact]
         public void E7_RebindSwapsATakenKeyAndTheNewKeyWorks()
         {
