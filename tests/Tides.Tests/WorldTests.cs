@@ -30,8 +30,12 @@ namespace Tides.Tests
             // 200 px right at the default sensitivity (2.2 x 0.1 a pixel) turns 44° right
             Assert.InRange(w.S.Yaw - yaw, 43f, 45f);
             float ground = w.S.Y, top = ground;
-            w.C.Do("key Space");
-            for (int i = 0; i < 8; i++) { w.C.Do("wait 0.05"); top = Math.Max(top, w.S.Y); }
+            // a press in a frame where the controller isn't grounded (a slope) doesn't jump: press again
+            for (int k = 0; k < 3 && top <= ground + 0.5f; k++)
+            {
+                w.C.Do("key Space");
+                for (int i = 0; i < 8; i++) { w.C.Do("wait 0.05"); top = Math.Max(top, w.S.Y); }
+            }
             Assert.True(top > ground + 0.5f, "the jump is sent: " + ground + " -> " + top);
             w.C.Do("wait 1");
             Assert.InRange(w.S.Y, ground - 0.3f, ground + 0.3f);
