@@ -232,7 +232,7 @@ namespace Tides {
                 // the palm.
                 float gut = Mathf.Min(t + fit.RcF, len - Grip.F("hand.palmc", 0.055f) * scale)
                     + Grip.F(key + "back", 0f) * scale;
-                point += pole * fit.OffP + fingersDir * fit.OffF;
+                point += palm * fit.OffP + fingersDir * fit.OffF;
                 wrist = point - fingersDir * (len - gut) - palm * (skin + fit.RcP + Grip.F(key + "gap", 0f) * scale);
             } else {
                 // sem medição: punho a uma distância fixa atrás do ponto e afastado pela palma
