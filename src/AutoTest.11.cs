@@ -165,6 +165,7 @@ namespace Tides
 				Qa("/silver 300000");
 				yield return w;
 				net.Send("mount_repair");
+				yield return Until(() => net.Self.Mount.D == 100, 3f);
 				Check(net.Self.Mount.D == 100, "conserto: o Estábulo conserta a montaria ferida (20% do valor)");
 				Hud.Panel = "";
 			}
