@@ -361,7 +361,7 @@ namespace Tides
                             step = HeadSection;
                             continue;
                         case HeadSection:
-                            if (this.looks.Contains("head"))
+                            if (this.looks == "" || this.looks.Contains("head"))
                             {
                                 // A fileira: Polygon de referência, personagem e personagem careca,
                                 // de frente e de lado, com altura e largura em metros na conferência
