@@ -182,7 +182,7 @@ namespace Tides
             yield return SkUntilT(skFireT + 1.2f, formation);
             yield return Shot(tag + "_depois");
             yield return SkUntilT(skFireT + 1.6f, formation);
-            SkEv fx = SkEvents(mark, "fx").FirstOrDefault(e => e.B == ida || e.A == idb);
+            SkEv fx = SkEvents(mark, "fx").FirstOrDefault(e => e.S == sk.Id);
             var ptsA = SkEvents(mark, "dmg").Where(e => e.A == ida).ToList();
             var ptsB = SkEvents(mark, "dmg").Where(e => e.A == idb).ToList();
             bool slowA = SkEvents(mark, "debuff").Any(e => e.A == ida && e.S == SkSurgeBuff);
