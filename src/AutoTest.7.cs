@@ -289,7 +289,8 @@ public sealed partial class AutoTest : MonoBehaviour
                 yield return SkPlace(wild);
                 yield return FxHunt(wild, "matk_wild", wild.Behavior != "coward");
                 EntityView still = game.Entities.Get(wild.Id); var strike = SkEvents(0, "matk").FirstOrDefault(e => e.B == net.MyId && e.A == wild.Id);
-                Check(strike != null && net.Self.State != "Crippled" && SkHp(wild.Id) <= hpBefore && (wild.Back > 0 ? strike.B > 0 : strike.B == 0), wild.Name + " me bate (com 1 de redução para um monstro sem α fonte), nem me paraliza nem me causa dano: " + hpBefore + " → " + SkHp(wild.Id));
+                int taken = SkEvents(0, "dmg").Where(e => e.A == net.MyId && e.C == wild.Id).Sum(e => e.B);
+                Check(strike != null && net.Self.State != "Crippled" && SkHp(wild.Id) <= hpBefore && (wild.Back > 0 ? taken > 0 : taken == 0), wild.Name + " me bate (com 1 de redução para um monstro sem α fonte), nem me paraliza nem me causa dano: " + hpBefore + " → " + SkHp(wild.Id));
                 if (still) net.AdminKill(still.Id);
             }
         }
