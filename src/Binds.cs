@@ -141,12 +141,13 @@ namespace Tides
             KeyCode old = Get(id);
             foreach (Act a in All)
             {
-                // Every other action holding k gets the old key, so a key stays on at most one
-                // action except the shareable pair. Setting the key an action already has changes
-                // nothing.
+                // Every other action holding k gets the old key, or no key when another action it
+                // cannot share with still holds the old key, so a key stays on at most one action
+                // except the shareable pair. Setting the key an action already has changes nothing.
                 if (a.Id != id && Get(a.Id) == k && !Shareable(id, a.Id))
                 {
-                    Save(a.Id, old);
+                    bool oldTaken = All.Exists(b => b.Id != id && b.Id != a.Id && Get(b.Id) == old && !Shareable(a.Id, b.Id));
+                    Save(a.Id, oldTaken ? KeyCode.None : old);
                 }
             }
             Save(id, k);

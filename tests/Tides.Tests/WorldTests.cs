@@ -591,11 +591,11 @@ namespace Tides.Tests
             Binds.Set("dash", UnityEngine.KeyCode.X);
             Assert.Equal((UnityEngine.KeyCode.X, UnityEngine.KeyCode.C), (Binds.Get("dash"), Binds.Get("fendas")));
             Assert.Equal((int)UnityEngine.KeyCode.X, UnityEngine.PlayerPrefs.GetInt("tides.bind.dash"));
-            // food and chest may keep one key; anything else that had it takes the old one
+            // food and chest may keep one key; what had the new key gets none while food still holds the old one
             Binds.Set("chest", UnityEngine.KeyCode.G);
-            Assert.Equal(UnityEngine.KeyCode.E, Binds.Get("skins"));
+            Assert.Equal((UnityEngine.KeyCode.None, UnityEngine.KeyCode.E), (Binds.Get("skins"), Binds.Get("food")));
             Binds.Set("chest", UnityEngine.KeyCode.E);
-            Assert.Equal((UnityEngine.KeyCode.E, UnityEngine.KeyCode.E, UnityEngine.KeyCode.G), (Binds.Get("chest"), Binds.Get("food"), Binds.Get("skins")));
+            Assert.Equal((UnityEngine.KeyCode.E, UnityEngine.KeyCode.E, UnityEngine.KeyCode.None), (Binds.Get("chest"), Binds.Get("food"), Binds.Get("skins")));
             Assert.True(Binds.Changed);
             Binds.ResetAll();
             Assert.False(Binds.Changed);
