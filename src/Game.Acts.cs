@@ -287,7 +287,7 @@ namespace Tides
                 null, null, 0, 0, 0, 0.6f, null, "tonic", 0, 0, false, 0, 0, 0, 0, 0, null), null);
             O("flask", 2, 'b', S("Clorofórmio", "proj", 16f, 0.70f, 24, 4, "fx_smoke",
                 "Frasco que cala os inimigos em 4 m do ponto mirado: 70% e silêncio de 2s (interrompe a conjuração).",
-                "silence", null, 0, 0f, 0, TitanDpsShare, null, null, 0, 0, false, 0f, 0f, 0f, 0f, 0, null), null);
+                "silence", null, 0, 0f, 0, 0.7f, null, null, 0, 0, false, 0f, 0f, 0f, 0f, 0, null), null);
             O("flask", 2, 'c', S("Injeção de Adrenalina", "proj", 18f, 0f, 24, 5, "fx_buff",
                 "Aliados em 5 m do ponto mirado atacam 25% mais rápido e causam +15% de dano por 5s.", null, null, 0, 0, 0, 0.6f, null, "adrenaline", 0, 0, false, 0, 0, 0, 0, 0, null), null);
             O("flask", 2, 'd', S("Vidro Moído", "field", 14f, 0.11f, 24, 5, "fx_smoke",
