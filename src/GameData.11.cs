@@ -336,7 +336,7 @@ public static partial class GameData
                         Rm(z, 16, -20, 40, -12, "hall"); Rm(z, -16, -32, 16, 0, "room");
                         Rm(z, -40, -20, -16, -12, "hall"); Rm(z, -72, -32, -40, 0, "room");
                         Rm(z, -60, 0, -52, 24, "hall"); Rm(z, -72, 24, -40, 56, "room");
-                        Rm(z, -40, 36, -16, 44, "hall"); Rm(z, -16, LakeR, 24, 68, "boss");
+                        Rm(z, -40, 36, -16, 44, "hall"); Rm(z, -16, 20, 24, 68, "boss");
                         // The spawn and exit portal sit inside the "entry" room, so they land on
                         // walkable cells.
                         z.SpawnX = 0; z.SpawnZ = -112;
@@ -375,7 +375,7 @@ public static partial class GameData
                         Rm(z, -52, -88, -44, -72, "hall"); Rm(z, -68, -72, -28, -32, "room");  // esq
                         Rm(z, -52, -32, -44, -12, "hall"); Rm(z, -68, -12, -28, 28, "room");
                         Rm(z, -28, 4, -4, 12, "hall"); Rm(z, -4, -12, 36, 28, "room");        // centro
-                        Rm(z, 12, -32, LakeR, -12, "hall"); Rm(z, -4, -72, 36, -32, "room");   // dir-sul
+                        Rm(z, 12, -32, 20, -12, "hall"); Rm(z, -4, -72, 36, -32, "room");   // dir-sul
                         Rm(z, 36, -56, 56, -48, "hall"); Rm(z, 56, -80, 104, -24, "boss");
                         z.SpawnX = -48; z.SpawnZ = -96;
                         Portal(z, "p_exit", "@back", "Sair da masmorra", -48, -102);
