@@ -162,7 +162,7 @@ namespace Tides
             Rm(z,  -4f, -8f*cell,  4f,  -7f*cell,"hall");
             Rm(z, -16f, -7f*cell, 16f,  -4f*cell,"room");
             Rm(z,  -4f, -4f*cell,  4f,  -3f*cell,"hall");
-            Rm(z, -20f, -3f*cell, LakeR,  0f,"room");
+            Rm(z, -20f, -3f*cell, 20f,  0f,"room");
             Rm(z,  -4f,  0f,  4f,   1f*cell,"hall");
             Rm(z, -16f,  1f*cell, 16f,   4f*cell,"room");
             Rm(z,  -4f,  4f*cell,  4f,   5f*cell,"hall");
