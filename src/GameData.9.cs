@@ -24,7 +24,7 @@ public static partial class GameData
         Buff("parry", "Aparar (anula o próximo golpe)", 1.2f, b => { b.Charges = 1; b.OnHitMult = 1f; b.OnHitBuff = "stun05"; b.OnHitRange = 5f; });
         Buff("flameshield", "Escudo de Chamas (-30% de dano sofrido; quem bate de perto pega fogo)", 4f, b => { b.TakenMul = 0.7f; b.OnHitBuff = "burn"; b.OnHitRange = 5f; });
         Buff("whirl", "Redemoinho (+20% de velocidade)", 3f, b => { b.SpeedMul = 1.2f; });
-        Buff("sticky", "Bomba Grudada (explode ao terminar)", 2.5f, b => { b.Burst = 2.7f; b.BurstRadius = 4f; });
+        Buff("sticky", "Bomba Grudada (explode ao terminar)", 2.5f, b => { b.Burst = 3f; b.BurstRadius = 4f; });
         Buff("duelmark", "Marca do Duelista (estoura ao terminar)", 4f, b => { b.Burst = 4.2f; });
         Buff("combust", "Combustão (explode ao terminar)", 3f, b => { b.Burst = 2.4f; b.BurstRadius = 3f; });
         Buff("deathcurse", "Maldição da Morte (estoura ao terminar)", 4f, b => { b.Burst = 2.3f; });
