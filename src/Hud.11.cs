@@ -156,7 +156,7 @@ namespace Tides
             bool off = IsOfficerName(name);
             // Removing an officer is always allowed, but promoting is allowed only below the
             // officer cap.
-            if (Ui.Button(r, "<size=16>" + (off ? "Tirar oficial" : "Fazer oficial") + "</size>", off, off || GuildXData.Officers.Count < Rules.GuildOfficersMax))
+            if (Ui.Button(r, "<size=16>" + (off ? "Tirar oficial" : "Fazer oficial") + "</size>", off, off || GuildXData.Officers == null || GuildXData.Officers.Count < Rules.GuildOfficersMax))
             { Net.I.Send("guild_rank", null, off ? 0 : 1, 0, name); Sfx.Play("pick", 0.5f); }
         }
         private void DrawGuildVault(Rect b)
@@ -301,7 +301,7 @@ namespace Tides
                     // case that enables the declare button.
                     string why = !GuildOfficer ? "Só o líder e os oficiais declaram."
                         : row.Declared ? "Sua guilda já declarou para essa janela."
-                        : tv.Mine >= tv.Max ? "Sua guilda já tem " + tv.Max + " territórios."
+                        : tv.Mine >= (tv.Max > 0 ? tv.Max : Rules.TerrPerGuild) ? "Sua guilda já tem " + (tv.Max > 0 ? tv.Max : Rules.TerrPerGuild) + " territórios."
                         : row.Next == "" ? "Sem janela marcada."
                         : left <= 0 ? "A declaração para essa janela fechou."
                         : row.Attackers.Count >= Rules.TerrAttackersMax ? "Essa janela já tem " + Rules.TerrAttackersMax + " atacantes."
