@@ -224,6 +224,8 @@ namespace Tides
             }
             GUI.EndGroup();
         }
+        string salvageSig = ""; // ids das peças na grade quando as marcas foram feitas
+
         static bool IsSalvageStation(string st)
         {
             return Array.IndexOf(Rules.SalvageStations, st) >= 0;
@@ -263,6 +265,9 @@ namespace Tides
             }
             // Drops marks past the end of the grid when the salvageable list shrinks, so items[k]
             // below cannot go out of range.
+            // se a grade mudou (peça removida ou reordenada), as marcas deixam de valer
+            string sig = string.Join(",", items.Select(s => s.Id + ":" + s.Q + ":" + s.E));
+            if (sig != salvageSig) { salvageSig = sig; salvageSel.Clear(); salvageConfirmUntil = 0; }
             salvageSel.RemoveWhere(k => k < 0 || k >= items.Count);
             var grid = new Rect(b.x, b.y + TreeGap, 650, b.height - 140);
             Ui.Label(new Rect(b.x, b.y, b.width, 34), "<b>Desmanchar equipamento</b>  <size=15>— toque nas peças para marcar; vira prata (o mesmo que o Mercado paga). Materiais se vendem no Mercado.</size>", Ui.Body);
