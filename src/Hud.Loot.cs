@@ -38,7 +38,7 @@ namespace Tides {
       // Pilha que já chegou fecha quando some ou quando o corpo fica longe; a que ainda não
       // chegou espera até 3 s.
       bool gone = lootSeen ? (l == null || l.Id != lootId) : Time.time - lootT0 > 3f;
-      EntityView e = Game.I.Entities.Get(lootId);
+      EntityView e = Game.I.Entities ? Game.I.Entities.Get(lootId) : null;
       PlayerController me = Game.I.Player;
       if (gone || (lootSeen && (!e || (me && Vector3.Distance(e.transform.position, me.transform.position) > 8.5f))))
         { Panel = ""; Net.I.Send("loot_close"); lootId = 0; lootAsk = -1; }
