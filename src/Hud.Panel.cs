@@ -26,8 +26,8 @@ namespace Tides
             // The fills before GUI.matrix is set back to m take the 45° turn that makes the square
             // a diamond. The label comes after that reset, so its text stays level.
             var m = Rotate(45f, new Vector2(cxp, y + 30f)); // a diamond
-            Ui.Fill(new Rect(cxp - 6, y + ChatX, 12, 12), WpColor);
-            Ui.Frame(new Rect(cxp - 6, y + ChatX, 12, 12), new Color(0, 0, 0, 0.7f), 1);
+            Ui.Fill(new Rect(cxp - 6, y + 24f, 12, 12), WpColor);
+            Ui.Frame(new Rect(cxp - 6, y + 24f, 12, 12), new Color(0, 0, 0, 0.7f), 1);
             GUI.matrix = m;
             // The distance uses the full, unclamped vector, and the int cast truncates it: 12.9 m
             // prints as "12 m".
