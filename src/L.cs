@@ -276,9 +276,10 @@ namespace Tides
         /// (the nearest angle bracket before it is an opening one).</summary>
         private static bool InsideTag(string w, int at)
         {
-            // LastIndexOf searches backwards from at itself. When neither bracket is found, both
-            // are -1 and the result is false.
-            int open = w.LastIndexOf('<', at), close = w.LastIndexOf('>', at);
+            // LastIndexOf searches backwards from the char before at. When neither bracket is found,
+            // both are -1 and the result is false.
+            if (at <= 0) return false;
+            int open = w.LastIndexOf('<', at - 1), close = w.LastIndexOf('>', at - 1);
             return open > close;
         }
 
@@ -386,8 +387,8 @@ namespace Tides
                 {
                     string[] c = ln.TrimEnd('\r').Split('\t');
                     // Lines need all three columns. Shorter sources are skipped, which also drops
-                    // a bare "=".
-                    if (c.Length < 3 || c[0].Length < 2) continue;
+                    // a bare "=", and so are empty cells (not yet translated), so their text stays.
+                    if (c.Length < 3 || c[0].Length < 2 || c[col].Length == 0) continue;
                     // Exact lines are not number-normalized, and a later duplicate overwrites an
                     // earlier one.
                     if (c[0][0] == '=') exact[c[0].Substring(1)] = c[col];
@@ -410,10 +411,10 @@ namespace Tides
         }
 
         /// <summary>Digit runs in a sheet line become holes: tables are normalized, so literal
-        /// digits never enter them.</summary>
+        /// digits enter them only inside rich-text tags.</summary>
         private static string NormNum(string s)
         {
-            return numRx.Replace(s, Num.ToString());
+            return numRx.Replace(s, m => InsideTag(s, m.Index) ? m.Value : Num.ToString());
         }
     }
 }
