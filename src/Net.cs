@@ -334,11 +334,12 @@ namespace Tides
                     done(false, Status);
                     yield break;
                 }
-                var reply = JsonUtility.FromJson<AuthReply>(req.downloadHandler.text);
-                if (!reply.Ok)
+                AuthReply reply = null;
+                try { reply = JsonUtility.FromJson<AuthReply>(req.downloadHandler.text); } catch { }
+                if (reply == null || !reply.Ok)
                 {
-                    Status = reply.Message;
-                    done(false, reply.Message);
+                    Status = reply != null ? reply.Message : "Resposta inválida do servidor.";
+                    done(false, Status);
                     yield break;
                 }
                 ApplyBalance(reply.Balance ?? "", reply.BalanceVer, true);
@@ -736,7 +737,7 @@ namespace Tides
             }
             finally
             {
-                legacyRunning = false;
+                if (token == Token) legacyRunning = false;
             }
             if (!Legacy) Pump();
         }
@@ -752,6 +753,7 @@ namespace Tides
             queue.Clear();
             queueAt.Clear();
             urgentQueued = false;
+            legacyRunning = false;
             foreach (var f in flights.ToArray())
             {
                 f.Done = true;
