@@ -308,13 +308,13 @@ namespace Tides
             // Cached textures that were destroyed are rebuilt.
             if (!skinCache.TryGetValue(key, out var pixels) || !pixels)
             {
-                // Na GPU, no espaço linear, para ler o mapa mesmo quando a textura não é legível.
+                // Na GPU, em sRGB, para ler o mapa mesmo quando a textura não é legível.
                 pixels = new Texture2D(diffuse.width, diffuse.height, TextureFormat.RGBA32, false) { name = diffuse.name + " (pele do jogador)" };
                 pixels.filterMode = diffuse.filterMode;
                 pixels.wrapMode = diffuse.wrapMode;
                 // Reading back through a temporary render target works even when the source is not
                 // CPU-readable. The previously active target is restored.
-                var gpu = RenderTexture.GetTemporary(diffuse.width, diffuse.height, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear);
+                var gpu = RenderTexture.GetTemporary(diffuse.width, diffuse.height, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
                 Graphics.Blit(diffuse, gpu);
                 var prev = RenderTexture.active;
                 RenderTexture.active = gpu;
