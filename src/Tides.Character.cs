@@ -134,7 +134,7 @@ namespace Tides
         {
             Texture2D baseTex = null;
             foreach (var key in new[] { "_ColorMap", "_MainTex", "_BaseMap" })
-                if (!baseTex && original.HasProperty(key)) baseTex = original.GetTexture(key) as Texture2D;
+                if (!baseTex && original && original.HasProperty(key)) baseTex = original.GetTexture(key) as Texture2D;
             if (!baseTex) baseTex = Resources.Load<Texture2D>("Textures/T_ColorMap");
             if (!baseTex) return;
             // Point filtering and clamping keep each 2x2 cell a flat color with no bleed from
