@@ -29,7 +29,7 @@ namespace Tides
                 SkillSlot(rb, Art2D.ItemIcon(wi), w.Fam.Name, Binds.ShortOf("attack"), true, 0, 0, false, false, false, 0, w.Fam.Mag > 0 ? w.Ammo + "/" + w.Fam.Mag : null);
                 if (rb.Contains(Ui.Mouse)) Ui.Tooltip = "<b>Ataque básico — " + w.Fam.Name + "</b>\n" + w.Fam.Role;
 
-                for (int k = 0; k < w.Fam.Skills.Length; k++)
+                for (int k = 0; w.Fam.Skills != null && k < w.Fam.Skills.Length; k++)
                 {
                     // A per-weapon override from Sk(k) wins; otherwise the family default skill is
                     // used.

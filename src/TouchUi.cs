@@ -393,7 +393,7 @@ namespace Tides
                 int mastered = net.MasteryOf(wep.Fam.Id);
                 Button("attack", Art2D.ItemIcon(wep.Item), "Atacar", true, 0, 0,
                        wep.Fam.Mag > 0 ? (wep.Ammo + "/" + wep.Fam.Mag) : null, wep.Charging);
-                for (int i = 0; i < 4 && i < wep.Fam.Skills.Length; i++)
+                for (int i = 0; wep.Fam.Skills != null && i < 4 && i < wep.Fam.Skills.Length; i++)
                 {
                     // A slot override from Sk(i) falls back to the family skill.
                     var sk = wep.Sk(i) ?? wep.Fam.Skills[i];

@@ -825,7 +825,7 @@ namespace Tides
                 n += "\nPoder do item: " + Rules.ItemPower(d.Tier, st.Q, mast, GameData.SpecPower(self.Spec, d))
                    + "   Maestria exigida: " + Rules.TierMastery[d.Tier] + " (você: " + mast + ")";
                 n += Hud.PowerText(self, d, st.Q, mast);
-                for (int i = 0; i < fam.Skills.Length; i++)
+                for (int i = 0; fam.Skills != null && i < fam.Skills.Length; i++)
                 {
                     var sd = sk(i);
                     bool artBright = !ReferenceEquals(sd, fam.Skills[i]);
