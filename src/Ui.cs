@@ -806,7 +806,7 @@ namespace Tides
             string Sg(int v) => (v >= 0 ? "<color=#7ee07e>+" : "<color=#ff8070>") + v + "</color>";
             var d = GameData.Item(st.Id);
             if (d == null) return "";
-            var self = Net.I.Self;
+            var self = Net.I != null ? Net.I.Self : null;
             string n = "<b><color=#" + ColorUtility.ToHtmlStringRGB(TierColor[Mathf.Clamp(d.Tier, 0, 6)]) + ">" + d.Name + "</color></b>"
                 + (st.E > 0 ? "  <b><color=#" + ColorUtility.ToHtmlStringRGB(ItemAura.QualityColor(st.E)) + ">." + st.E + "</color></b>" : "");
             if (!d.Stack)
@@ -814,6 +814,7 @@ namespace Tides
             if (OtherFaction(d, self))
                 n += "\n<b><color=#ff9a70>Item da outra facção: não pode ser equipado; venda no Mercado</color></b>";
             n += "\n<size=15>" + d.Desc + "</size>";
+            if (self == null) return n;
             if (d.Kind == "weapon")
             {
                 var fam = GameData.Weapons[d.Family];
