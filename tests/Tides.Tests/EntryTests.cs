@@ -98,6 +98,25 @@ namespace Tides.Tests
                 Flows.Fill(off, s, "Senha", Flows.Pass);
                 off.Do("click Entrar");
                 off.WaitFor("Servidor indisponível. Tente de novo em instantes.");
+                // a page that isn't the server's reply (a proxy's) ends the sign-in instead of leaving it connecting
+                var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                free.Start();
+                int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+                free.Stop();
+                using var proxy = new System.Net.HttpListener();
+                proxy.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                proxy.Start();
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    try { while (true) { var x = proxy.GetContext(); x.Response.OutputStream.Write(Encoding.UTF8.GetBytes("<html>502 Bad Gateway</html>")); x.Response.Close(); } }
+                    catch (Exception) { }
+                });
+                using var page = new Client("-server", "http://127.0.0.1:" + port);
+                s = page.WaitFor("Entrar");
+                Flows.Fill(page, s, "Login ou e-mail", "ana_a2");
+                Flows.Fill(page, s, "Senha", Flows.Pass);
+                page.Do("click Entrar");
+                page.WaitFor("Resposta inválida do servidor.", 20);
             }
             finally { File.Delete(file); }
         }

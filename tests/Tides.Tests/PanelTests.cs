@@ -199,11 +199,12 @@ namespace Tides.Tests
         [Fact]
         public void F6_ForgeSalvagesEnchantsConvertsAndMelds()
         {
-            using var d = new World("fg_f6", s =>
+            Action<SelfState> forge = s =>
             {
                 Workshop(s, "forja"); s.Silver = 25000; s.Weapon = It("w_pistol_t2", 1, 1);
                 s.Inv.AddRange(new[] { It("a_leather_chest_t2", 1, 1), It("w_sabre_t2", 1, 2), It("rune_t2", 32), It("artfrag_t2", 10) });
-            }, "ilha");
+            };
+            using var d = new World("fg_f6", forge, "ilha");
             d.C.WaitFor("Forja — nível 1");
             d.C.Do("key F");
             d.C.WaitFor("Desmanchar");
@@ -212,6 +213,10 @@ namespace Tides.Tests
             d.C.Do("click Desmanchar 1 (52 prata)");
             d.C.Do("click Confirmar: desmanchar 1 por 52 prata");
             Assert.Equal("1", d.Take("salvage").S);
+            // a mark is a place in the grid: when the bag's gear changes order, the marks go
+            Assert.Contains("Desmanchar 1 (52 prata)", d.Tap("SAB"));
+            d.Self(x => { forge(x); x.Inv.Reverse(); });
+            Assert.DoesNotContain("Desmanchar 1", d.C.Do("screen"));
             d.C.Do("click Encantar");
             var s = d.C.WaitFor("30× Runa Entalhada (você tem 32)   •   600 prata");
             Assert.Contains("Próximo nível: .1  — +5% de dano", s);
@@ -577,6 +582,10 @@ namespace Tides.Tests
             d.C.Do("click Territórios");
             s = d.C.WaitFor("Charco Disputado");
             Assert.Contains("Costa dos Náufragos", s);
+            // a reply without its cap counts the rules' cap, for the header and for declaring alike
+            d.Views(r => r.Terr = new TerrView { Ver = 2, Mine = 1, Rows = { new TerrRow { Zone = "charco", Name = "Charco Disputado", Owner = "Lobos", Tier = 3, DeclareCost = 20000 } } });
+            s = d.C.WaitFor("Territórios da guilda: 1 de 2");
+            Assert.Contains("Sem janela marcada.", s);
             d.C.Do("click Temporada");
             s = d.C.WaitFor("Temporada 2");
             Assert.Contains("1.250", s);
