@@ -78,7 +78,7 @@ namespace Tides
             Finish();
         }
 
-        // ---- mão secundária e conjuntos (AutoTest.4.cs) ----
+        // ---- mão secundária e conjuntos (AutoTest.Loadouts.cs) ----
         int EqInv(string id) => net.Self.Inv.FindIndex(i => i.Id == id);
         int EqTem(string id) => Have(id);
         // Veste uma peça da mochila e espera ela sair da mochila
@@ -90,7 +90,7 @@ namespace Tides
             yield return new WaitForSeconds(0.5f);
         }
 
-        // ---- caso cidades (AutoTest.16.cs) ----
+        // ---- caso cidades (AutoTest.Cities.cs) ----
         // Bola colorida com rótulo h m acima do ponto, para a foto de cima
         void CidBall(float x, float y, float z, float h, Color c, string label, CidLabels rot, GameObject parent)
         {
@@ -112,7 +112,7 @@ namespace Tides
             v && v.Type == EntityType.Monster && SkUsable(v) && v.Hp >= needHp && (key == null || v.Key == key);
         string Describe(EntityView m) => m ? m.Name + " vida " + m.Hp + "/" + m.MaxHp + " estado " + m.State : "sumiu";
 
-        // FxAcquire (AutoTest.6.cs): coordenadas e números para os comandos de chat
+        // FxAcquire (AutoTest.FxHelpers.cs): coordenadas e números para os comandos de chat
         // CellSize é a célula de ZoneRuntime.Pack (RadiusCells = tamanho da zona / 2 / 5)
         const float CellSize = 5f, FxSeekStep = 10f;
         static string R(float v) => v.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
@@ -121,7 +121,7 @@ namespace Tides
         Vector3 Mark(string id) => skTarget ? skTarget.transform.position : Pc.transform.position;
         static bool IsBossKey(string key) => GameData.Mobs.TryGetValue(key, out var m) && m.Rank == 2;
 
-        // FxMobs (AutoTest.7.cs)
+        // FxMobs (AutoTest.FxCombat.cs)
         void FxTune(SkillDef sk) => Info("matk_melee: referência " + sk.Id + " (" + sk.Name + ")");
         // Chama o monstro do evento, caça e fotografa (golpe dele, morte)
         IEnumerator FxEvent(string shot, string mob, string[] notes, string tag)
