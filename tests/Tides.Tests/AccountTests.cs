@@ -6,7 +6,7 @@ namespace Tides.Tests
     /// <summary>The account jobs (B) from the start, against the server stand-in.</summary>
     public class AccountTests
     {
-        // B1: a wrong password shows the server's message; the e-mail signs in as well as the login.
+        // A wrong password shows the server's message; the e-mail signs in as well as the login.
         [Fact]
         public void SignInByLoginOrEmail()
         {
@@ -27,7 +27,7 @@ namespace Tides.Tests
             Assert.Contains("Label \"Pana_b1\"", s);
         }
 
-        // B2: the client's own sign-up checks, in their order; each shows its message and sends nothing,
+        // The client's own sign-up checks, in their order; each shows its message and sends nothing,
         // then the account is made with the cleaned name and e-mail.
         [Fact]
         public void SignUpShowsEachMistakeAndSendsNothing()
@@ -65,7 +65,7 @@ namespace Tides.Tests
             }
         }
 
-        // B3: the language links translate the screens from Resources/Lang/traducao.tsv; the choice is kept.
+        // The language links translate the screens from Resources/Lang/traducao.tsv; the choice is kept.
         [Fact]
         public void LanguageLinksTranslateTheScreens()
         {
@@ -94,7 +94,7 @@ namespace Tides.Tests
             Assert.Contains("Label \"Usuario o correo\"", again.Do("screen"));
         }
 
-        // B4: the account dialog shows the account and changes the password (the two new ones must match).
+        // The account dialog shows the account and changes the password (the two new ones must match).
         [Fact]
         public void AccountDialogChangesThePassword()
         {
@@ -117,7 +117,7 @@ namespace Tides.Tests
             lock (srv.Game) Assert.Equal("novinha123", acc.Secret);
         }
 
-        // B6: "Trocar de conta" logs out (the server drops the session) and another account signs in;
+        // "Trocar de conta" logs out (the server drops the session) and another account signs in;
         // "Sair" quits with exit code 0.
         [Fact]
         public void LogOutSwitchAccountAndQuit()

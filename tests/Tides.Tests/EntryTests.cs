@@ -59,7 +59,7 @@ namespace Tides.Tests
 
     public class EntryTests
     {
-        // Issue 7 / A1: the start boots the client to the login screen; click, type and key reach its controls.
+        // The start boots the client to the login screen; click, type and key reach its controls.
         [Fact]
         public void BootShowsTheLoginScreen()
         {
@@ -78,7 +78,7 @@ namespace Tides.Tests
             c.WaitFor("Repita a senha");
         }
 
-        // A2: -server wins; without it the file StreamingAssets/server-url.txt beside the build names the server.
+        // -server wins; without it the file StreamingAssets/server-url.txt beside the build names the server.
         [Fact]
         public void ServerComesFromTheArgumentElseFromTheFile()
         {
@@ -121,7 +121,7 @@ namespace Tides.Tests
             finally { File.Delete(file); }
         }
 
-        // Issue 8: signed up and with a new character, a client enters its capital and sees a second
+        // Signed up and with a new character, a client enters its capital and sees a second
         // client's character there and its Local chat.
         [Fact]
         public void NewPlayerSeesAnotherPlayerAndItsChatInTheCapital()
@@ -162,7 +162,7 @@ namespace Tides.Tests
             a.WaitFor("Pbia_8: Olá, porto!");
         }
 
-        // C1: the lobby lists the account's characters; the one picked enters the world.
+        // The lobby lists the account's characters; the one picked enters the world.
         [Fact]
         public void PickedCharacterEntersTheWorld()
         {
@@ -182,7 +182,7 @@ namespace Tides.Tests
             Assert.Equal(1, EntrySteps.Sent(srv.Game, "caio_c1", "char_select").Single().A);
         }
 
-        // C2: a new character through its three steps, the preview built by the character builder through
+        // A new character through its three steps, the preview built by the character builder through
         // the Sidekick stand-in; a name under 3 letters is refused.
         [Fact]
         public void CharacterIsCreatedThroughItsThreeSteps()
@@ -254,7 +254,7 @@ namespace Tides.Tests
             Assert.Equal(Fac.Pirates, EntrySteps.Sent(srv.Game, "eva_3", "char_create").Single().A);
         }
 
-        // C3: deleting a character needs its name typed; the card goes and the account is unsworn again.
+        // Deleting a character needs its name typed; the card goes and the account is unsworn again.
         [Fact]
         public void CharacterIsDeletedOnlyWithItsNameTyped()
         {
@@ -277,7 +277,7 @@ namespace Tides.Tests
             lock (srv.Game) Assert.Equal((0, 0), (acc.Chars.Count, acc.Faction));
         }
 
-        // C4: the game menu's "Trocar de personagem" goes back to the lobby.
+        // The game menu's "Trocar de personagem" goes back to the lobby.
         [Fact]
         public void GameMenuGoesBackToCharacterSelect()
         {
@@ -293,7 +293,7 @@ namespace Tides.Tests
             Assert.Single(EntrySteps.Sent(srv.Game, "gil_c4", "lobby"));
         }
 
-        // C5: entering shows the loading screen for the zone, builds it, then the zone's toast.
+        // Entering shows the loading screen for the zone, builds it, then the zone's toast.
         [Fact]
         public void EnteringShowsTheLoadingScreenThenTheZoneToast()
         {

@@ -68,11 +68,11 @@ namespace Tides.Tests
         public void Dispose() { http.Close(); to.Dispose(); }
     }
 
-    /// <summary>The launch modes and developer switches (issue 13: jobs A3, A4, A7-A12), each started as a
+    /// <summary>The launch modes and developer switches, each started as a
     /// user starts it.</summary>
     public class LaunchTests
     {
-        // A3: the gallery's pages and keys, a cell opened alone with its problem and uses, sound and back.
+        // The gallery's pages and keys, a cell opened alone with its problem and uses, sound and back.
         [Fact]
         public void GalleryPagesKeysAndSoloView()
         {
@@ -104,7 +104,7 @@ namespace Tides.Tests
             Assert.Contains("Efeitos escolhidos  ·  Todos  (", c.Do("screen"));
         }
 
-        // A4: the chosen page and solo view as PNG files of the screen's size, the log, then the quit.
+        // The chosen page and solo view as PNG files of the screen's size, the log, then the quit.
         [Fact]
         public void GalleryShotsWritesPicturesAndLogThenQuits()
         {
@@ -135,7 +135,7 @@ namespace Tides.Tests
             Assert.StartsWith("fps Pistola: ", Assert.Single(log.Skip(2 + shown.Length)));
         }
 
-        // A7: the mobile profile's lower quality and limits, as its log line tells.
+        // The mobile profile's lower quality and limits, as its log line tells.
         [Fact]
         public void MobileGfxSetsTheMobileProfile()
         {
@@ -146,7 +146,7 @@ namespace Tides.Tests
             Assert.Contains("escala=0.80 qualidade=Medium", s);
         }
 
-        // A8: in the world the touch layer draws its stick, its weapon and action buttons and its menu button.
+        // In the world the touch layer draws its stick, its weapon and action buttons and its menu button.
         [Fact]
         public void TouchUiShowsItsLayerInTheWorld()
         {
@@ -159,7 +159,7 @@ namespace Tides.Tests
                 Assert.Contains("Label \"" + b + "\"", s);
         }
 
-        // A9: the legacy loop sends one tick at a time, even when the server is slow, and the game is the same.
+        // The legacy loop sends one tick at a time, even when the server is slow, and the game is the same.
         [Fact]
         public void LegacyNetSendsOneTickAtATime()
         {
@@ -173,7 +173,7 @@ namespace Tides.Tests
             lock (srv.Game) Assert.Equal(Fac.Capital(Fac.Pirates), srv.Game.SessionOf("antigo1").Zone);
         }
 
-        // A10: a panel whose texts don't fit its boxes gets "[cortado]" lines naming the screen, language and size.
+        // A panel whose texts don't fit its boxes gets "[cortado]" lines naming the screen, language and size.
         [Fact]
         public void ClippedTextIsReported()
         {
@@ -185,7 +185,7 @@ namespace Tides.Tests
             Assert.Contains("[cortado] mastery0[pt 1920x1080 ", log);
         }
 
-        // A11: Portuguese is the source; in another language the texts left untranslated get "[semtrad]" lines.
+        // Portuguese is the source; in another language the texts left untranslated get "[semtrad]" lines.
         [Fact]
         public void MissingTranslationsAreReported()
         {
@@ -205,7 +205,7 @@ namespace Tides.Tests
             Assert.All(miss, l => Assert.EndsWith(" (en)", l.TrimEnd()));
         }
 
-        // A12: the switches read from the environment: raw lights, no city pass, the Sidekick body only.
+        // The switches read from the environment: raw lights, no city pass, the Sidekick body only.
         [Fact]
         public void EnvironmentSwitchesTurnThePassesOff()
         {

@@ -11,9 +11,9 @@ namespace Tides.Tests
     {
         static ItemStack It(string id, int n = 1, int q = 0) => new ItemStack(id, n, q);
 
-        // F1: I opens the bag and the paper doll; a tap on an item offers its actions; the bin asks first.
+        // I opens the bag and the paper doll; a tap on an item offers its actions; the bin asks first.
         [Fact]
-        public void F1_InventoryEquipsUsesAndTrashesAfterAsking()
+        public void InventoryEquipsUsesAndTrashesAfterAsking()
         {
             using var d = new World("inv_f1", s => { s.Silver = 1200; s.Inv.AddRange(new[] { It("a_leather_chest_t2", 1, 1), It("potion_t1", 5), It("wood_t1", 30) }); });
             d.C.Do("key I");
@@ -36,10 +36,10 @@ namespace Tides.Tests
             Assert.Equal(("potion_t1", 1, 5), (t.Id, t.A, t.B));
         }
 
-        // F1: dragging arranges the bag, equips on the item's own slot (another slot only says where it
+        // Dragging arranges the bag, equips on the item's own slot (another slot only says where it
         // goes), takes gear off into the bag and asks before the bin destroys.
         [Fact]
-        public void F1_InventoryDragsBetweenBagSlotsEquipmentAndTheBin()
+        public void InventoryDragsBetweenBagSlotsEquipmentAndTheBin()
         {
             using var d = new World("inv_drag", s => s.Inv.AddRange(new[] { It("a_leather_chest_t2", 1, 1), It("potion_t1", 5), It("wood_t1", 30) }));
             d.C.Do("key I");
@@ -66,10 +66,10 @@ namespace Tides.Tests
             d.C.WaitFor("Destruir Gibão de Couro Reforçado");
         }
 
-        // F2: a saved set shows its pieces, a click or its key wears it, a right click saves the next one
+        // A saved set shows its pieces, a click or its key wears it, a right click saves the next one
         // (with the bag's potions and food), and a wear that came up short offers to buy what was missing.
         [Fact]
-        public void F2_LoadoutsWearSaveAndOfferWhatWasMissing()
+        public void LoadoutsWearSaveAndOfferWhatWasMissing()
         {
             using var d = new World("lo_f2", s =>
             {
@@ -102,10 +102,10 @@ namespace Tides.Tests
             Assert.Equal(2, d.Take("mk_list", m => m.S == "Elmo de Placas").A);
         }
 
-        // F3: K shows the weapon tree with each family's mastery; a level far enough along is finished
+        // K shows the weapon tree with each family's mastery; a level far enough along is finished
         // with learning points after a second tap.
         [Fact]
-        public void F3_MasteryTreeLearnsALevelWithPoints()
+        public void MasteryTreeLearnsALevelWithPoints()
         {
             using var d = new World("ms_f3", s =>
             {
@@ -124,10 +124,10 @@ namespace Tides.Tests
             Assert.Equal(("pistol", 0), (c.Id, c.A));
         }
 
-        // F4: in the weapon's detail a tap on another option of a slot sends the new pick string, and a
+        // In the weapon's detail a tap on another option of a slot sends the new pick string, and a
         // locked option only says when it opens.
         [Fact]
-        public void F4_SkillPickEditorSendsThePickString()
+        public void SkillPickEditorSendsThePickString()
         {
             using var d = new World("pk_f4", s => s.Mastery.Add(new MasteryEntry { Id = "pistol", Lv = 12, Xp = 300, Pick = "abab-" }));
             d.C.Do("key K");
@@ -139,9 +139,9 @@ namespace Tides.Tests
             d.C.WaitFor("Coronhada libera na maestria 25 de Pistola.");
         }
 
-        // F9: G shows the worn outfit and takes it off; the plain outfit is always offered.
+        // G shows the worn outfit and takes it off; the plain outfit is always offered.
         [Fact]
-        public void F9_WardrobeShowsTheWornSkinAndTakesItOff()
+        public void WardrobeShowsTheWornSkinAndTakesItOff()
         {
             using var d = new World("wd_f9", s => { s.Skin = "fk_king"; s.Skins.AddRange(new[] { "fk_king", "fk_queen" }); s.Silver = 7000; });
             d.C.Do("key G");
@@ -154,9 +154,9 @@ namespace Tides.Tests
             Assert.Equal("", d.Take("skin").Id);
         }
 
-        // F10: J lists the season's reward cards; a reached level is claimed, a claimed one says so.
+        // J lists the season's reward cards; a reached level is claimed, a claimed one says so.
         [Fact]
-        public void F10_BattlePassClaimsAReachedLevel()
+        public void BattlePassClaimsAReachedLevel()
         {
             using var d = new World("bp_f10", s => { s.PassXp = 2600; s.PassClaimed.Add(1); });
             d.C.Do("key J");
@@ -175,10 +175,10 @@ namespace Tides.Tests
             for (int i = 0; i < Rules.FarmMaxLots; i++) { s.FarmLots.Add(i == 12 ? kind : ""); s.FarmX.Add(z.SpawnX); s.FarmZ.Add(z.SpawnZ + 3f); s.FarmLv.Add(1); }
         }
 
-        // F5: F at a station lists its recipes; a recipe shows what the bag holds of each ingredient,
+        // F at a station lists its recipes; a recipe shows what the bag holds of each ingredient,
         // the focus cost, and crafts a count with focus.
         [Fact]
-        public void F5_StationCraftsWithFocus()
+        public void StationCraftsWithFocus()
         {
             using var d = new World("cr_f5", s => { Workshop(s, "serraria"); s.Focus = 3000; s.FocusMax = 30000; s.Inv.AddRange(new[] { It("wood_t1", 30), It("plank_t1", 4) }); }, "ilha");
             d.C.WaitFor("Serraria — nível 1");
@@ -194,10 +194,10 @@ namespace Tides.Tests
             Assert.Equal(("plank_t1", 5, 1), (c.Id, c.A, c.B));
         }
 
-        // F6: the forge's tabs: salvage marked gear after a confirmation, enchant the weapon with runes,
+        // The forge's tabs: salvage marked gear after a confirmation, enchant the weapon with runes,
         // convert runes to souls, meld fragments into an artifact piece.
         [Fact]
-        public void F6_ForgeSalvagesEnchantsConvertsAndMelds()
+        public void ForgeSalvagesEnchantsConvertsAndMelds()
         {
             Action<SelfState> forge = s =>
             {
@@ -233,9 +233,9 @@ namespace Tides.Tests
             Assert.Equal(("", 2), (c.Id, c.A));
         }
 
-        // F7: the capital's vendor sells from its list and buys from the bag at half the value.
+        // The capital's vendor sells from its list and buys from the bag at half the value.
         [Fact]
-        public void F7_VendorBuysAndSells()
+        public void VendorBuysAndSells()
         {
             using var d = new World("vd_f7", s => { s.Silver = 900; s.Inv.AddRange(new[] { It("a_leather_chest_t2", 1, 1), It("wood_t1", 30) }); });
             var s = d.Talk("mercado");
@@ -250,10 +250,10 @@ namespace Tides.Tests
             Assert.Equal((1, 30), (c.A, c.B));
         }
 
-        // F8: the bank shows its tabs and the bag; a tap moves an item either way, a new tab is bought
+        // The bank shows its tabs and the bag; a tap moves an item either way, a new tab is bought
         // and a tab renamed.
         [Fact]
-        public void F8_BankStoresTakesAndNamesTabs()
+        public void BankStoresTakesAndNamesTabs()
         {
             using var d = new World("bk_f8", s =>
             {
@@ -280,10 +280,10 @@ namespace Tides.Tests
             Assert.NotNull(d.Take("bank_buy"));
         }
 
-        // G3: the black market asks for its list on opening, shows what it wants at the day's prices and
+        // The black market asks for its list on opening, shows what it wants at the day's prices and
         // buys loot from the bag, paying more for a better quality.
         [Fact]
-        public void G3_BlackMarketShowsPricesAndBuysLoot()
+        public void BlackMarketShowsPricesAndBuysLoot()
         {
             using var d = new World("bm_g3", s =>
             {
@@ -314,10 +314,10 @@ namespace Tides.Tests
             Mine = { new MkOrder { Id = 77, Price = 28, Amount = 10, Hours = 20, Buy = true, Item = It("potion_t1", 10) } }
         };
 
-        // G1: N lists the catalogue; an item's page shows its book and history, and buying now walks the
+        // N lists the catalogue; an item's page shows its book and history, and buying now walks the
         // cheapest sells up to the price typed.
         [Fact]
-        public void G1_MarketBuysNowAcrossTheBook()
+        public void MarketBuysNowAcrossTheBook()
         {
             using var d = new World("mk_g1", s => s.Silver = 5000);
             d.C.Do("key N");
@@ -342,10 +342,10 @@ namespace Tides.Tests
             Assert.Equal(("potion_t1", 20, 32), (c.Id, c.A, c.B));
         }
 
-        // G2: U shows the inbox by kind; a letter needs a name and some text (an empty text can't go),
+        // U shows the inbox by kind; a letter needs a name and some text (an empty text can't go),
         // then goes after a second tap.
         [Fact]
-        public void G2_MailShowsTheInboxAndSendsALetter()
+        public void MailShowsTheInboxAndSendsALetter()
         {
             using var d = new World("ml_g2", s => { s.MailUnread = 1; s.MailItems = 1; s.Silver = 500; });
             d.Views(r => r.Mail = new MailView
@@ -389,11 +389,11 @@ namespace Tides.Tests
             return v;
         }
 
-        // G4: the gold shop lists its packs in reais; a pack asks for a Pix; the order's QR is decoded from
+        // The gold shop lists its packs in reais; a pack asks for a Pix; the order's QR is decoded from
         // its PNG (a broken one keeps "Carregando o QR..."); the order stays unpaid until the test's own
         // view says it was paid.
         [Fact]
-        public void G4_GoldShopShowsTheOrdersQrAndStaysUnpaid()
+        public void GoldShopShowsTheOrdersQrAndStaysUnpaid()
         {
             using var d = new World("gs_g4", s => s.Gold = 40);
             d.C.Do("key L");
@@ -427,9 +427,9 @@ namespace Tides.Tests
             Assert.True(World.Off(s, "Copiar código Pix"));
         }
 
-        // G4 (test orders): an order made in test mode shows the shop's red banner and a locally drawn code.
+        // An order made in test mode shows the shop's red banner and a locally drawn code.
         [Fact]
-        public void G4_TestOrderShowsTheBannerAndItsDrawnCode()
+        public void TestOrderShowsTheBannerAndItsDrawnCode()
         {
             using var d = new World("gt_g4", s => s.Gold = 0);
             d.C.Do("key L");
@@ -445,9 +445,9 @@ namespace Tides.Tests
             Assert.Equal("T-9", d.Take("shop_cancel").Id);
         }
 
-        // G5: the exchange shows both ladders; selling gold shows the 3% fee and sells now into the bids.
+        // The exchange shows both ladders; selling gold shows the 3% fee and sells now into the bids.
         [Fact]
-        public void G5_GoldExchangeSellsNowIntoTheBids()
+        public void GoldExchangeSellsNowIntoTheBids()
         {
             using var d = new World("gx_g5", s => { s.Gold = 300; s.Silver = 25000; });
             d.Views(r => r.GoldMkt = new GoldMarketView
@@ -475,10 +475,10 @@ namespace Tides.Tests
             Assert.Equal(5, d.Take("gx_cancel").A);
         }
 
-        // G6: L shows Premium's state and prices (with the longer packs' discount); a seal is bought with
+        // L shows Premium's state and prices (with the longer packs' discount); a seal is bought with
         // gold after a second tap, and a seal in the bag is activated from here.
         [Fact]
-        public void G6_PremiumBuysASealAndActivatesOne()
+        public void PremiumBuysASealAndActivatesOne()
         {
             using var d = new World("pr_g6", s => { s.Gold = 400; s.Focus = 5000; s.FocusMax = 10000; s.Inv.AddRange(new[] { It("wood_t1", 3), It("premium_7") }); });
             d.C.Do("key L");
@@ -495,9 +495,9 @@ namespace Tides.Tests
             Assert.Equal(1, d.Take("use").A);
         }
 
-        // G7: P lists the party; a name is invited, an invite is accepted, and the party is left.
+        // P lists the party; a name is invited, an invite is accepted, and the party is left.
         [Fact]
-        public void G7_PartyInvitesAcceptsAndLeaves()
+        public void PartyInvitesAcceptsAndLeaves()
         {
             using var d = new World("pt_g7", s => { s.Party.AddRange(new[] { "Ppt_g7", "Bia", "Caio" }); s.PartyInvite = "Duda"; });
             d.C.Do("key P");
@@ -513,10 +513,10 @@ namespace Tides.Tests
             Assert.NotNull(d.Take("party_leave"));
         }
 
-        // G8: F6 opens the raid panel: the leader asks another party's leader to link; once linked the
+        // F6 opens the raid panel: the leader asks another party's leader to link; once linked the
         // total shows and the link is undone.
         [Fact]
-        public void G8_RaidLinksTwoPartiesAndUndoes()
+        public void RaidLinksTwoPartiesAndUndoes()
         {
             using var d = new World("rd_g8", s => s.Party.AddRange(new[] { "Prd_g8", "Bia" }));
             d.C.Do("key F6");
@@ -531,10 +531,10 @@ namespace Tides.Tests
             Assert.NotNull(d.Take("raid_unlink"));
         }
 
-        // G9: O without a guild offers founding with its checks (a name with digits is refused, the tag is
+        // O without a guild offers founding with its checks (a name with digits is refused, the tag is
         // upper-cased, 10 000 silver); in a guild the roster, officers, vault, territories and season show.
         [Fact]
-        public void G9_GuildFoundsWithItsChecksThenRunsItsTabs()
+        public void GuildFoundsWithItsChecksThenRunsItsTabs()
         {
             using var d = new World("gd_g9", s => s.Silver = 25000);
             d.C.Do("key O");
@@ -591,10 +591,10 @@ namespace Tides.Tests
             Assert.Contains("1.250", s);
         }
 
-        // G10: the season's rankings open from the guild's Season tab; a board shows its rows and your
+        // The season's rankings open from the guild's Season tab; a board shows its rows and your
         // place, and another board or faction is asked for.
         [Fact]
-        public void G10_RankingsShowABoardAndAskForAnother()
+        public void RankingsShowABoardAndAskForAnother()
         {
             using var d = new World("rk_g10", s => { s.Guild = "Mar Azul"; s.GuildTag = "MA"; });
             d.Views(r =>

@@ -9,7 +9,7 @@ namespace Tides.Tests
     public class WorldTests
     {
         [Fact]
-        public void D1_WalkLookAndJumpStayOnTheGround()
+        public void WalkLookAndJumpStayOnTheGround()
         {
             using var w = new World("d1_a", zone: "costa");
             float x0 = w.S.X, y0 = w.S.Y, z0 = w.S.Z;
@@ -42,7 +42,7 @@ namespace Tides.Tests
         }
 
         [Fact]
-        public void D2_DodgeDashesBackAndWaitsItsCooldown()
+        public void DodgeDashesBackAndWaitsItsCooldown()
         {
             using var w = new World("d2_a", zone: "costa");
             float z0 = w.S.Z;
@@ -59,7 +59,7 @@ namespace Tides.Tests
         }
 
         [Fact]
-        public void D3_AttacksReachTheServerAndHitsShowTheirNumbers()
+        public void AttacksReachTheServerAndHitsShowTheirNumbers()
         {
             using var w = new World("d3_a", zone: "costa");
             // look 10° down (the view stops at 85° up) at a wolf 6 m ahead
@@ -96,7 +96,7 @@ namespace Tides.Tests
         }
 
         [Fact]
-        public void D4_ArmourSkillsGoOutAndCoolDown()
+        public void ArmourSkillsGoOutAndCoolDown()
         {
             using var w = new World("d4_a", zone: "costa");
             w.Self(s => { s.Chest = new ItemStack("a_leather_chest_t1", 1); s.Boots = new ItemStack("a_cloth_boots_t1", 1) { D = 0 }; });
@@ -114,7 +114,7 @@ namespace Tides.Tests
         }
 
         [Fact]
-        public void D5_PotionAndFood()
+        public void PotionAndFood()
         {
             using var w = new World("d5_a", zone: "costa");
             w.C.Do("key Q");
@@ -140,7 +140,7 @@ namespace Tides.Tests
         }
 
         [Fact]
-        public void D6_BattleMountChecksZoneAndWoundsThenRides()
+        public void BattleMountChecksZoneAndWoundsThenRides()
         {
             using var w = new World("d6_a", zone: "costa");
             w.C.Do("key Z");
@@ -168,7 +168,7 @@ namespace Tides.Tests
         }
 
         [Fact]
-        public void D7_RecallChannelsCancelsAndArrivesInTheCapital()
+        public void RecallChannelsCancelsAndArrivesInTheCapital()
         {
             using var w = new World("d7_a", zone: "costa");
             w.C.Do("key B");
@@ -185,7 +185,7 @@ namespace Tides.Tests
         }
 
         [Fact]
-        public void D8_PortalAndGateChangeTheZone()
+        public void PortalAndGateChangeTheZone()
         {
             using var w = new World("d8_a", zone: "costa");
             // a gate (entity type 6) that the server placed in front of the player, to the Charco
@@ -205,7 +205,7 @@ namespace Tides.Tests
         }
 
         [Fact]
-        public void D9_GatherKeepsHittingTheNodeUntilItIsEmpty()
+        public void GatherKeepsHittingTheNodeUntilItIsEmpty()
         {
             using var w = new World("d9_a", zone: "costa");
             var node = w.Place(6001, 2, "wood_t1", 0f, 2f);
@@ -224,7 +224,7 @@ namespace Tides.Tests
         }
 
         [Fact]
-        public void D10_ChestHoldLootWindowAndBags()
+        public void ChestHoldLootWindowAndBags()
         {
             using var w = new World("d10_a", zone: "costa");
             var chest = w.Place(6101, 3, "chest", 0f, 2f, 1);
@@ -250,7 +250,7 @@ namespace Tides.Tests
         }
 
         [Fact]
-        public void D11_NpcOpensItsPanel()
+        public void NpcOpensItsPanel()
         {
             // the island's Mestre de Obras stands 9 m east and 5 m north of its spawn
             using var w = new World("d11_a", zone: "ilha");
@@ -267,7 +267,7 @@ namespace Tides.Tests
         }
 
         [Fact]
-        public void D12_DeathScreenAndRespawn()
+        public void DeathScreenAndRespawn()
         {
             using var w = new World("d12_a", zone: "costa");
             w.Self(s => { s.Dead = true; s.Hp = 0; });
@@ -284,7 +284,7 @@ namespace Tides.Tests
         }
 
         [Fact]
-        public void D13_DownedGiveUpAndReviveAnAlly()
+        public void DownedGiveUpAndReviveAnAlly()
         {
             using var w = new World("d13_a", zone: "costa");
             var ally = new Ent { Id = 8001, T = 0, N = "Aliada", F = Fac.Pirates, S = 5, Hp = 0, Mx = 1000, X = w.S.X, Y = w.S.Y, Z = w.S.Z + 1.5f };
@@ -312,7 +312,7 @@ namespace Tides.Tests
         }
 
         [Fact]
-        public void D14_HostileModeAndTheReputationPanel()
+        public void HostileModeAndTheReputationPanel()
         {
             using var w = new World("d14_a", zone: "costa");
             w.C.Do("key V");
@@ -329,7 +329,7 @@ namespace Tides.Tests
         }
 
         [Fact]
-        public void E1_TheHudShowsStatusZoneAndServerNews()
+        public void TheHudShowsStatusZoneAndServerNews()
         {
             using var w = new World("e1_a", zone: "costa");
             var s = w.C.WaitFor("Online 1  •  ");
@@ -344,7 +344,7 @@ namespace Tides.Tests
         }
 
         [Fact]
-        public void E2_WorldMapSetsAndClearsAWaypoint()
+        public void WorldMapSetsAndClearsAWaypoint()
         {
             using var w = new World("e2_a", zone: "costa");
             w.C.Do("key M");
@@ -365,7 +365,7 @@ namespace Tides.Tests
         }
 
         [Fact]
-        public void E3_ChatTabsShortcutsLimitAndGlobalCooldown()
+        public void ChatTabsShortcutsLimitAndGlobalCooldown()
         {
             using var w = new World("e3_a", zone: "costa");
             Flows.Seed(w.Srv.Game, "e3_b").Chars[0].Zone = "costa";
@@ -400,7 +400,7 @@ namespace Tides.Tests
         }
 
         [Fact]
-        public void E4_SlashCommandsGoOutUnchanged()
+        public void SlashCommandsGoOutUnchanged()
         {
             using var w = new World("e4_a", zone: "costa");
             void Say(string text) { w.C.Do("key Return"); w.C.Do("type " + text); w.C.Do("key Return"); }
@@ -416,7 +416,7 @@ namespace Tides.Tests
         }
 
         [Fact]
-        public void E5_MenuSensitivityVolumeAndQuit()
+        public void MenuSensitivityVolumeAndQuit()
         {
             using var w = new World("e5_a", zone: "costa");
             w.C.Do("key Escape");
@@ -438,7 +438,7 @@ namespace Tides.Tests
         }
 
         [Fact]
-        public void E6_InterfaceScaleIsKeptAcrossARestart()
+        public void InterfaceScaleIsKeptAcrossARestart()
         {
             using var w = new World("e6_a", zone: "costa");
             w.C.Do("key Escape");
@@ -472,10 +472,10 @@ namespace Tides.Tests
             Assert.Contains("Barra de habilidades:  125%", again.Do("screen"));
         }
 
-        // E6 (B3 in the world): the language chosen in the Interface panel turns the menu, the Interface and
+        // The language chosen in the Interface panel turns the menu, the Interface and
         // Controles panels and the HUD's labels whole; -semTraducao reports none of their texts.
         [Fact]
-        public void E6_LanguageChosenInTheWorldTranslatesMenuPanelsAndHud()
+        public void LanguageChosenInTheWorldTranslatesMenuPanelsAndHud()
         {
             using var srv = new Server();
             Flows.Seed(srv.Game, "e6_l");
@@ -511,7 +511,7 @@ namespace Tides.Tests
         }
 
         [Fact]
-        public void E7_RebindSwapsATakenKeyAndTheNewKeyWorks()
+        public void RebindSwapsATakenKeyAndTheNewKeyWorks()
         {
             using var w = new World("e7_a", zone: "costa");
             w.C.Do("key Escape");

@@ -33,7 +33,7 @@ namespace Tides.Tests
             return g.Zone;
         }
 
-        /// <summary>Issue 5: a zone built through the engine stand-in gives, at its spawn, the height of the ground built there.</summary>
+        /// <summary>A zone built through the engine stand-in gives, at its spawn, the height of the ground built there.</summary>
         [Fact]
         public void GroundYAtTheSpawnIsOnTheBuiltTerrain()
         {
@@ -58,7 +58,7 @@ namespace Tides.Tests
             return GameData.Zones.Keys.Select(id => new object[] { id });
         }
 
-        /// <summary>Issue 9 (C5): each zone of GameData.Zones builds, as Game.LoadZone builds it, without an exception
+        /// <summary>Each zone of GameData.Zones builds, as Game.LoadZone builds it, without an exception
         /// (thrown, or caught by the builders and logged).</summary>
         [Theory]
         [MemberData(nameof(ZoneIds))]
@@ -76,7 +76,7 @@ namespace Tides.Tests
             Assert.True(failed.Count == 0, string.Join("\n\n", failed));
         }
 
-        /// <summary>A6: -mapdump DIR writes the raw and the styled map photo of the zone entered.</summary>
+        /// <summary>-mapdump DIR writes the raw and the styled map photo of the zone entered.</summary>
         [Fact]
         public void MapDumpWritesTheZonesPhotos()
         {
