@@ -17,7 +17,7 @@ namespace Tides
             private object current;
             public EntityView cur;
             public AutoTest dbi;
-            private AutoTest.dd scope;
+            private AutoTest.LatTargetClosure scope;
             public System.Action<EntityView> got;
             [System.Diagnostics.DebuggerHiddenAttribute]
             public lp(int state) { this.state = state; }
@@ -35,9 +35,9 @@ namespace Tides
                     default: return false;
                     case 0:
                         this.state = -1;
-                        this.scope = new dd();
+                        this.scope = new LatTargetClosure();
                         this.scope.cur = this.cur;
-                        this.scope.blw = this.dbi;
+                        this.scope.owner = this.dbi;
                         // Below 15% of MaxHp counts as spent. With MaxHp 200, anything under 30 HP
                         // is replaced.
                         if (!this.scope.cur || this.scope.cur.State == PolygonView.Dead || this.scope.cur.State == PolygonView.Working
@@ -56,7 +56,7 @@ namespace Tides
                         break;
                     case 1:
                         this.state = -1;
-                        this.current = test.Until(new System.Func<bool>(this.scope.bly), 4f);
+                        this.current = test.Until(new System.Func<bool>(this.scope.FindFreshGolem), 4f);
                         this.state = 2;
                         return true;
                     case 2:
@@ -102,7 +102,7 @@ namespace Tides
             private int state;
             private object current;
             public AutoTest dbp;
-            private AutoTest.dg scope;
+            private AutoTest.LooksRunClosure scope;
             private bool elf;
             private int faction;
             private string weapon;
@@ -129,7 +129,7 @@ namespace Tides
             void System.IDisposable.Dispose() { }
             bool System.Collections.IEnumerator.MoveNext()
             {
-                AutoTest.dk box = default;
+                AutoTest.HeadBox box = default;
                 int step = this.state;
                 AutoTest test = this.dbp;
                 while (true)
@@ -139,7 +139,7 @@ namespace Tides
                         default: return false;
                         case 0:
                             this.state = -1;
-                            this.scope = new AutoTest.dg(); this.scope.bmk = this.dbp;
+                            this.scope = new AutoTest.LooksRunClosure(); this.scope.owner = this.dbp;
                             this.elf = test.scenario.EndsWith("elf");
                             this.faction = this.elf ? 2 : 1; this.weapon = this.elf ? "bow" : "pistol";
                             // Range with int bounds excludes the upper one, so names run TLook1000
@@ -152,7 +152,7 @@ namespace Tides
                         case 1:
                             this.state = -1;
                             this.entry.Submit(true, this.account, "teste123", null, null);
-                            this.current = test.Until(new System.Func<bool>(this.scope.bml), 10f);
+                            this.current = test.Until(new System.Func<bool>(this.scope.IsConnected), 10f);
                             this.state = 2;
                             return true;
                         case 2:
@@ -163,7 +163,7 @@ namespace Tides
                             if (!test.net.Connected) { test.Finish(); return false; }
                             // Character names run Look100 to Look998.
                             this.entry.AutoCreate("Look" + UnityEngine.Random.Range(100, 999), this.faction, this.weapon);
-                            this.current = test.Until(new System.Func<bool>(this.scope.bmm), 8f);
+                            this.current = test.Until(new System.Func<bool>(this.scope.HasCharacters), 8f);
                             this.state = 3;
                             return true;
                         case 3:
@@ -175,7 +175,7 @@ namespace Tides
                             this.state = -1;
                             test.net.Send("char_select");
                             // World entry gets the longest wait of the run, 60 s.
-                            this.current = test.Until(new System.Func<bool>(this.scope.bmn), 60f);
+                            this.current = test.Until(new System.Func<bool>(this.scope.IsInWorld), 60f);
                             this.state = 5;
                             return true;
                         case 5:
@@ -251,7 +251,7 @@ namespace Tides
                                 test.Check(todasSkins.Count == GameData.SkinList.Count,
                                     "todas as skins da lista têm arte no catálogo (" + todasSkins.Count + " de " + GameData.SkinList.Count + ")");
                                 this.tally = 0;
-                                this.scope.bmo(7.7f, 1.02f);
+                                this.scope.AimCamera(7.7f, 1.02f);
                                 this.row = 0;
                                 step = RowCheck;
                             }
@@ -415,10 +415,10 @@ namespace Tides
                             this.state = -1;
                             for (int i = 0; i < 3; i++)
                             {
-                                box.d = this.heads[i];
-                                Animator anim = box.d.GetComponentInChildren<Animator>();
+                                box.figure = this.heads[i];
+                                Animator anim = box.figure.GetComponentInChildren<Animator>();
                                 Transform head = anim ? anim.GetBoneTransform(HumanBodyBones.Head) : null;
-                                PolygonBodyModel body = box.d.GetComponent<PolygonBodyModel>();
+                                PolygonBodyModel body = box.figure.GetComponent<PolygonBodyModel>();
                                 box.bb = new Bounds(); box.first = true;
                                 Mesh baked = new Mesh();
                                 // With a head model, every vertex of its skinned meshes counts.
@@ -431,13 +431,13 @@ namespace Tides
                                         // and TransformPoint turns them into world points.
                                         smr.BakeMesh(baked, true);
                                         Vector3[] verts = baked.vertices;
-                                        foreach (Vector3 v in verts) Tides.AutoTest.yd(smr.transform.TransformPoint(v), ref box);
+                                        foreach (Vector3 v in verts) Tides.AutoTest.AddToHeadBox(smr.transform.TransformPoint(v), ref box);
                                     }
                                 }
                                 else
                                 {
                                     // Pelo osso da cabeça
-                                    foreach (SkinnedMeshRenderer smr in box.d.GetComponentsInChildren<SkinnedMeshRenderer>())
+                                    foreach (SkinnedMeshRenderer smr in box.figure.GetComponentsInChildren<SkinnedMeshRenderer>())
                                     {
                                         if (!smr.enabled || !smr.sharedMesh) continue;
                                         BoneWeight[] weights = smr.sharedMesh.boneWeights; Transform[] bones = smr.bones;
@@ -456,14 +456,14 @@ namespace Tides
                                             // to the head bone or its children are taken, which
                                             // keeps neck and shoulder vertices out.
                                             if (boca && weights[vi].weight0 > 0.5f)
-                                                Tides.AutoTest.yd(smr.transform.TransformPoint(verts[vi]), ref box);
+                                                Tides.AutoTest.AddToHeadBox(smr.transform.TransformPoint(verts[vi]), ref box);
                                         }
                                     }
                                 }
                                 // Only for the reference body. This lists meshes parented under
                                 // the head bone, sized in world scale through lossyScale.
                                 if (i == 0)
-                                    foreach (MeshFilter filter in box.d.GetComponentsInChildren<MeshFilter>())
+                                    foreach (MeshFilter filter in box.figure.GetComponentsInChildren<MeshFilter>())
                                     {
                                         Renderer rend = filter.GetComponent<Renderer>();
                                         if (rend && rend.enabled && head && filter.transform.IsChildOf(head) && filter.sharedMesh)
@@ -473,7 +473,7 @@ namespace Tides
                                 // headY is local to the figure. The points gathered above are
                                 // world-space and include the stage's 400 m lift, so the base, top
                                 // and bone values in the log are not on one origin.
-                                float headY = head ? box.d.transform.InverseTransformPoint(head.position).y : 0;
+                                float headY = head ? box.figure.transform.InverseTransformPoint(head.position).y : 0;
                                 test.lines.Add("INFO cabeça " + (this.female ? "F " : "M ") + this.names[i] +
                                     ": largura " + box.bb.size.x.ToString("0.000") + " altura " + box.bb.size.y.ToString("0.000")
                                     + " fundo " + box.bb.size.z.ToString("0.000") + " | base y " + box.bb.min.y.ToString("0.000")
@@ -526,7 +526,7 @@ namespace Tides
                         case 21:
                             this.state = -1;
                             // The angle is restored, but the camera keeps the 14 m position. The
-                            // grips section calls bmo again before its own shots.
+                            // grips section calls AimCamera again before its own shots.
                             this.scope.cam.fieldOfView = this.savedFov;
                             foreach (GameObject fig in this.heads) Object.Destroy(fig);
                             this.current = null;
@@ -544,7 +544,7 @@ namespace Tides
                             if (this.looks == "" || this.looks.Contains("grips"))
                             {
                                 this.gripSkin = System.Environment.GetEnvironmentVariable("TIDES_LOOK_SKIN") ?? "";
-                                this.scope.bmo(8f, 1.0f);
+                                this.scope.AimCamera(8f, 1.0f);
                                 string[] weaponIds = new string[] { "pistol", "rifle", "bomb", "flask", "sabre", "boardaxe", "bow", "sword", "hammer", "axes", "staff", "life" };
                                 this.names = weaponIds;
                                 this.tally = 0;

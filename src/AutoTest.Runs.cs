@@ -16,25 +16,25 @@ namespace Tides
         IEnumerator LatTarget(EntityView cur, Action<EntityView> got) => new lp(0) { dbi = this, cur = cur, got = got };
 
         /// <summary>Fecho de LatTarget (lp): espera um golem novo e vivo depois do /spawn golem.</summary>
-        private sealed class dd
+        private sealed class LatTargetClosure
         {
-            public AutoTest blw;
+            public AutoTest owner;
             public EntityView cur, old;
-            public bool bly() => (cur = blw.Nearest(v => v.Type == EntityType.Monster && v.Key == "golem" && v != old
+            public bool FindFreshGolem() => (cur = owner.Nearest(v => v.Type == EntityType.Monster && v.Key == "golem" && v != old
                 && v.State != EntityType.Dead)) != null;
         }
 
         /// <summary>Fecho de LooksRun (lr): o palco, a câmera e as esperas.</summary>
-        private sealed class dg
+        private sealed class LooksRunClosure
         {
-            public AutoTest bmk;
+            public AutoTest owner;
             public Camera cam;
             public Transform stage;
-            public bool bml() => bmk.net.Connected;
-            public bool bmm() => bmk.net.Chars.Count > 0;
-            public bool bmn() => bmk.game.State == Game.St.World;
+            public bool IsConnected() => owner.net.Connected;
+            public bool HasCharacters() => owner.net.Chars.Count > 0;
+            public bool IsInWorld() => owner.game.State == Game.St.World;
             // Câmera a dist m à frente do palco, na altura h, olhando o centro da fileira
-            public void bmo(float dist, float h)
+            public void AimCamera(float dist, float h)
             {
                 cam.transform.localPosition = new Vector3(0, h, -dist);
                 cam.transform.LookAt(stage.position + Vector3.up * h);
@@ -42,14 +42,14 @@ namespace Tides
         }
 
         /// <summary>Caixa que junta os pontos de uma cabeça (lr, estado 15).</summary>
-        private struct dk
+        private struct HeadBox
         {
             public Bounds bb;
-            public GameObject d;
+            public GameObject figure;
             public bool first;
         }
 
-        static void yd(Vector3 p, ref dk box)
+        static void AddToHeadBox(Vector3 p, ref HeadBox box)
         {
             if (box.first) { box.bb = new Bounds(p, Vector3.zero); box.first = false; }
             else box.bb.Encapsulate(p);
