@@ -11,16 +11,16 @@ namespace Tides
         /// Otherwise it asks for a new one and waits up to 4 s. In either case it ends by calling
         /// got exactly once.
         /// </summary>
-        private sealed class lp : IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+        private sealed class LatTargetIterator : IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
             private int state;
             private object current;
             public EntityView cur;
-            public AutoTest dbi;
+            public AutoTest owner;
             private AutoTest.LatTargetClosure scope;
             public System.Action<EntityView> got;
             [System.Diagnostics.DebuggerHiddenAttribute]
-            public lp(int state) { this.state = state; }
+            public LatTargetIterator(int state) { this.state = state; }
             [System.Diagnostics.DebuggerHiddenAttribute]
             void System.IDisposable.Dispose() { }
             bool System.Collections.IEnumerator.MoveNext()
@@ -28,7 +28,7 @@ namespace Tides
                 // state is set to -1 before any work, so a call after the end, or after an
                 // exception, falls to default and returns false.
                 int step = this.state;
-                AutoTest test = this.dbi;
+                AutoTest test = this.owner;
                 switch (step)
                 {
                     // Any unlisted state, including -1 after the end, finishes the enumerator.
@@ -37,7 +37,7 @@ namespace Tides
                         this.state = -1;
                         this.scope = new LatTargetClosure();
                         this.scope.cur = this.cur;
-                        this.scope.owner = this.dbi;
+                        this.scope.owner = this.owner;
                         // Below 15% of MaxHp counts as spent. With MaxHp 200, anything under 30 HP
                         // is replaced.
                         if (!this.scope.cur || this.scope.cur.State == PolygonView.Dead || this.scope.cur.State == PolygonView.Working
@@ -73,7 +73,7 @@ namespace Tides
                 [System.Diagnostics.DebuggerHiddenAttribute] get { return this.current; }
             }
             /// <summary>
-            /// Reset is unsupported, so a new lp is needed for each pick.
+            /// Reset is unsupported, so a new LatTargetIterator is needed for each pick.
             /// </summary>
             [System.Diagnostics.DebuggerHiddenAttribute]
             void System.Collections.IEnumerator.Reset() { throw new System.NotSupportedException(); }
@@ -88,7 +88,7 @@ namespace Tides
         /// sections, then teardown. States 100 to 107 are section heads reached through step and
         /// continue without yielding. Lower states are resume points after a yield.
         /// </summary>
-        private sealed class lr : IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+        private sealed class LooksRunIterator : IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
             private const int RowCheck = 100;
             private const int HeadSection = 101;
@@ -101,7 +101,7 @@ namespace Tides
 
             private int state;
             private object current;
-            public AutoTest dbp;
+            public AutoTest owner;
             private AutoTest.LooksRunClosure scope;
             private bool elf;
             private int faction;
@@ -124,14 +124,14 @@ namespace Tides
             private HeldWeapon held;
 
             [System.Diagnostics.DebuggerHiddenAttribute]
-            public lr(int state) { this.state = state; }
+            public LooksRunIterator(int state) { this.state = state; }
             [System.Diagnostics.DebuggerHiddenAttribute]
             void System.IDisposable.Dispose() { }
             bool System.Collections.IEnumerator.MoveNext()
             {
                 AutoTest.HeadBox box = default;
                 int step = this.state;
-                AutoTest test = this.dbp;
+                AutoTest test = this.owner;
                 while (true)
                 {
                     switch (step)
@@ -139,7 +139,7 @@ namespace Tides
                         default: return false;
                         case 0:
                             this.state = -1;
-                            this.scope = new AutoTest.LooksRunClosure(); this.scope.owner = this.dbp;
+                            this.scope = new AutoTest.LooksRunClosure(); this.scope.owner = this.owner;
                             this.elf = test.scenario.EndsWith("elf");
                             this.faction = this.elf ? 2 : 1; this.weapon = this.elf ? "bow" : "pistol";
                             // Range with int bounds excludes the upper one, so names run TLook1000

@@ -7,15 +7,15 @@ using UnityEngine;
 namespace Tides
 {
     // Membros que o AutoTest chama e que não existem na árvore: os roteiros que o despachante
-    // (Run) chama, as partidas dos iteradores descompilados (lp, lr) com os seus fechos, e
+    // (Run) chama, as partidas dos iteradores descompilados (LatTargetIterator, LooksRunIterator) com os seus fechos, e
     // ajudantes curtos escritos a partir de quem os chama.
     public sealed partial class AutoTest : MonoBehaviour
     {
-        IEnumerator LooksRun() => new lr(0) { dbp = this };
+        IEnumerator LooksRun() => new LooksRunIterator(0) { owner = this };
 
-        IEnumerator LatTarget(EntityView cur, Action<EntityView> got) => new lp(0) { dbi = this, cur = cur, got = got };
+        IEnumerator LatTarget(EntityView cur, Action<EntityView> got) => new LatTargetIterator(0) { owner = this, cur = cur, got = got };
 
-        /// <summary>Fecho de LatTarget (lp): espera um golem novo e vivo depois do /spawn golem.</summary>
+        /// <summary>Fecho de LatTarget (LatTargetIterator): espera um golem novo e vivo depois do /spawn golem.</summary>
         private sealed class LatTargetClosure
         {
             public AutoTest owner;
@@ -24,7 +24,7 @@ namespace Tides
                 && v.State != EntityType.Dead)) != null;
         }
 
-        /// <summary>Fecho de LooksRun (lr): o palco, a câmera e as esperas.</summary>
+        /// <summary>Fecho de LooksRun (LooksRunIterator): o palco, a câmera e as esperas.</summary>
         private sealed class LooksRunClosure
         {
             public AutoTest owner;
@@ -41,7 +41,7 @@ namespace Tides
             }
         }
 
-        /// <summary>Caixa que junta os pontos de uma cabeça (lr, estado 15).</summary>
+        /// <summary>Caixa que junta os pontos de uma cabeça (LooksRunIterator, estado 15).</summary>
         private struct HeadBox
         {
             public Bounds bb;
