@@ -79,23 +79,23 @@ namespace Tides
         /// </summary>
         float W => Screen.width / (Screen.height / H);
 
-        void abo(string id, KeyCode k) { var b = new Btn { Id = id, Key = k }; btns.Add(b); byId[id] = b; }
+        void AddButton(string id, KeyCode k) { var b = new Btn { Id = id, Key = k }; btns.Add(b); byId[id] = b; }
 
         void Awake()
         {
             Input.multiTouchEnabled = true;
-            abo("attack", KeyCode.Mouse0);
-            abo("s1", KeyCode.Alpha1); abo("s2", KeyCode.Alpha2); abo("s3", KeyCode.Alpha3); abo("s4", KeyCode.Alpha4);
-            abo("jump", KeyCode.Space);
-            abo("dodge", KeyCode.C);
-            abo("aim", KeyCode.Mouse1);
-            abo("interact", KeyCode.F);
-            abo("reload", KeyCode.R);
-            abo("potion", KeyCode.Q);          // Frasco
-            abo("food", KeyCode.E);            // Comida
-            abo("mount", KeyCode.Z);           // Montaria
-            abo("recall", KeyCode.B);          // Retorno ao castelo
-            abo("menu", KeyCode.None);
+            AddButton("attack", KeyCode.Mouse0);
+            AddButton("s1", KeyCode.Alpha1); AddButton("s2", KeyCode.Alpha2); AddButton("s3", KeyCode.Alpha3); AddButton("s4", KeyCode.Alpha4);
+            AddButton("jump", KeyCode.Space);
+            AddButton("dodge", KeyCode.C);
+            AddButton("aim", KeyCode.Mouse1);
+            AddButton("interact", KeyCode.F);
+            AddButton("reload", KeyCode.R);
+            AddButton("potion", KeyCode.Q);          // Frasco
+            AddButton("food", KeyCode.E);            // Comida
+            AddButton("mount", KeyCode.Z);           // Montaria
+            AddButton("recall", KeyCode.B);          // Retorno ao castelo
+            AddButton("menu", KeyCode.None);
         }
 
         /// <summary>Posiciona o cluster direito; os botões da arma só aparecem com uma arma equipada.</summary>
