@@ -236,14 +236,14 @@ namespace Tides
         private static void BuildFarm()
         {
             // Sementes de planta (o Fazendeiro vende)
-            acg("seed_carrot", "carrot", "Cenoura", 28800, 60, 120, 1);
-            acg("seed_wheat", "wheat", "Trigo", 50400, 60, 120, 2);
-            acg("seed_pumpkin", "pumpkin", "Abóbora", 72000, 60, 120, 3);
-            acg("seed_herb", "herb", "Erva-Lunar", 57600, 60, 120, 2);
+            AddCrop("seed_carrot", "carrot", "Cenoura", 28800, 60, 120, 1);
+            AddCrop("seed_wheat", "wheat", "Trigo", 50400, 60, 120, 2);
+            AddCrop("seed_pumpkin", "pumpkin", "Abóbora", 72000, 60, 120, 3);
+            AddCrop("seed_herb", "herb", "Erva-Lunar", 57600, 60, 120, 2);
             // Animais: Galinhas e Vacas
-            acg("chick", "egg", "Galinha", 72000, 40, 80, 1, true, "carrot", 10);
-            acg("calf", "milk", "Vaca", 79200, 40, 80, 2, true, "wheat", 10);
-            acg("seed_saffron", "saffron", "Açafrão-Dourado", 79200, 60, 120, 4);
+            AddCrop("chick", "egg", "Galinha", 72000, 40, 80, 1, true, "carrot", 10);
+            AddCrop("calf", "milk", "Vaca", 79200, 40, 80, 2, true, "wheat", 10);
+            AddCrop("seed_saffron", "saffron", "Açafrão-Dourado", 79200, 60, 120, 4);
         }
 
         // ===================================================================
@@ -251,17 +251,17 @@ namespace Tides
         // ===================================================================
         private static void BuildQuests()
         {
-            ach("Além dos portões", "Atravesse o portal da capital para a zona inicial (o primeiro do círculo de portais).", "zone", "open", 1, 30, "potion_t1", 3);
-            ach("Primeiro sangue", "Derrote 3 criaturas. Mouse 1 ataca, teclas 1 a 4 usam as habilidades (mire antes) e C esquiva.", "kill", "", 3, 40, "", 1);
-            ach("Espólios", "Passe por cima do saco de loot de uma criatura para pegá-lo.", "loot", "", 1, 30, "", 1);
-            ach("Mãos à obra", "Colete 6 recursos: chegue perto de uma árvore, rocha ou planta e segure F.", "gather", "", 6, 40, "wood_t1", 4);
-            ach("Do bruto ao refinado", "Volte à capital e refine 2 materiais na Serraria, Fundição, Tear ou Curtume.", "refine", "", 2, 50, "a_leather_boots_t1");
-            ach("Vestido para a guerra", "Abra o inventário (Tab) e equipe as botas que você ganhou.", "equip", "armor", 1, 40, "food_pie_t1");
-            ach("Barriga cheia", "Coma uma comida (tecla E) para ganhar um buff de 30 minutos.", "food", "", 1, 40, "bag_t1");
-            ach("Mais espaço", "Equipe a mochila no inventário para carregar mais peso.", "equip", "bag", 1, 50);
-            ach("Caça ao tesouro", "Derrote um elite ou chefe (procure pelo mapa: eles mudam de lugar) e abra o baú que ele deixa, ou ache um baú perdido.", "chest", "", 1, 150, "essence_t1", 2);
-            ach("Mãos na terra", "Compre sementes com o Fazendeiro, vá à Fazenda Particular e plante num canteiro.", "plant", "", 1, 80, "seed_wheat", 4);
-            ach("Rumo ao Tier 2", "Chegue à maestria 10 com qualquer arma para desbloquear o Tier 2.", "mastery", "", 10, 300, "mount_mule");
+            AddQuest("Além dos portões", "Atravesse o portal da capital para a zona inicial (o primeiro do círculo de portais).", "zone", "open", 1, 30, "potion_t1", 3);
+            AddQuest("Primeiro sangue", "Derrote 3 criaturas. Mouse 1 ataca, teclas 1 a 4 usam as habilidades (mire antes) e C esquiva.", "kill", "", 3, 40, "", 1);
+            AddQuest("Espólios", "Passe por cima do saco de loot de uma criatura para pegá-lo.", "loot", "", 1, 30, "", 1);
+            AddQuest("Mãos à obra", "Colete 6 recursos: chegue perto de uma árvore, rocha ou planta e segure F.", "gather", "", 6, 40, "wood_t1", 4);
+            AddQuest("Do bruto ao refinado", "Volte à capital e refine 2 materiais na Serraria, Fundição, Tear ou Curtume.", "refine", "", 2, 50, "a_leather_boots_t1");
+            AddQuest("Vestido para a guerra", "Abra o inventário (Tab) e equipe as botas que você ganhou.", "equip", "armor", 1, 40, "food_pie_t1");
+            AddQuest("Barriga cheia", "Coma uma comida (tecla E) para ganhar um buff de 30 minutos.", "food", "", 1, 40, "bag_t1");
+            AddQuest("Mais espaço", "Equipe a mochila no inventário para carregar mais peso.", "equip", "bag", 1, 50);
+            AddQuest("Caça ao tesouro", "Derrote um elite ou chefe (procure pelo mapa: eles mudam de lugar) e abra o baú que ele deixa, ou ache um baú perdido.", "chest", "", 1, 150, "essence_t1", 2);
+            AddQuest("Mãos na terra", "Compre sementes com o Fazendeiro, vá à Fazenda Particular e plante num canteiro.", "plant", "", 1, 80, "seed_wheat", 4);
+            AddQuest("Rumo ao Tier 2", "Chegue à maestria 10 com qualquer arma para desbloquear o Tier 2.", "mastery", "", 10, 300, "mount_mule");
         }
 
         // ===================================================================
@@ -327,15 +327,15 @@ namespace Tides
             // territórios de Tier 4 nas zonas PvP
             Terrs.Clear();
             TerrPlan.Clear();
-            aci("ermo", TowerFlagPrefix + "t4", 4, 0, 25);
-            aci("charco", TowerFlagPrefix + "t4", 4, 0, 95);
+            AddTerritory("ermo", TowerFlagPrefix + "t4", 4, 0, 25);
+            AddTerritory("charco", TowerFlagPrefix + "t4", 4, 0, 95);
 
             // Torres de Tiers 5-6
-            aci("ruinas", TowerFlagPrefix + "t5", 5, -120, -50, "Terras Altas das Ruínas");
-            aci("carcomida", TowerFlagPrefix + "t5", 5, -120, -50, "Floresta Carcomida");
-            aci("geleira", TowerFlagPrefix + "t6", 6, 80, -150, "Geleira Partida");
-            aci("ossos", TowerFlagPrefix + "t6", 6, -20, -50, "Estepe dos Ossos");
-            aci("putrido", TowerFlagPrefix + "t6", 6, -20, -50, "Pântano Pútrido");
+            AddTerritory("ruinas", TowerFlagPrefix + "t5", 5, -120, -50, "Terras Altas das Ruínas");
+            AddTerritory("carcomida", TowerFlagPrefix + "t5", 5, -120, -50, "Floresta Carcomida");
+            AddTerritory("geleira", TowerFlagPrefix + "t6", 6, 80, -150, "Geleira Partida");
+            AddTerritory("ossos", TowerFlagPrefix + "t6", 6, -20, -50, "Estepe dos Ossos");
+            AddTerritory("putrido", TowerFlagPrefix + "t6", 6, -20, -50, "Pântano Pútrido");
             for (int tier = 3; tier <= 4; tier++)
             {
                 MobDef gr, ar;

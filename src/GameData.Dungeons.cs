@@ -104,154 +104,154 @@ public static partial class GameData
     static void BuildSkins()
     {
         // "Reino" (fk_*)
-        adc("fk_bartender", "Taberneiro", "Reino", 0, false);
+        AddListedSkin("fk_bartender", "Taberneiro", "Reino", 0, false);
         // Display names repeat across entries, for example "Cartomante" or "Soldado do Reino".
         // Only the id tells the skins apart.
-        adc("fk_blacksmith_female", "Ferreira", "Reino", 0, true);
-        adc("fk_blacksmith_male", "Ferreiro", "Reino", 0, false);
-        adc("fk_fortuneteller", "Cartomante", "Reino", 0, true);
-        adc("fk_headsman", "Carrasco", "Reino", 0, false);
-        adc("fk_hermit", "Eremita", "Reino", 0, false);
-        adc("fk_jester", "Bobo da Corte", "Reino", 0, false);
-        adc("fk_king", "Rei", "Reino", 0, false);
-        adc("fk_mage", "Mago", "Reino", 0, false);
-        adc("fk_merchant", "Mercador", "Reino", 0, false);
-        adc("fk_monk", "Monge", "Reino", 0, false);
-        adc("fk_nun", "Freira", "Reino", 0, true);
-        adc("fk_priest", "Sacerdote", "Reino", 0, false, hat: true);
-        adc("fk_prince", "Príncipe", "Reino", 0, false);
-        adc("fk_princess", "Princesa", "Reino", 0, true);
-        adc("fk_queen", "Rainha", "Reino", 0, true);
-        adc("fk_rider", "Mensageiro a Cavalo", "Reino", 0, false);
-        adc("fk_soldier_female", "Soldado do Reino", "Reino", 0, true, hat: true);
-        adc("fk_soldier_male", "Soldado do Reino", "Reino", 0, false, hat: true);
+        AddListedSkin("fk_blacksmith_female", "Ferreira", "Reino", 0, true);
+        AddListedSkin("fk_blacksmith_male", "Ferreiro", "Reino", 0, false);
+        AddListedSkin("fk_fortuneteller", "Cartomante", "Reino", 0, true);
+        AddListedSkin("fk_headsman", "Carrasco", "Reino", 0, false);
+        AddListedSkin("fk_hermit", "Eremita", "Reino", 0, false);
+        AddListedSkin("fk_jester", "Bobo da Corte", "Reino", 0, false);
+        AddListedSkin("fk_king", "Rei", "Reino", 0, false);
+        AddListedSkin("fk_mage", "Mago", "Reino", 0, false);
+        AddListedSkin("fk_merchant", "Mercador", "Reino", 0, false);
+        AddListedSkin("fk_monk", "Monge", "Reino", 0, false);
+        AddListedSkin("fk_nun", "Freira", "Reino", 0, true);
+        AddListedSkin("fk_priest", "Sacerdote", "Reino", 0, false, hat: true);
+        AddListedSkin("fk_prince", "Príncipe", "Reino", 0, false);
+        AddListedSkin("fk_princess", "Princesa", "Reino", 0, true);
+        AddListedSkin("fk_queen", "Rainha", "Reino", 0, true);
+        AddListedSkin("fk_rider", "Mensageiro a Cavalo", "Reino", 0, false);
+        AddListedSkin("fk_soldier_female", "Soldado do Reino", "Reino", 0, true, hat: true);
+        AddListedSkin("fk_soldier_male", "Soldado do Reino", "Reino", 0, false, hat: true);
 
         // Élficas
-        adc("elf_commoner_female", "Plebeia Élfica", "Élficas", 2, true);
-        adc("elf_commoner_male", "Plebeu Élfico", "Élficas", 2, false);
-        adc("elf_king_male", "Rei Élfico", "Élficas", 2, false);
-        adc("elf_knight_male", "Cavaleiro Élfico", "Élficas", 2, false, hat: true);
-        adc("elf_priestess_female", "Sacerdotisa Élfica", "Élficas", 2, true);
-        adc("elf_queen_female", "Rainha Élfica", "Élficas", 2, true);
-        adc("elf_rogue_female", "Ladina Élfica", "Élficas", 2, true);
-        adc("elf_scholar_male", "Erudito Élfico", "Élficas", 2, false);
-        adc("elf_soldier_female", "Soldada Élfica", "Élficas", 2, true);
-        adc("elf_soldier_male", "Soldado Élfico", "Élficas", 2, false, hat: true);
+        AddListedSkin("elf_commoner_female", "Plebeia Élfica", "Élficas", 2, true);
+        AddListedSkin("elf_commoner_male", "Plebeu Élfico", "Élficas", 2, false);
+        AddListedSkin("elf_king_male", "Rei Élfico", "Élficas", 2, false);
+        AddListedSkin("elf_knight_male", "Cavaleiro Élfico", "Élficas", 2, false, hat: true);
+        AddListedSkin("elf_priestess_female", "Sacerdotisa Élfica", "Élficas", 2, true);
+        AddListedSkin("elf_queen_female", "Rainha Élfica", "Élficas", 2, true);
+        AddListedSkin("elf_rogue_female", "Ladina Élfica", "Élficas", 2, true);
+        AddListedSkin("elf_scholar_male", "Erudito Élfico", "Élficas", 2, false);
+        AddListedSkin("elf_soldier_female", "Soldada Élfica", "Élficas", 2, true);
+        AddListedSkin("elf_soldier_male", "Soldado Élfico", "Élficas", 2, false, hat: true);
 
         // Piratas
-        adc("pir_english_captain", "Capitão da Marinha", "Piratas", 1, false);
-        adc("pir_english_govenor", "Governador", "Piratas", 1, false);
-        adc("pir_english_soldier", "Soldado da Marinha", "Piratas", 1, false);
-        adc("pir_female_pirate", "Pirata", "Piratas", 1, true);
-        adc("pir_female_wench", "Taberneira do Porto", "Piratas", 1, true);
-        adc("pir_gentleman", "Cavalheiro", "Piratas", 1, false);
-        adc("pir_governors_daughter", "Filha do Governador", "Piratas", 1, true);
-        adc("pir_pirate_blackbeard", "Barba Negra", "Piratas", 1, false);
-        adc("pir_pirate_captain", "Capitão Pirata", "Piratas", 1, false);
-        adc("pir_pirate_deckhand", "Marujo de Convés", "Piratas", 1, false);
-        adc("pir_pirate_first_mate", "Imediato", "Piratas", 1, false);
-        adc("pir_pirate_seaman", "Marinheiro", "Piratas", 1, false);
-        adc("pir_english_govenor_02", "Governador de Gala", "Piratas", 1, false);
-        adc("pir_gentleman_1", "Cavalheiro de Viagem", "Piratas", 1, false);
+        AddListedSkin("pir_english_captain", "Capitão da Marinha", "Piratas", 1, false);
+        AddListedSkin("pir_english_govenor", "Governador", "Piratas", 1, false);
+        AddListedSkin("pir_english_soldier", "Soldado da Marinha", "Piratas", 1, false);
+        AddListedSkin("pir_female_pirate", "Pirata", "Piratas", 1, true);
+        AddListedSkin("pir_female_wench", "Taberneira do Porto", "Piratas", 1, true);
+        AddListedSkin("pir_gentleman", "Cavalheiro", "Piratas", 1, false);
+        AddListedSkin("pir_governors_daughter", "Filha do Governador", "Piratas", 1, true);
+        AddListedSkin("pir_pirate_blackbeard", "Barba Negra", "Piratas", 1, false);
+        AddListedSkin("pir_pirate_captain", "Capitão Pirata", "Piratas", 1, false);
+        AddListedSkin("pir_pirate_deckhand", "Marujo de Convés", "Piratas", 1, false);
+        AddListedSkin("pir_pirate_first_mate", "Imediato", "Piratas", 1, false);
+        AddListedSkin("pir_pirate_seaman", "Marinheiro", "Piratas", 1, false);
+        AddListedSkin("pir_english_govenor_02", "Governador de Gala", "Piratas", 1, false);
+        AddListedSkin("pir_gentleman_1", "Cavalheiro de Viagem", "Piratas", 1, false);
 
         // Rivais
-        adc("riv_ancientqueen", "Rainha Ancestral", "Rivais", 0, true);
-        adc("riv_ancientwarrior", "Guerreiro Ancestral", "Rivais", 0, false);
-        adc("riv_darkelf", "Elfo Sombrio", "Rivais", 0, false);
-        adc("riv_forestwitch", "Bruxa da Floresta", "Rivais", 0, true);
+        AddListedSkin("riv_ancientqueen", "Rainha Ancestral", "Rivais", 0, true);
+        AddListedSkin("riv_ancientwarrior", "Guerreiro Ancestral", "Rivais", 0, false);
+        AddListedSkin("riv_darkelf", "Elfo Sombrio", "Rivais", 0, false);
+        AddListedSkin("riv_forestwitch", "Bruxa da Floresta", "Rivais", 0, true);
 
         // Masmorras/Essentials (dun_/dr_)
-        adc("dun_hero_knight_female", "Cavaleira Heroica", "Masmorras", 0, true);
-        adc("dun_hero_knight_male", "Cavaleiro Heroico", "Masmorras", 0, false);
-        adc("dr_hero_female", "Aventureira", "Masmorras", 0, true);
-        adc("dr_hero_male", "Aventureiro", "Masmorras", 0, false);
-        adc("dr_nomad_female", "Nômade do Deserto", "Masmorras", 0, true, hat: true);
-        adc("dr_nomad_female_02", "Nômade Encapuzada", "Masmorras", 0, true, hat: true);
-        adc("dr_nomad_male", "Nômade Mascarado", "Masmorras", 0, false);
-        adc("dr_nomad_male_02", "Nômade Encapuzado", "Masmorras", 0, false, hat: true);
-        adc("dr_nomad_male_03", "Nômade de Chapéu", "Masmorras", 0, false, hat: true);
+        AddListedSkin("dun_hero_knight_female", "Cavaleira Heroica", "Masmorras", 0, true);
+        AddListedSkin("dun_hero_knight_male", "Cavaleiro Heroico", "Masmorras", 0, false);
+        AddListedSkin("dr_hero_female", "Aventureira", "Masmorras", 0, true);
+        AddListedSkin("dr_hero_male", "Aventureiro", "Masmorras", 0, false);
+        AddListedSkin("dr_nomad_female", "Nômade do Deserto", "Masmorras", 0, true, hat: true);
+        AddListedSkin("dr_nomad_female_02", "Nômade Encapuzada", "Masmorras", 0, true, hat: true);
+        AddListedSkin("dr_nomad_male", "Nômade Mascarado", "Masmorras", 0, false);
+        AddListedSkin("dr_nomad_male_02", "Nômade Encapuzado", "Masmorras", 0, false, hat: true);
+        AddListedSkin("dr_nomad_male_03", "Nômade de Chapéu", "Masmorras", 0, false, hat: true);
 
         // Fortaleza Sombria (dfo_)
-        adc("dfo_apothecary", "Boticário", "Fortaleza Sombria", 0, false);
-        adc("dfo_barbarian", "Bárbaro", "Fortaleza Sombria", 0, false);
-        adc("dfo_inquisitor", "Inquisidor", "Fortaleza Sombria", 0, false);
-        adc("dfo_knight", "Cavaleiro", "Fortaleza Sombria", 0, false, hat: true);
-        adc("dfo_necromancer", "Necromante", "Fortaleza Sombria", 0, false);
-        adc("dfo_wraith", "Espectro", "Fortaleza Sombria", 0, false);
+        AddListedSkin("dfo_apothecary", "Boticário", "Fortaleza Sombria", 0, false);
+        AddListedSkin("dfo_barbarian", "Bárbaro", "Fortaleza Sombria", 0, false);
+        AddListedSkin("dfo_inquisitor", "Inquisidor", "Fortaleza Sombria", 0, false);
+        AddListedSkin("dfo_knight", "Cavaleiro", "Fortaleza Sombria", 0, false, hat: true);
+        AddListedSkin("dfo_necromancer", "Necromante", "Fortaleza Sombria", 0, false);
+        AddListedSkin("dfo_wraith", "Espectro", "Fortaleza Sombria", 0, false);
 
         // Fantasia Sombria (dfa_)
-        adc("dfa_darklord_male", "Lorde Sombrio", "Fantasia Sombria", 0, false);
-        adc("dfa_gravedigger_male", "Coveiro", "Fantasia Sombria", 0, false, hat: true);
-        adc("dfa_hunter_female", "Caçadora", "Fantasia Sombria", 0, true, hat: true);
-        adc("dfa_hunter_male", "Caçador", "Fantasia Sombria", 0, false, hat: true);
-        adc("dfa_plaguedoctor", "Médico da Peste", "Fantasia Sombria", 0, false);
-        adc("dfa_priest_female", "Sacerdotisa", "Fantasia Sombria", 0, true, hat: true);
-        adc("dfa_witch_female", "Bruxa", "Fantasia Sombria", 0, true);
+        AddListedSkin("dfa_darklord_male", "Lorde Sombrio", "Fantasia Sombria", 0, false);
+        AddListedSkin("dfa_gravedigger_male", "Coveiro", "Fantasia Sombria", 0, false, hat: true);
+        AddListedSkin("dfa_hunter_female", "Caçadora", "Fantasia Sombria", 0, true, hat: true);
+        AddListedSkin("dfa_hunter_male", "Caçador", "Fantasia Sombria", 0, false, hat: true);
+        AddListedSkin("dfa_plaguedoctor", "Médico da Peste", "Fantasia Sombria", 0, false);
+        AddListedSkin("dfa_priest_female", "Sacerdotisa", "Fantasia Sombria", 0, true, hat: true);
+        AddListedSkin("dfa_witch_female", "Bruxa", "Fantasia Sombria", 0, true);
 
         // Fazenda
-        adc("farm_farmboy", "Garoto da Fazenda", "Fazenda", 0, false);
-        adc("farm_farmer_female", "Fazendeira", "Fazenda", 0, true);
-        adc("farm_farmer_male", "Fazendeiro", "Fazenda", 0, false);
-        adc("farm_farmer_male_old", "Fazendeiro Velho", "Fazenda", 0, false);
-        adc("farm_farmgirl", "Garota da Fazenda", "Fazenda", 0, true);
-        adc("farm_scarecrow", "Espantalho", "Fazenda", 0, false);
+        AddListedSkin("farm_farmboy", "Garoto da Fazenda", "Fazenda", 0, false);
+        AddListedSkin("farm_farmer_female", "Fazendeira", "Fazenda", 0, true);
+        AddListedSkin("farm_farmer_male", "Fazendeiro", "Fazenda", 0, false);
+        AddListedSkin("farm_farmer_male_old", "Fazendeiro Velho", "Fazenda", 0, false);
+        AddListedSkin("farm_farmgirl", "Garota da Fazenda", "Fazenda", 0, true);
+        AddListedSkin("farm_scarecrow", "Espantalho", "Fazenda", 0, false);
 
         // Circo (car_)
-        adc("car_animatronic", "Animatrônico", "Circo", 0, false);
-        adc("car_carny", "Feirante", "Circo", 0, false, hat: true);
-        adc("car_clown_female", "Palhaça", "Circo", 0, true);
-        adc("car_clown_male", "Palhaço", "Circo", 0, false, hat: true);
-        adc("car_fortuneteller", "Cartomante", "Circo", 0, true);
-        adc("car_ringleader", "Mestre de Picadeiro", "Circo", 0, false, hat: true);
-        adc("car_visitor_female", "Visitante", "Circo", 0, true);
-        adc("car_visitor_male", "Visitante", "Circo", 0, false, hat: true);
+        AddListedSkin("car_animatronic", "Animatrônico", "Circo", 0, false);
+        AddListedSkin("car_carny", "Feirante", "Circo", 0, false, hat: true);
+        AddListedSkin("car_clown_female", "Palhaça", "Circo", 0, true);
+        AddListedSkin("car_clown_male", "Palhaço", "Circo", 0, false, hat: true);
+        AddListedSkin("car_fortuneteller", "Cartomante", "Circo", 0, true);
+        AddListedSkin("car_ringleader", "Mestre de Picadeiro", "Circo", 0, false, hat: true);
+        AddListedSkin("car_visitor_female", "Visitante", "Circo", 0, true);
+        AddListedSkin("car_visitor_male", "Visitante", "Circo", 0, false, hat: true);
 
         // Apocalipse (apo_)
-        adc("apo_cultist_male", "Cultista", "Apocalipse", 0, false, hat: true);
-        adc("apo_leader_female", "Líder", "Apocalipse", 0, true);
-        adc("apo_punk_female", "Punk", "Apocalipse", 0, true, hat: true);
-        adc("apo_punk_male", "Punk", "Apocalipse", 0, false);
-        adc("apo_punk_male_02", "Punk 2", "Apocalipse", 0, false);
-        adc("apo_scout_female", "Batedora", "Apocalipse", 0, true, hat: true);
-        adc("apo_tech_female", "Técnica", "Apocalipse", 0, true);
-        adc("apo_tech_male", "Técnico", "Apocalipse", 0, false);
-        adc("apo_villager_male", "Aldeão", "Apocalipse", 0, false);
+        AddListedSkin("apo_cultist_male", "Cultista", "Apocalipse", 0, false, hat: true);
+        AddListedSkin("apo_leader_female", "Líder", "Apocalipse", 0, true);
+        AddListedSkin("apo_punk_female", "Punk", "Apocalipse", 0, true, hat: true);
+        AddListedSkin("apo_punk_male", "Punk", "Apocalipse", 0, false);
+        AddListedSkin("apo_punk_male_02", "Punk 2", "Apocalipse", 0, false);
+        AddListedSkin("apo_scout_female", "Batedora", "Apocalipse", 0, true, hat: true);
+        AddListedSkin("apo_tech_female", "Técnica", "Apocalipse", 0, true);
+        AddListedSkin("apo_tech_male", "Técnico", "Apocalipse", 0, false);
+        AddListedSkin("apo_villager_male", "Aldeão", "Apocalipse", 0, false);
 
         // Espaço (sci_)
-        adc("sci_crew_female", "Tripulante", "Espaço", 0, true, hat: true);
-        adc("sci_crew_male", "Tripulante", "Espaço", 0, false, hat: true);
-        adc("sci_crewcaptain_female", "Capitã da Tripulação", "Espaço", 0, true, hat: true);
-        adc("sci_crewcaptain_male", "Capitão da Tripulação", "Espaço", 0, false, hat: true);
-        adc("sci_hunter_female", "Caçadora", "Espaço", 0, true);
-        adc("sci_junker_female", "Sucateira", "Espaço", 0, true);
-        adc("sci_junker_male", "Sucateiro", "Espaço", 0, false, hat: true);
-        adc("sci_medic_male", "Médico", "Espaço", 0, false);
-        adc("sci_psionic", "Psiônico", "Espaço", 0, false);
-        adc("sci_robotfemale", "Robô", "Espaço", 0, true);
-        adc("sci_spacesoldier_female", "Soldada Espacial", "Espaço", 0, true);
-        adc("sci_spacesoldier_helmet_female", "Soldada Espacial de Elmo", "Espaço", 0, true);
-        adc("sci_spacesoldier_helmet_male", "Soldado Espacial de Elmo", "Espaço", 0, false);
-        adc("sci_spacesoldier_helmetarmor_female", "Soldada Espacial de Elmo e Armadura", "Espaço", 0, true);
-        adc("sci_spacesoldier_helmetarmor_male", "Soldado Espacial de Elmo e Armadura", "Espaço", 0, false);
-        adc("sci_spacesoldier_male", "Soldado Espacial", "Espaço", 0, false);
+        AddListedSkin("sci_crew_female", "Tripulante", "Espaço", 0, true, hat: true);
+        AddListedSkin("sci_crew_male", "Tripulante", "Espaço", 0, false, hat: true);
+        AddListedSkin("sci_crewcaptain_female", "Capitã da Tripulação", "Espaço", 0, true, hat: true);
+        AddListedSkin("sci_crewcaptain_male", "Capitão da Tripulação", "Espaço", 0, false, hat: true);
+        AddListedSkin("sci_hunter_female", "Caçadora", "Espaço", 0, true);
+        AddListedSkin("sci_junker_female", "Sucateira", "Espaço", 0, true);
+        AddListedSkin("sci_junker_male", "Sucateiro", "Espaço", 0, false, hat: true);
+        AddListedSkin("sci_medic_male", "Médico", "Espaço", 0, false);
+        AddListedSkin("sci_psionic", "Psiônico", "Espaço", 0, false);
+        AddListedSkin("sci_robotfemale", "Robô", "Espaço", 0, true);
+        AddListedSkin("sci_spacesoldier_female", "Soldada Espacial", "Espaço", 0, true);
+        AddListedSkin("sci_spacesoldier_helmet_female", "Soldada Espacial de Elmo", "Espaço", 0, true);
+        AddListedSkin("sci_spacesoldier_helmet_male", "Soldado Espacial de Elmo", "Espaço", 0, false);
+        AddListedSkin("sci_spacesoldier_helmetarmor_female", "Soldada Espacial de Elmo e Armadura", "Espaço", 0, true);
+        AddListedSkin("sci_spacesoldier_helmetarmor_male", "Soldado Espacial de Elmo e Armadura", "Espaço", 0, false);
+        AddListedSkin("sci_spacesoldier_male", "Soldado Espacial", "Espaço", 0, false);
 
         // Genéricas gen_*
-        adc("gen_business_female", "Executiva", "Comuns", 0, true);
-        adc("gen_business_male", "Executivo", "Comuns", 0, false);
-        adc("gen_jumpsuit_female", "Macacão", "Comuns", 0, true);
-        adc("gen_jumpsuit_male", "Macacão", "Comuns", 0, false);
-        adc("gen_prisoner_female", "Prisioneira", "Comuns", 0, true);
-        adc("gen_prisoner_male", "Prisioneiro", "Comuns", 0, false);
-        adc("gen_robot", "Robô", "Comuns", 0, false);
-        adc("gen_space_male", "Astronauta", "Comuns", 0, false);
-        adc("gen_street_female", "Roupa de Rua", "Comuns", 0, true);
-        adc("gen_street_female_02", "Roupa de Rua 2", "Comuns", 0, true);
-        adc("gen_street_female_03", "Roupa de Rua 3", "Comuns", 0, true);
-        adc("gen_street_female_04", "Roupa de Rua 4", "Comuns", 0, true);
-        adc("gen_street_male", "Roupa de Rua", "Comuns", 0, false);
-        adc("gen_street_male_02", "Roupa de Rua 2", "Comuns", 0, false, hat: true);
-        adc("gen_street_male_03", "Roupa de Rua 3", "Comuns", 0, false);
-        adc("gen_street_male_04", "Roupa de Rua 4", "Comuns", 0, false);
+        AddListedSkin("gen_business_female", "Executiva", "Comuns", 0, true);
+        AddListedSkin("gen_business_male", "Executivo", "Comuns", 0, false);
+        AddListedSkin("gen_jumpsuit_female", "Macacão", "Comuns", 0, true);
+        AddListedSkin("gen_jumpsuit_male", "Macacão", "Comuns", 0, false);
+        AddListedSkin("gen_prisoner_female", "Prisioneira", "Comuns", 0, true);
+        AddListedSkin("gen_prisoner_male", "Prisioneiro", "Comuns", 0, false);
+        AddListedSkin("gen_robot", "Robô", "Comuns", 0, false);
+        AddListedSkin("gen_space_male", "Astronauta", "Comuns", 0, false);
+        AddListedSkin("gen_street_female", "Roupa de Rua", "Comuns", 0, true);
+        AddListedSkin("gen_street_female_02", "Roupa de Rua 2", "Comuns", 0, true);
+        AddListedSkin("gen_street_female_03", "Roupa de Rua 3", "Comuns", 0, true);
+        AddListedSkin("gen_street_female_04", "Roupa de Rua 4", "Comuns", 0, true);
+        AddListedSkin("gen_street_male", "Roupa de Rua", "Comuns", 0, false);
+        AddListedSkin("gen_street_male_02", "Roupa de Rua 2", "Comuns", 0, false, hat: true);
+        AddListedSkin("gen_street_male_03", "Roupa de Rua 3", "Comuns", 0, false);
+        AddListedSkin("gen_street_male_04", "Roupa de Rua 4", "Comuns", 0, false);
     }
 
     // ================== DUNGEONS (mapa geral — Diablo/WoW) ==================

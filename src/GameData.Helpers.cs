@@ -41,18 +41,18 @@ namespace Tides
         /// <summary>
         /// Registers a tier-1 item weighing 0.1. The kind is "mat" unless given.
         /// </summary>
-        internal static void aca(string id, string name, int value, string desc, string kind = "mat")
+        internal static void AddMaterial(string id, string name, int value, string desc, string kind = "mat")
         { Add(new ItemDef { Id = id, Name = name, Kind = kind, Tier = 1, Value = value, Weight = .1f, Desc = desc }); }
 
         //<summary>Ajusta uma arma existente: hp é multiplicador do PV, threat do ódio e taunt o cadeado de provocação.</summary>
-        internal static void acb(string id, float hp, float threat, int taunt = -1)
+        internal static void TuneWeapon(string id, float hp, float threat, int taunt = -1)
         {
             // An unknown weapon id is ignored silently. taunt -1 matches the field's default.
             WeaponFamily w; if (!Weapons.TryGetValue(id, out w)) return;
             w.HpMul = hp; w.ThreatMul = threat; w.TauntSkill = taunt;
         }
 
-        internal static void acc(string id, string type, string slot, string name, string kind, float cd, string desc, System.Action<SkillDef> set = null)
+        internal static void AddArmorSkill(string id, string type, string slot, string name, string kind, float cd, string desc, System.Action<SkillDef> set = null)
         {
             // Fx starts empty and set runs after, so the callback can override any field.
             var s = new SkillDef { Id = id, Name = name, Kind = kind, Cd = cd, Desc = desc, ArmorType = type, ArmorSlot = slot, Fx = "" };
@@ -61,7 +61,7 @@ namespace Tides
             ArmorSkills[id] = s;
         }
 
-        internal static void acg(string seed, string outId, string name, int sec, int min, int max, int tier,
+        internal static void AddCrop(string seed, string outId, string name, int sec, int min, int max, int tier,
             bool animal = false, string feed = null, int feedN = 1)
         {
             // Keyed by seed, so a repeat call replaces the crop. Only "seed_herb" is a herb.
@@ -105,10 +105,10 @@ namespace Tides
         /// <summary>
         /// Appended to a list, so calling twice creates two quests.
         /// </summary>
-        internal static void ach(string title, string desc, string kind, string arg, int count, int silver, string reward = "", int n = 1)
+        internal static void AddQuest(string title, string desc, string kind, string arg, int count, int silver, string reward = "", int n = 1)
         { Quests.Add(new QuestDef { Title = title, Desc = desc, Kind = kind, Arg = arg, Count = count, Silver = silver, Reward = reward, RewardN = n }); }
 
-        internal static void aci(string zone, string window, int tier, float x, float z, string plan = "")
+        internal static void AddTerritory(string zone, string window, int tier, float x, float z, string plan = "")
         {
             // TerrPlan always gets an entry, even for an unknown zone, named by plan. Terrs and
             // the tower flag only exist for known zones.
@@ -124,7 +124,7 @@ namespace Tides
             zz.Flags.Add(new FlagDef { Id = TowerFlagPrefix + zone, Name = "Torre de Domínio", X = x, Z = z });
         }
 
-        internal static void acr(string id, int group, string title, string text, string ev, int count,
+        internal static void AddDailyChallenge(string id, int group, string title, string text, string ev, int count,
             float scale, int weight = 10, int minTier = 1, string needs = "", string icon = "")
         {
             Challenges.Add(new ChallengeDef { Id = id, Group = group, Title = title, Text = text, Event = ev,
@@ -132,7 +132,7 @@ namespace Tides
         }
 
         // Semanal.
-        internal static void acs(string id, int group, string title, string text, string ev, int count,
+        internal static void AddWeeklyChallenge(string id, int group, string title, string text, string ev, int count,
             int weight = 10, int minTier = 1, string needs = "")
         {
             // Weekly challenges always have Scale 0 and no icon.
@@ -140,7 +140,7 @@ namespace Tides
                 Count = count, Scale = 0f, Weight = weight, MinTier = minTier, Needs = needs, Weekly = true });
         }
 
-        internal static void acu(string id, string cat, string name, string text, string counter,
+        internal static void AddAchievement(string id, string cat, string name, string text, string counter,
             int[] goals, string title, bool first = false, string needs = "")
         {
             Achs.Add(new AchDef { Id = id, Cat = cat, Name = name, Text = text, Counter = counter,
@@ -149,7 +149,7 @@ namespace Tides
             if (!string.IsNullOrEmpty(title)) Titles[id] = title;
         }
 
-        internal static AgendaDef acw(string id, string name, string text, string times, int days = 0,
+        internal static AgendaDef AddAgenda(string id, string name, string text, string times, int days = 0,
             int dur = 0, int warn = 0, string needs = "", bool announce = false, int lead = 0)
         {
             var hs = new System.Collections.Generic.List<int>();
@@ -162,7 +162,7 @@ namespace Tides
             return a;
         }
 
-        internal static void adc(string id, string name, string pack, int faction, bool female, bool hat = false, int price = 0)
+        internal static void AddListedSkin(string id, string name, string pack, int faction, bool female, bool hat = false, int price = 0)
         {
             // A duplicate id replaces the dictionary entry but is added to SkinList a second time.
             var s = new SkinDef { Id = id, Name = name, Pack = pack, Faction = faction, Female = female, CoversHead = hat, Price = price, Listed = true };

@@ -112,27 +112,27 @@ namespace Tides
             Add(new ItemDef { Id = "mount_stag", Name = "Cervo Ancestral", Kind = "mount", Slot = "mount", Tier = 4, Faction = Fac.Elves, Stack = false, Value = 15000, MountSpeed = 1.85f, Carry = 90f, MountHp = 700, Regen = 2f, Model = "stag", Weight = 0, Desc = "Montaria da Aliança: +85% velocidade e regenera 2% de vida/s montado." });
             Add(new ItemDef { Id = "mount_bear", Name = "Urso Corsário", Kind = "mount", Slot = "mount", Tier = 4, Faction = Fac.Pirates, Stack = false, Value = 15000, MountSpeed = 1.6f, Carry = 260f, MountHp = CalfHonorBuffalo, Model = "bear", Weight = 0, Desc = "Montaria da Irmandade: +60% velocidade, +260 kg e couraça enorme." });
             // Cultivo
-            aca("seed_carrot", "Semente de Cenoura", 6, "Plante na fazenda. Colheita em 8 h (60–120 cenouras).", "seed");
-            aca("carrot", "Cenoura", 5, "Cultivo T1.", "mat");
-            aca("seed_wheat", "Semente de Trigo", 10, "Plante na fazenda. Colheita em 14 h (60–120 trigos).", "seed");
-            aca("wheat", "Trigo", 8, "Cultivo T2.", "mat");
-            aca("seed_pumpkin", "Semente de Abóbora", 18, "Plante na fazenda. Colheita em 20 h (60–120 abóboras).", "seed");
-            aca("pumpkin", "Abóbora", 14, "Cultivo T3.", "mat");
-            aca("seed_herb", "Muda de Erva-Lunar", 14, "Plante no Herbário. Colheita em 16 h (60–120 ervas).", "seed");
-            aca("herb", "Erva-Lunar", 12, "Ingrediente de poções.", "mat");
-            aca("chick", "Pintinho", 40, "Coloque num cercado. Vira galinha em 20 h e depois produz 40–80 ovos a cada 10 h (come 10 cenouras por coleta).", "seed");
-            aca("egg", "Ovo", 9, "Produto da fazenda.", "mat");
-            aca("calf", "Bezerro", 120, "Coloque num cercado. Vira vaca em 22 h e depois produz 40–80 leites a cada 11 h (come 10 trigos por coleta).", "seed");
-            aca("milk", "Leite", 16, "Produto da fazenda.", "mat");
-            aca("meat", "Carne Crua", 7, "Solta por animais.", "mat");
-            aca("fish", "Peixe", 9, "Vendido no porto.", "mat");
+            AddMaterial("seed_carrot", "Semente de Cenoura", 6, "Plante na fazenda. Colheita em 8 h (60–120 cenouras).", "seed");
+            AddMaterial("carrot", "Cenoura", 5, "Cultivo T1.", "mat");
+            AddMaterial("seed_wheat", "Semente de Trigo", 10, "Plante na fazenda. Colheita em 14 h (60–120 trigos).", "seed");
+            AddMaterial("wheat", "Trigo", 8, "Cultivo T2.", "mat");
+            AddMaterial("seed_pumpkin", "Semente de Abóbora", 18, "Plante na fazenda. Colheita em 20 h (60–120 abóboras).", "seed");
+            AddMaterial("pumpkin", "Abóbora", 14, "Cultivo T3.", "mat");
+            AddMaterial("seed_herb", "Muda de Erva-Lunar", 14, "Plante no Herbário. Colheita em 16 h (60–120 ervas).", "seed");
+            AddMaterial("herb", "Erva-Lunar", 12, "Ingrediente de poções.", "mat");
+            AddMaterial("chick", "Pintinho", 40, "Coloque num cercado. Vira galinha em 20 h e depois produz 40–80 ovos a cada 10 h (come 10 cenouras por coleta).", "seed");
+            AddMaterial("egg", "Ovo", 9, "Produto da fazenda.", "mat");
+            AddMaterial("calf", "Bezerro", 120, "Coloque num cercado. Vira vaca em 22 h e depois produz 40–80 leites a cada 11 h (come 10 trigos por coleta).", "seed");
+            AddMaterial("milk", "Leite", 16, "Produto da fazenda.", "mat");
+            AddMaterial("meat", "Carne Crua", 7, "Solta por animais.", "mat");
+            AddMaterial("fish", "Peixe", 9, "Vendido no porto.", "mat");
             // Cultivo de fronteira (T4) + ingredientes e pratos exclusivos de fronteira
-            aca("seed_saffron", "Bulbo de Açafrão-Dourado", 30, "Plante na fazenda. Colheita em 22 h (60–120 açafrões).", "seed");
-            aca("saffron", "Açafrão-Dourado", 24, "Cultivo T4: tempero dos pratos lendários.", "mat");
-            aca("sugarcane", "Cana-de-Açúcar", 6, "Colhida nos canaviais da Costa dos Náufragos. Ingrediente da cozinha pirata.", "mat");
-            aca("saltfish", "Peixe Salgado", 8, "Solto pelas criaturas da Costa dos Náufragos. Ingrediente da cozinha pirata.", "mat");
-            aca("berries", "Frutas Silvestres", 6, "Colhidas nos arbustos do Bosque de Sylva. Ingrediente da cozinha élfica.", "mat");
-            aca("mushroom", "Cogumelo-do-Bosque", 6, "Colhido à sombra das árvores do Bosque de Sylva. Ingrediente da cozinha élfica.", "mat");
+            AddMaterial("seed_saffron", "Bulbo de Açafrão-Dourado", 30, "Plante na fazenda. Colheita em 22 h (60–120 açafrões).", "seed");
+            AddMaterial("saffron", "Açafrão-Dourado", 24, "Cultivo T4: tempero dos pratos lendários.", "mat");
+            AddMaterial("sugarcane", "Cana-de-Açúcar", 6, "Colhida nos canaviais da Costa dos Náufragos. Ingrediente da cozinha pirata.", "mat");
+            AddMaterial("saltfish", "Peixe Salgado", 8, "Solto pelas criaturas da Costa dos Náufragos. Ingrediente da cozinha pirata.", "mat");
+            AddMaterial("berries", "Frutas Silvestres", 6, "Colhidas nos arbustos do Bosque de Sylva. Ingrediente da cozinha élfica.", "mat");
+            AddMaterial("mushroom", "Cogumelo-do-Bosque", 6, "Colhido à sombra das árvores do Bosque de Sylva. Ingrediente da cozinha élfica.", "mat");
             // Value is 20t² + 20: 40, 100, 200 and 340 for T1 to T4. The buff id equals the item
             // id. The faction limit sits on the recipe, not the item.
             foreach (var f in Foods) for (int t = 1; t <= 4; t++)

@@ -128,13 +128,13 @@ namespace Tides
 
         static void ApplyWeaponRoles()
         {
-            acb("sword", 1.1f, 3, 0); // tanque
-            acb("hammer", 1.1f, 3, 1); // tanque
-            acb("boardaxe", 1.1f, 3, 0); // tanque pesado
-            foreach (var k in new[] { "axes", "sabre", "rapier", "spear" }) acb(k, 1f, 1.2f, -1);
-            foreach (var k in new[] { "pistol", "rifle", "bow", "bomb", "blunderbuss", "dualpistol" }) acb(k, .85f, 1f, -1);
-            foreach (var k in new[] { "staff", "frost", "occult", "coral" }) acb(k, .8f, 1f, -1);
-            foreach (var k in new[] { "flask", "life" }) acb(k, .9f, 1f, -1); // alquimia e vida
+            TuneWeapon("sword", 1.1f, 3, 0); // tanque
+            TuneWeapon("hammer", 1.1f, 3, 1); // tanque
+            TuneWeapon("boardaxe", 1.1f, 3, 0); // tanque pesado
+            foreach (var k in new[] { "axes", "sabre", "rapier", "spear" }) TuneWeapon(k, 1f, 1.2f, -1);
+            foreach (var k in new[] { "pistol", "rifle", "bow", "bomb", "blunderbuss", "dualpistol" }) TuneWeapon(k, .85f, 1f, -1);
+            foreach (var k in new[] { "staff", "frost", "occult", "coral" }) TuneWeapon(k, .8f, 1f, -1);
+            foreach (var k in new[] { "flask", "life" }) TuneWeapon(k, .9f, 1f, -1); // alquimia e vida
             // Tag reads w.Magic, so this flag has to be set before TagSkills runs. Ids with no
             // weapon entry are skipped.
             foreach (var k in new[] { "staff", "frost", "occult", "coral", "life", "flask" }) if (Weapons.TryGetValue(k, out var w)) w.Magic = true;
@@ -151,17 +151,17 @@ namespace Tides
 
         static void BuildArmorSkills()
         {
-            acc("ar_purify", "cloth", "chest", "Purificação", "self", 30, "remove os efeitos negativos e cria um escudo de 15% da vida por 3 s.", s => { s.Cleanse = true; s.Buff = "ar_purify"; });
-            acc("ar_frenzy", "leather", "chest", "Frenesi", "self", 30, "+25% de velocidade de ataque por 5 s.", s => { s.Buff = "ar_frenzy"; });
+            AddArmorSkill("ar_purify", "cloth", "chest", "Purificação", "self", 30, "remove os efeitos negativos e cria um escudo de 15% da vida por 3 s.", s => { s.Cleanse = true; s.Buff = "ar_purify"; });
+            AddArmorSkill("ar_frenzy", "leather", "chest", "Frenesi", "self", 30, "+25% de velocidade de ataque por 5 s.", s => { s.Buff = "ar_frenzy"; });
             // The distances in the description are plain text. Keep them in step with Radius and
             // Range when either changes, here 8 m.
-            acc("ar_bulwark", "plate", "chest", "Muralha de Placas", "self", 35, "-40% de dano sofrido por 4 s, provoca os monstros a até 8 m e empurra os inimigos colados.", s => { s.Buff = "ar_bulwark"; s.Radius = 8f; });
-            acc("ar_silence", "cloth", "head", "Silêncio", "ground", 25, "área de 4 m (até 15 m): os inimigos ficam 2 s sem usar habilidades; monstros perdem o preparo.", s => { s.Range = 15f; s.Radius = 4f; s.TargetBuff = "silence"; });
-            acc("ar_mark", "leather", "head", "Olho do Caçador", "ground", 25, "marca os inimigos numa área de 5 m (até 25 m): +15% de dano sofrido por 5 s.", s => { s.Range = 25f; s.Radius = 5f; s.TargetBuff = "mark"; });
-            acc("ar_warcry", "plate", "head", "Grito de Guerra", "self", 25, "provoca os monstros a até 7 m e deixa os inimigos lentos (-30%) por 3 s.", s => { s.Radius = 7f; s.TargetBuff = "shout"; });
-            acc("ar_blink", "cloth", "boots", "Passo Arcano", "blink", 20, "teleporte de até 8 m na direção da mira.", s => { s.Range = 8f; });
-            acc("ar_sprint", "leather", "boots", "Disparada", "self", 20, "+50% de velocidade de movimento por 3 s.", s => { s.Buff = "ar_sprint"; });
-            acc("ar_charge", "plate", "boots", "Investida", "dash", 22, "avança até 10 m; o primeiro inimigo do caminho fica atordoado 0,5 s.", s => { s.Range = 10f; s.Width = 1.6f; s.TargetBuff = "stun05"; });
+            AddArmorSkill("ar_bulwark", "plate", "chest", "Muralha de Placas", "self", 35, "-40% de dano sofrido por 4 s, provoca os monstros a até 8 m e empurra os inimigos colados.", s => { s.Buff = "ar_bulwark"; s.Radius = 8f; });
+            AddArmorSkill("ar_silence", "cloth", "head", "Silêncio", "ground", 25, "área de 4 m (até 15 m): os inimigos ficam 2 s sem usar habilidades; monstros perdem o preparo.", s => { s.Range = 15f; s.Radius = 4f; s.TargetBuff = "silence"; });
+            AddArmorSkill("ar_mark", "leather", "head", "Olho do Caçador", "ground", 25, "marca os inimigos numa área de 5 m (até 25 m): +15% de dano sofrido por 5 s.", s => { s.Range = 25f; s.Radius = 5f; s.TargetBuff = "mark"; });
+            AddArmorSkill("ar_warcry", "plate", "head", "Grito de Guerra", "self", 25, "provoca os monstros a até 7 m e deixa os inimigos lentos (-30%) por 3 s.", s => { s.Radius = 7f; s.TargetBuff = "shout"; });
+            AddArmorSkill("ar_blink", "cloth", "boots", "Passo Arcano", "blink", 20, "teleporte de até 8 m na direção da mira.", s => { s.Range = 8f; });
+            AddArmorSkill("ar_sprint", "leather", "boots", "Disparada", "self", 20, "+50% de velocidade de movimento por 3 s.", s => { s.Buff = "ar_sprint"; });
+            AddArmorSkill("ar_charge", "plate", "boots", "Investida", "dash", 22, "avança até 10 m; o primeiro inimigo do caminho fica atordoado 0,5 s.", s => { s.Range = 10f; s.Width = 1.6f; s.TargetBuff = "stun05"; });
         }
 
         // Passiva total da peça na configuração.

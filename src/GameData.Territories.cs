@@ -22,103 +22,103 @@ namespace Tides
             RoutineVer++;
 
             // ===== desafios diários (15) =====
-            acr("d_kill", 0, "Caçada do dia", "Abata {n} monstro|Abata {n} monstros", "kill", 30, 1, 14, 1);
-            acr("d_camp", 0, "Limpeza", "Limpe {n} acampamento|Limpe {n} acampamentos", "camp", 1, 0, 8, 1);
-            acr("d_dungeon", 0, "Nas profundezas", "Termine {n} masmorra|Termine {n} masmorras", "dungeon", 1, 0, 8, 2);
-            acr("d_elite", 0, "Presa grande", "Abata {n} elite ou chefe|Abata {n} elites ou chefes", "kill_strong", 2, 0, 6, 1);
-            acr("d_gather", 1, "Mãos à obra", "Colete {n} recurso|Colete {n} recursos", "gather", 40, 1, 14, 1);
-            acr("d_refine", 1, "Do bruto ao refinado", "Refine {n} material|Refine {n} materiais", "refine", 20, 1, 10, 1);
-            acr("d_craft", 1, "Dia de oficina", "Fabrique {n} item|Fabrique {n} itens", "craft", 3, 1, 10, 1);
-            acr("d_harvest", 1, "Dia de colheita", "Faça {n} colheita na fazenda|Faça {n} colheitas na fazenda", "harvest", 4, 0, 6, 1);
-            acr("d_chest", 2, "Caça ao tesouro", "Abra {n} baú|Abra {n} baús", "chest", 2, 0, 14, 1);
-            acr("d_market", 2, "Bom negócio", "Venda algo no Mercado para outro jogador|Faça {n} vendas no Mercado para outros jogadores", "market", 1, 0, 4, 1);
-            acr("d_event", 2, "Chamado às armas", "Participe da Guerra da Conquista ou de {n} evento de mundo|Participe de {n} Guerras ou eventos de mundo", "event", 1, 0, 8, 1);
-            acr("d_arena", 2, "Areia e glória", "Jogue {n} partida de arena|Jogue {n} partidas de arena", "arena", 1, 0, 10, 1, "arena");
-            acr("d_fish", 2, "Maré boa", "Pesque {n} peixe|Pesque {n} peixes", "fish", 8, 1, 10, 1, "fish");
-            acr("d_track", 2, "No rastro", "Siga {n} trilha de caça|Siga {n} trilhas de caça", "track", 1, 0, 8, 1, "track");
-            acr("d_honor", 3, "Honra do dia", "Ganhe {n} de Honra", "honor", 60, 0, 8, 1);
+            AddDailyChallenge("d_kill", 0, "Caçada do dia", "Abata {n} monstro|Abata {n} monstros", "kill", 30, 1, 14, 1);
+            AddDailyChallenge("d_camp", 0, "Limpeza", "Limpe {n} acampamento|Limpe {n} acampamentos", "camp", 1, 0, 8, 1);
+            AddDailyChallenge("d_dungeon", 0, "Nas profundezas", "Termine {n} masmorra|Termine {n} masmorras", "dungeon", 1, 0, 8, 2);
+            AddDailyChallenge("d_elite", 0, "Presa grande", "Abata {n} elite ou chefe|Abata {n} elites ou chefes", "kill_strong", 2, 0, 6, 1);
+            AddDailyChallenge("d_gather", 1, "Mãos à obra", "Colete {n} recurso|Colete {n} recursos", "gather", 40, 1, 14, 1);
+            AddDailyChallenge("d_refine", 1, "Do bruto ao refinado", "Refine {n} material|Refine {n} materiais", "refine", 20, 1, 10, 1);
+            AddDailyChallenge("d_craft", 1, "Dia de oficina", "Fabrique {n} item|Fabrique {n} itens", "craft", 3, 1, 10, 1);
+            AddDailyChallenge("d_harvest", 1, "Dia de colheita", "Faça {n} colheita na fazenda|Faça {n} colheitas na fazenda", "harvest", 4, 0, 6, 1);
+            AddDailyChallenge("d_chest", 2, "Caça ao tesouro", "Abra {n} baú|Abra {n} baús", "chest", 2, 0, 14, 1);
+            AddDailyChallenge("d_market", 2, "Bom negócio", "Venda algo no Mercado para outro jogador|Faça {n} vendas no Mercado para outros jogadores", "market", 1, 0, 4, 1);
+            AddDailyChallenge("d_event", 2, "Chamado às armas", "Participe da Guerra da Conquista ou de {n} evento de mundo|Participe de {n} Guerras ou eventos de mundo", "event", 1, 0, 8, 1);
+            AddDailyChallenge("d_arena", 2, "Areia e glória", "Jogue {n} partida de arena|Jogue {n} partidas de arena", "arena", 1, 0, 10, 1, "arena");
+            AddDailyChallenge("d_fish", 2, "Maré boa", "Pesque {n} peixe|Pesque {n} peixes", "fish", 8, 1, 10, 1, "fish");
+            AddDailyChallenge("d_track", 2, "No rastro", "Siga {n} trilha de caça|Siga {n} trilhas de caça", "track", 1, 0, 8, 1, "track");
+            AddDailyChallenge("d_honor", 3, "Honra do dia", "Ganhe {n} de Honra", "honor", 60, 0, 8, 1);
 
             // ===== desafios semanais (12) =====
-            acs("w_daily", 2, "Semana em dia", "Complete {n} desafios diários", "daily", 10, 30, 1);
-            acs("w_dungeon", 0, "Semana nas masmorras", "Termine {n} masmorras", "dungeon", 5, 10, 2);
-            acs("w_kill", 0, "Grande caçada", "Abata {n} monstros", "kill", 300, 10, 1);
-            acs("w_gather", 1, "Estoque cheio", "Colete {n} recursos", "gather", 400, 10, 1);
-            acs("w_camp", 0, "Terra arrasada", "Limpe {n} acampamentos", "camp", 5, 10, 1);
-            acs("w_craft", 1, "Encomenda grande", "Fabrique {n} itens", "craft", 15, 10, 1);
-            acs("w_refine", 1, "Fornalha acesa", "Refine {n} materiais", "refine", 120, 6, 1);
-            acs("w_chest", 2, "Semana de tesouros", "Abra {n} baús", "chest", 10, 6, 1);
-            acs("w_event", 2, "Sempre no front", "Participe de {n} Guerras ou eventos de mundo", "event", 3, 8, 1);
-            acs("w_arena", 2, "Semana na arena", "Jogue {n} partidas de arena", "arena", 6, 10, 1, "arena");
-            acs("w_fish", 2, "Rede cheia", "Pesque {n} peixes", "fish", 60, 10, 1, "fish");
-            acs("w_honor", 3, "Semana de honra", "Ganhe {n} de Honra", "honor", 500, 8, 1);
+            AddWeeklyChallenge("w_daily", 2, "Semana em dia", "Complete {n} desafios diários", "daily", 10, 30, 1);
+            AddWeeklyChallenge("w_dungeon", 0, "Semana nas masmorras", "Termine {n} masmorras", "dungeon", 5, 10, 2);
+            AddWeeklyChallenge("w_kill", 0, "Grande caçada", "Abata {n} monstros", "kill", 300, 10, 1);
+            AddWeeklyChallenge("w_gather", 1, "Estoque cheio", "Colete {n} recursos", "gather", 400, 10, 1);
+            AddWeeklyChallenge("w_camp", 0, "Terra arrasada", "Limpe {n} acampamentos", "camp", 5, 10, 1);
+            AddWeeklyChallenge("w_craft", 1, "Encomenda grande", "Fabrique {n} itens", "craft", 15, 10, 1);
+            AddWeeklyChallenge("w_refine", 1, "Fornalha acesa", "Refine {n} materiais", "refine", 120, 6, 1);
+            AddWeeklyChallenge("w_chest", 2, "Semana de tesouros", "Abra {n} baús", "chest", 10, 6, 1);
+            AddWeeklyChallenge("w_event", 2, "Sempre no front", "Participe de {n} Guerras ou eventos de mundo", "event", 3, 8, 1);
+            AddWeeklyChallenge("w_arena", 2, "Semana na arena", "Jogue {n} partidas de arena", "arena", 6, 10, 1, "arena");
+            AddWeeklyChallenge("w_fish", 2, "Rede cheia", "Pesque {n} peixes", "fish", 60, 10, 1, "fish");
+            AddWeeklyChallenge("w_honor", 3, "Semana de honra", "Ganhe {n} de Honra", "honor", 500, 8, 1);
 
             // ===== conquistas multiestágio (58) =====
             // Categorias: combate, dungeon, coleta, artesanato, JxJ, exploração, social, economia.
             // -- combate --
-            acu("kill", "combat", "Caçador de Monstros", "Abata {n} monstros", "kill", G(new[] { 100, 1000, 10000 }), "Matador de Feras", true);
-            acu("camp", "combat", "Limpa-Acampamentos", "Limpe {n} acampamentos", "camp", G(new[] { 5, 50, 300 }), "Flagelo dos Acampamentos");
-            acu("kill_elite", "combat", "Caça-Elites", "Abata {n} elites", "kill_elite", G(new[] { 10, 100, 500 }), "Algoz de Elites");
-            acu("kill_boss", "combat", "Mata-Chefes", "Abata {n} chefes", "kill_boss", G(new[] { 5, 50, 250 }), "Ruína dos Chefes");
-            acu("kill_party", "combat", "Ombro a Ombro", "Abata {n} monstros em grupo", "kill_party", G(new[] { 50, 500, 5000 }), "Bom Companheiro");
-            acu("mastery", "combat", "Mestre de Armas", "Chegue à maestria {n} com uma arma", "@mastery", G(new[] { 10, 45, 100 }), "Mestre de Armas", true);
-            acu("armor", "combat", "Bem Protegido", "Chegue à maestria {n} com um tipo de armadura", "@armor", G(new[] { 10, 45, 100 }), "Baluarte");
-            acu("arsenal", "combat", "Arsenal", "Tenha {n} arma com maestria 45|Tenha {n} armas com maestria 45", "@weapons45", G(new[] { 1, 3, 6 }), "Polivalente");
-            acu("titan", "combat", "Caça-Titãs", "Esteja na queda de {n} titã da Guerra|Esteja na queda de {n} titãs da Guerra", "titan", G(new[] { 1, 5, 20 }), "Caça-Titãs");
+            AddAchievement("kill", "combat", "Caçador de Monstros", "Abata {n} monstros", "kill", G(new[] { 100, 1000, 10000 }), "Matador de Feras", true);
+            AddAchievement("camp", "combat", "Limpa-Acampamentos", "Limpe {n} acampamentos", "camp", G(new[] { 5, 50, 300 }), "Flagelo dos Acampamentos");
+            AddAchievement("kill_elite", "combat", "Caça-Elites", "Abata {n} elites", "kill_elite", G(new[] { 10, 100, 500 }), "Algoz de Elites");
+            AddAchievement("kill_boss", "combat", "Mata-Chefes", "Abata {n} chefes", "kill_boss", G(new[] { 5, 50, 250 }), "Ruína dos Chefes");
+            AddAchievement("kill_party", "combat", "Ombro a Ombro", "Abata {n} monstros em grupo", "kill_party", G(new[] { 50, 500, 5000 }), "Bom Companheiro");
+            AddAchievement("mastery", "combat", "Mestre de Armas", "Chegue à maestria {n} com uma arma", "@mastery", G(new[] { 10, 45, 100 }), "Mestre de Armas", true);
+            AddAchievement("armor", "combat", "Bem Protegido", "Chegue à maestria {n} com um tipo de armadura", "@armor", G(new[] { 10, 45, 100 }), "Baluarte");
+            AddAchievement("arsenal", "combat", "Arsenal", "Tenha {n} arma com maestria 45|Tenha {n} armas com maestria 45", "@weapons45", G(new[] { 1, 3, 6 }), "Polivalente");
+            AddAchievement("titan", "combat", "Caça-Titãs", "Esteja na queda de {n} titã da Guerra|Esteja na queda de {n} titãs da Guerra", "titan", G(new[] { 1, 5, 20 }), "Caça-Titãs");
             // -- dungeon --
-            acu("dungeon", "dungeon", "Explorador de Masmorras", "Termine {n} masmorras", "dungeon", G(new[] { 5, 50, 300 }), "Desbravador", true);
-            acu("dg_improved", "dungeon", "Cartógrafo", "Termine {n} masmorras abertas com Mapa de Masmorra", "dg_improved", G(new[] { 3, 25, 100 }), "Cartógrafo");
-            acu("dg_cripta", "dungeon", "Segredos da Cripta", "Termine a Cripta Submersa {n} vez|Termine a Cripta Submersa {n} vezes", "dg_cripta", G(new[] { 1, 10, 50 }), "Guardião da Cripta");
-            acu("dg_fortaleza", "dungeon", "A Queda da Fortaleza", "Termine a Fortaleza Caída", "dg_fortaleza", G(new[] { 1 }), "Conquistador da Fortaleza", true);
-            acu("dg_minas_t4", "dungeon", "Fundo das Minas", "Termine as Minas no T4", "dg_minas_t4", G(new[] { 1 }), "Senhor das Minas");
-            acu("dg_catacumbas_t4", "dungeon", "Silêncio das Catacumbas", "Termine as Catacumbas no T4", "dg_catacumbas_t4", G(new[] { 1 }), "Vigia das Catacumbas");
-            acu("dg_bastiao_t4", "dungeon", "Brasas Apagadas", "Termine o Bastião no T4", "dg_bastiao_t4", G(new[] { 1 }), "Apaga-Brasas");
+            AddAchievement("dungeon", "dungeon", "Explorador de Masmorras", "Termine {n} masmorras", "dungeon", G(new[] { 5, 50, 300 }), "Desbravador", true);
+            AddAchievement("dg_improved", "dungeon", "Cartógrafo", "Termine {n} masmorras abertas com Mapa de Masmorra", "dg_improved", G(new[] { 3, 25, 100 }), "Cartógrafo");
+            AddAchievement("dg_cripta", "dungeon", "Segredos da Cripta", "Termine a Cripta Submersa {n} vez|Termine a Cripta Submersa {n} vezes", "dg_cripta", G(new[] { 1, 10, 50 }), "Guardião da Cripta");
+            AddAchievement("dg_fortaleza", "dungeon", "A Queda da Fortaleza", "Termine a Fortaleza Caída", "dg_fortaleza", G(new[] { 1 }), "Conquistador da Fortaleza", true);
+            AddAchievement("dg_minas_t4", "dungeon", "Fundo das Minas", "Termine as Minas no T4", "dg_minas_t4", G(new[] { 1 }), "Senhor das Minas");
+            AddAchievement("dg_catacumbas_t4", "dungeon", "Silêncio das Catacumbas", "Termine as Catacumbas no T4", "dg_catacumbas_t4", G(new[] { 1 }), "Vigia das Catacumbas");
+            AddAchievement("dg_bastiao_t4", "dungeon", "Brasas Apagadas", "Termine o Bastião no T4", "dg_bastiao_t4", G(new[] { 1 }), "Apaga-Brasas");
             // -- coleta --
-            acu("gather", "gather", "Coletor", "Colete {n} recursos", "gather", G(new[] { 500, 5000, 50000 }), "Mão Calejada", true);
-            acu("gather_wood", "gather", "Machado Afiado", "Colete {n} de madeira", "gather_wood", G(new[] { 200, 2000, 20000 }), "Lenhador");
-            acu("gather_ore", "gather", "Veio Rico", "Colete {n} de minério", "gather_ore", G(new[] { 200, 2000, 20000 }), "Minerador");
-            acu("gather_fiber", "gather", "Colheita de Fibra", "Colete {n} de fibra", "gather_fiber", G(new[] { 200, 2000, 20000 }), "Ceifador");
-            acu("gather_forage", "gather", "Cesto Cheio", "Colete {n} alimentos silvestres", "gather_forage", G(new[] { 100, 1000, 10000 }), "Forrageador");
-            acu("gather_t4", "gather", "Recursos Raros", "Colete {n} recursos T4 ou acima", "gather_t4", G(new[] { 100, 1000, 10000 }), "Garimpeiro");
-            acu("gathlv", "gather", "Ofício de Coletor", "Chegue à maestria {n} numa coleta", "@gathlv", G(new[] { 10, 45, 100 }), "Mestre Coletor");
-            acu("harvest", "gather", "Fazendeiro", "Faça {n} colheitas na fazenda", "harvest", G(new[] { 50, 500, 5000 }), "Velho da Roça");
-            acu("farm", "gather", "Senhor da Ilha", "Leve a sua ilha ao nível {n}", "@farm", G(new[] { 2, 4, 6 }), "Senhor da Ilha");
-            acu("fish", "gather", "Pescador", "Pesque {n} peixes", "fish", G(new[] { 50, 500, 5000 }), "Pescador", false, "fish");
-            acu("fish_species", "gather", "Diário de Pesca", "Pesque {n} espécies diferentes de peixe", "fish_species", G(new[] { 7, 14, 21 }), "Velho do Mar", false, "fish");
-            acu("track", "gather", "Diário de Caça", "Siga a trilha de {n} presas diferentes", "track_species", G(new[] { 3, 6, 10 }), "Rastreador", false, "track");
+            AddAchievement("gather", "gather", "Coletor", "Colete {n} recursos", "gather", G(new[] { 500, 5000, 50000 }), "Mão Calejada", true);
+            AddAchievement("gather_wood", "gather", "Machado Afiado", "Colete {n} de madeira", "gather_wood", G(new[] { 200, 2000, 20000 }), "Lenhador");
+            AddAchievement("gather_ore", "gather", "Veio Rico", "Colete {n} de minério", "gather_ore", G(new[] { 200, 2000, 20000 }), "Minerador");
+            AddAchievement("gather_fiber", "gather", "Colheita de Fibra", "Colete {n} de fibra", "gather_fiber", G(new[] { 200, 2000, 20000 }), "Ceifador");
+            AddAchievement("gather_forage", "gather", "Cesto Cheio", "Colete {n} alimentos silvestres", "gather_forage", G(new[] { 100, 1000, 10000 }), "Forrageador");
+            AddAchievement("gather_t4", "gather", "Recursos Raros", "Colete {n} recursos T4 ou acima", "gather_t4", G(new[] { 100, 1000, 10000 }), "Garimpeiro");
+            AddAchievement("gathlv", "gather", "Ofício de Coletor", "Chegue à maestria {n} numa coleta", "@gathlv", G(new[] { 10, 45, 100 }), "Mestre Coletor");
+            AddAchievement("harvest", "gather", "Fazendeiro", "Faça {n} colheitas na fazenda", "harvest", G(new[] { 50, 500, 5000 }), "Velho da Roça");
+            AddAchievement("farm", "gather", "Senhor da Ilha", "Leve a sua ilha ao nível {n}", "@farm", G(new[] { 2, 4, 6 }), "Senhor da Ilha");
+            AddAchievement("fish", "gather", "Pescador", "Pesque {n} peixes", "fish", G(new[] { 50, 500, 5000 }), "Pescador", false, "fish");
+            AddAchievement("fish_species", "gather", "Diário de Pesca", "Pesque {n} espécies diferentes de peixe", "fish_species", G(new[] { 7, 14, 21 }), "Velho do Mar", false, "fish");
+            AddAchievement("track", "gather", "Diário de Caça", "Siga a trilha de {n} presas diferentes", "track_species", G(new[] { 3, 6, 10 }), "Rastreador", false, "track");
             // -- artesanato --
-            acu("craft", "craft", "Artesão", "Fabrique {n} itens", "craft", G(new[] { 10, 100, 1000 }), "Mestre Artesão");
-            acu("refine", "craft", "Refinador", "Refine {n} materiais", "refine", G(new[] { 100, 1000, 10000 }), "Mestre Refinador");
-            acu("craft_t4", "craft", "Forja Pesada", "Fabrique {n} equipamentos T4", "craft_t4", G(new[] { 5, 50, 250 }), "Armeiro");
-            acu("craft_consum", "craft", "Caldeirão Cheio", "Prepare {n} poções ou comidas", "craft_consum", G(new[] { 20, 200, 2000 }), "Mestre-Cuca");
-            acu("craft_master", "craft", "Obra-prima", "Fabrique {n} Obra-prima|Fabrique {n} Obras-primas", "craft_master", G(new[] { 1, 5, 25 }), "Mãos de Ouro", true);
-            acu("craftlv", "craft", "Ofício Apurado", "Chegue à maestria {n} de Fabricação", "@craftlv", G(new[] { 10, 45, 100 }), "Grão-Mestre de Ofício");
+            AddAchievement("craft", "craft", "Artesão", "Fabrique {n} itens", "craft", G(new[] { 10, 100, 1000 }), "Mestre Artesão");
+            AddAchievement("refine", "craft", "Refinador", "Refine {n} materiais", "refine", G(new[] { 100, 1000, 10000 }), "Mestre Refinador");
+            AddAchievement("craft_t4", "craft", "Forja Pesada", "Fabrique {n} equipamentos T4", "craft_t4", G(new[] { 5, 50, 250 }), "Armeiro");
+            AddAchievement("craft_consum", "craft", "Caldeirão Cheio", "Prepare {n} poções ou comidas", "craft_consum", G(new[] { 20, 200, 2000 }), "Mestre-Cuca");
+            AddAchievement("craft_master", "craft", "Obra-prima", "Fabrique {n} Obra-prima|Fabrique {n} Obras-primas", "craft_master", G(new[] { 1, 5, 25 }), "Mãos de Ouro", true);
+            AddAchievement("craftlv", "craft", "Ofício Apurado", "Chegue à maestria {n} de Fabricação", "@craftlv", G(new[] { 10, 45, 100 }), "Grão-Mestre de Ofício");
             // -- JxJ --
-            acu("pvp_kill", "pvp", "Duelista", "Abata {n} jogadores inimigos", "pvp_kill", G(new[] { 10, 100, 1000 }), "Terror das Terras Disputadas", true);
-            acu("honor", "pvp", "Honra em Combate", "Ganhe {n} de Honra", "honor", G(new[] { 500, 5000, 50000 }), "Honrado em Batalha");
-            acu("war", "pvp", "Soldado da Conquista", "Participe de {n} Guerras da Conquista", "war", G(new[] { 5, 25, 100 }), "Veterano da Conquista", true);
-            acu("war_win", "pvp", "Vitória!", "Vença {n} Guerras da Conquista", "war_win", G(new[] { 3, 15, 60 }), "Campeão da Conquista");
-            acu("war_mvp", "pvp", "Destaque da Guerra", "Seja MVP de {n} Guerra|Seja MVP de {n} Guerras", "war_mvp", G(new[] { 1, 5, 20 }), "Herói da Ponte");
-            acu("arena", "pvp", "Arenista", "Jogue {n} partidas de arena", "arena", G(new[] { 10, 100, 500 }), "Arenista", false, "arena");
-            acu("arena_win", "pvp", "Gladiador", "Vença {n} partidas de arena", "arena_win", G(new[] { 5, 50, 250 }), "Gladiador", false, "arena");
+            AddAchievement("pvp_kill", "pvp", "Duelista", "Abata {n} jogadores inimigos", "pvp_kill", G(new[] { 10, 100, 1000 }), "Terror das Terras Disputadas", true);
+            AddAchievement("honor", "pvp", "Honra em Combate", "Ganhe {n} de Honra", "honor", G(new[] { 500, 5000, 50000 }), "Honrado em Batalha");
+            AddAchievement("war", "pvp", "Soldado da Conquista", "Participe de {n} Guerras da Conquista", "war", G(new[] { 5, 25, 100 }), "Veterano da Conquista", true);
+            AddAchievement("war_win", "pvp", "Vitória!", "Vença {n} Guerras da Conquista", "war_win", G(new[] { 3, 15, 60 }), "Campeão da Conquista");
+            AddAchievement("war_mvp", "pvp", "Destaque da Guerra", "Seja MVP de {n} Guerra|Seja MVP de {n} Guerras", "war_mvp", G(new[] { 1, 5, 20 }), "Herói da Ponte");
+            AddAchievement("arena", "pvp", "Arenista", "Jogue {n} partidas de arena", "arena", G(new[] { 10, 100, 500 }), "Arenista", false, "arena");
+            AddAchievement("arena_win", "pvp", "Gladiador", "Vença {n} partidas de arena", "arena_win", G(new[] { 5, 50, 250 }), "Gladiador", false, "arena");
             // -- exploração --
-            acu("zones", "explore", "Andarilho", "Visite {n} mapas", "zones", G(new[] { 3, 5, 0 }), "Andarilho", true);
-            acu("chest", "explore", "Caçador de Tesouros", "Abra {n} baús", "chest", G(new[] { 10, 100, 1000 }), "Caçador de Tesouros");
-            acu("chest_rare", "explore", "Faro Fino", "Abra {n} baús raros ou lendários", "chest_rare", G(new[] { 3, 30, 150 }), "Olho de Dragão");
-            acu("chest_legend", "explore", "Lendário!", "Abra {n} baú lendário|Abra {n} baús lendários", "chest_legend", G(new[] { 1, 10, 50 }), "Afortunado");
-            acu("event", "explore", "Sempre Presente", "Participe de {n} Guerras ou eventos de mundo", "event", G(new[] { 10, 50, 200 }), "Arauto");
+            AddAchievement("zones", "explore", "Andarilho", "Visite {n} mapas", "zones", G(new[] { 3, 5, 0 }), "Andarilho", true);
+            AddAchievement("chest", "explore", "Caçador de Tesouros", "Abra {n} baús", "chest", G(new[] { 10, 100, 1000 }), "Caçador de Tesouros");
+            AddAchievement("chest_rare", "explore", "Faro Fino", "Abra {n} baús raros ou lendários", "chest_rare", G(new[] { 3, 30, 150 }), "Olho de Dragão");
+            AddAchievement("chest_legend", "explore", "Lendário!", "Abra {n} baú lendário|Abra {n} baús lendários", "chest_legend", G(new[] { 1, 10, 50 }), "Afortunado");
+            AddAchievement("event", "explore", "Sempre Presente", "Participe de {n} Guerras ou eventos de mundo", "event", G(new[] { 10, 50, 200 }), "Arauto");
             // -- social e economia --
-            acu("daily", "social", "Rotina", "Conclua {n} desafios diários", "daily", G(new[] { 10, 100, 500 }), "Incansável");
-            acu("weekly", "social", "Semana Cheia", "Conclua {n} desafios semanais", "weekly", G(new[] { 5, 50, 200 }), "Persistente");
-            acu("daily_set", "social", "Dia Completo", "Abra {n} Baú Diário|Abra {n} Baús Diários", "daily_set", G(new[] { 3, 30, 150 }), "Pontual");
-            acu("weekly_set", "social", "Semana Completa", "Abra {n} Baú Semanal|Abra {n} Baús Semanais", "weekly_set", G(new[] { 1, 10, 40 }), "Dedicado");
-            acu("guild_lead", "social", "Fundador", "Lidere uma guilda", "@guild", G(new[] { 1 }), "Fundador");
-            acu("guild_member", "social", "Companheirismo", "Faça parte de uma guilda", "@guild_member", G(new[] { 1 }), "Leal");
-            acu("pass", "social", "Passe em Dia", "Chegue ao nível {n} do Passe de Batalha", "@pass", G(new[] { 5, 10, 20 }), "Lenda do Passe");
-            acu("skins", "social", "Elegância", "Tenha {n} roupa no Guarda-Roupa|Tenha {n} roupas no Guarda-Roupa", "@skins", G(new[] { 1, 5, 15 }), "Elegante");
-            acu("market_silver", "economy", "Mercador", "Venda {n} de prata no Mercado", "market_silver", G(new[] { 10000, 100000, 1000000 }), "Mercador", true);
-            acu("market", "economy", "Bom de Negócio", "Faça {n} vendas no Mercado para outros jogadores", "market", G(new[] { 5, 50, 500 }), "Negociante");
-            acu("silver", "economy", "Pé-de-Meia", "Junte {n} de prata", "@silver", G(new[] { 10000, 100000, 1000000 }), "Magnata");
-            acu("bank", "economy", "Cofre Cheio", "Tenha {n} abas no banco", "@bank", G(new[] { 3, 4, 6 }), "Banqueiro");
+            AddAchievement("daily", "social", "Rotina", "Conclua {n} desafios diários", "daily", G(new[] { 10, 100, 500 }), "Incansável");
+            AddAchievement("weekly", "social", "Semana Cheia", "Conclua {n} desafios semanais", "weekly", G(new[] { 5, 50, 200 }), "Persistente");
+            AddAchievement("daily_set", "social", "Dia Completo", "Abra {n} Baú Diário|Abra {n} Baús Diários", "daily_set", G(new[] { 3, 30, 150 }), "Pontual");
+            AddAchievement("weekly_set", "social", "Semana Completa", "Abra {n} Baú Semanal|Abra {n} Baús Semanais", "weekly_set", G(new[] { 1, 10, 40 }), "Dedicado");
+            AddAchievement("guild_lead", "social", "Fundador", "Lidere uma guilda", "@guild", G(new[] { 1 }), "Fundador");
+            AddAchievement("guild_member", "social", "Companheirismo", "Faça parte de uma guilda", "@guild_member", G(new[] { 1 }), "Leal");
+            AddAchievement("pass", "social", "Passe em Dia", "Chegue ao nível {n} do Passe de Batalha", "@pass", G(new[] { 5, 10, 20 }), "Lenda do Passe");
+            AddAchievement("skins", "social", "Elegância", "Tenha {n} roupa no Guarda-Roupa|Tenha {n} roupas no Guarda-Roupa", "@skins", G(new[] { 1, 5, 15 }), "Elegante");
+            AddAchievement("market_silver", "economy", "Mercador", "Venda {n} de prata no Mercado", "market_silver", G(new[] { 10000, 100000, 1000000 }), "Mercador", true);
+            AddAchievement("market", "economy", "Bom de Negócio", "Faça {n} vendas no Mercado para outros jogadores", "market", G(new[] { 5, 50, 500 }), "Negociante");
+            AddAchievement("silver", "economy", "Pé-de-Meia", "Junte {n} de prata", "@silver", G(new[] { 10000, 100000, 1000000 }), "Magnata");
+            AddAchievement("bank", "economy", "Cofre Cheio", "Tenha {n} abas no banco", "@bank", G(new[] { 3, 4, 6 }), "Banqueiro");
 
             // ===== marcos de total de pontos (4) =====
             AchMarks.Add(new AchMark { Points = 100, Silver = 1000, Title = "mark100", Name = "Aventureiro" });
@@ -131,25 +131,25 @@ namespace Tides
 
             // ===== agenda: reset de rotina + calendário de eventos =====
             string rh = Rules.RoutineResetHour.ToString("00") + ":00";
-            acw("reset_day", "Virada do dia", "Desafios diários novos; o que não foi retirado vai para a caixa de prêmios.", rh, 0, 0, 0);
-            acw("reset_week", "Virada da semana", "Desafios semanais novos.", rh, 1, 0, 0);
-            acw("war", "Guerra da Conquista", "Estreito da Discórdia: a escaramuça abre 10 min antes do titã. Fale com o Mestre de Guerra.",
+            AddAgenda("reset_day", "Virada do dia", "Desafios diários novos; o que não foi retirado vai para a caixa de prêmios.", rh, 0, 0, 0);
+            AddAgenda("reset_week", "Virada da semana", "Desafios semanais novos.", rh, 1, 0, 0);
+            AddAgenda("war", "Guerra da Conquista", "Estreito da Discórdia: a escaramuça abre 10 min antes do titã. Fale com o Mestre de Guerra.",
                 string.Join(',', WarTimes), 0, 20, 0, "", false, 10);
-            acw("abyss_chest", "Baú dos postos e do castelo", "Abismo: o baú abre para o lado que segura o círculo na hora.",
+            AddAgenda("abyss_chest", "Baú dos postos e do castelo", "Abismo: o baú abre para o lado que segura o círculo na hora.",
                 "10:00,12:00,14:00,16:00,18:00,20:00,22:00", 0, 0, 60, "abismo", true);
-            acw("abyss_legend", "Baú Lendário do Castelo", "Abismo: Castelo de Morgath.", "22:00", 96, 0, 60, "abismo", true);
-            acw("caravan_p", "Caravana da Maré Negra", "Ermo das Cinzas.", "11:30", 0, 20, 10, "eventos", true);
-            acw("world_boss", "Chefe de Mundo", "Rodízio de mapas.", "16:00,22:30", 0, 20, 10, "eventos", true);
-            acw("caravan_e", "Caravana de Sylvaris", "Charco Disputado.", "17:00", 0, 20, 10, "eventos", true);
-            acw("invasion", "Invasão de Morgath", "Defesa da capital.", "18:00", 0, 20, 10, "eventos", true);
-            acw("treasure", "Tesouro Disputado", "Mapas vermelhos.", "11:00,15:00,17:00,19:00,23:00", 0, 0, 10, "tesouro", true);
-            acw("terr_t4", "Janela de território T4", "Ermo e Charco.", "19:00", 18, 25, 10, "territorio", true);
-            acw("terr_t5", "Janela de território T5", "Ruínas e Carcomida.", "19:00", 36, 25, 10, "territorio", true);
-            acw("terr_t6", "Janela de território T6", "Geleira, Ossos e Pútrido.", "19:00", 72, 25, 10, "territorio", true);
-            acw("arena_rank", "Arena ranqueada aberta", "Fila da arena ranqueada.", "21:30", 0, 90, 0, "arena", true);
+            AddAgenda("abyss_legend", "Baú Lendário do Castelo", "Abismo: Castelo de Morgath.", "22:00", 96, 0, 60, "abismo", true);
+            AddAgenda("caravan_p", "Caravana da Maré Negra", "Ermo das Cinzas.", "11:30", 0, 20, 10, "eventos", true);
+            AddAgenda("world_boss", "Chefe de Mundo", "Rodízio de mapas.", "16:00,22:30", 0, 20, 10, "eventos", true);
+            AddAgenda("caravan_e", "Caravana de Sylvaris", "Charco Disputado.", "17:00", 0, 20, 10, "eventos", true);
+            AddAgenda("invasion", "Invasão de Morgath", "Defesa da capital.", "18:00", 0, 20, 10, "eventos", true);
+            AddAgenda("treasure", "Tesouro Disputado", "Mapas vermelhos.", "11:00,15:00,17:00,19:00,23:00", 0, 0, 10, "tesouro", true);
+            AddAgenda("terr_t4", "Janela de território T4", "Ermo e Charco.", "19:00", 18, 25, 10, "territorio", true);
+            AddAgenda("terr_t5", "Janela de território T5", "Ruínas e Carcomida.", "19:00", 36, 25, 10, "territorio", true);
+            AddAgenda("terr_t6", "Janela de território T6", "Geleira, Ossos e Pútrido.", "19:00", 72, 25, 10, "territorio", true);
+            AddAgenda("arena_rank", "Arena ranqueada aberta", "Fila da arena ranqueada.", "21:30", 0, 90, 0, "arena", true);
             // 21:45 na quarta-feira e 16:45 no fim de semana.
-            acw("league_wed", "Liga de Cristal", "Inscrição abre 30 min antes.", "21:45", 4, 40, 30, "liga", true);
-            acw("league_weekend", "Liga de Cristal", "Inscrição abre 30 min antes.", "16:45", 96, 40, 30, "liga", true);
+            AddAgenda("league_wed", "Liga de Cristal", "Inscrição abre 30 min antes.", "21:45", 4, 40, 30, "liga", true);
+            AddAgenda("league_weekend", "Liga de Cristal", "Inscrição abre 30 min antes.", "16:45", 96, 40, 30, "liga", true);
         }
 
         /// <summary>Artefato por nome, ou null.</summary>
