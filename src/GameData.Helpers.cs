@@ -74,20 +74,20 @@ namespace Tides
             };
         }
 
-        sealed class sq
+        sealed class CampMobMaker
         {
-            public string pre; public int tier; public bool gob; public string mat;
+            public string prefix; public int tier; public bool goblin; public string mat;
 
             /// <summary>
-            /// The id is pre_role_tTier, e.g. pre "camp", role "leader", tier 3 gives
+            /// The id is prefix_role_tTier, e.g. prefix "camp", role "leader", tier 3 gives
             /// "camp_leader_t3". Silver is scaled by 1.25 and truncated (10 gives 12). Goblins drop
             /// cloth one tier lower, but never below t1. Orcs drop ore of the same tier.
             /// </summary>
-            public MobDef evr(string role, string name, string model, System.Action<MobDef> set)
+            public MobDef MakeMob(string role, string name, string model, System.Action<MobDef> set)
             {
-                var d = M(pre + "_" + role + "_t" + tier, name, model, tier, 0, x => { x.Role = role; x.Fallback = gob ? "goblin" : "orc"; x.Aggro = 16f; set?.Invoke(x); });
+                var d = M(prefix + "_" + role + "_t" + tier, name, model, tier, 0, x => { x.Role = role; x.Fallback = goblin ? "goblin" : "orc"; x.Aggro = 16f; set?.Invoke(x); });
                 d.SilverMin = (int)(d.SilverMin * 1.25f); d.SilverMax = (int)(d.SilverMax * 1.25f);
-                if (role == "beast") Beast(d); else L(L(d, mat + tier, .5f, 1, 2), gob ? "cloth_t" + System.Math.Max(1, tier - 1) : "ore_t" + tier, .25f, 1, 1);
+                if (role == "beast") Beast(d); else L(L(d, mat + tier, .5f, 1, 2), goblin ? "cloth_t" + System.Math.Max(1, tier - 1) : "ore_t" + tier, .25f, 1, 1);
                 // Leaders always drop essence and have a 25% map. Other non-beasts have an 8%
                 // essence chance. Beasts get neither here.
                 if (role == "leader") L(L(d, "essence_t" + tier, 1f, 1, 2), "dmap_t" + tier, .25f, 1, 1);
@@ -99,7 +99,7 @@ namespace Tides
             /// Leader boost: Hp and Xp x3, silver x4, damage x1.5 truncated. The pull skill is
             /// given only from tier 4.
             /// </summary>
-            public void evt(MobDef x) { x.Leader = true; x.Hp *= 3; x.Dmg = (int)(x.Dmg * 1.5f); x.Scale = 1.3f; x.ShoutCd = tier >= 4 ? 12 : 14; x.ChargeCd = tier >= 4 ? PassChest : 12; if (tier >= 4) x.PullCd = 14f; x.Xp *= 3; x.SilverMin *= 4; x.SilverMax *= 4; }
+            public void BoostLeader(MobDef x) { x.Leader = true; x.Hp *= 3; x.Dmg = (int)(x.Dmg * 1.5f); x.Scale = 1.3f; x.ShoutCd = tier >= 4 ? 12 : 14; x.ChargeCd = tier >= 4 ? PassChest : 12; if (tier >= 4) x.PullCd = 14f; x.Xp *= 3; x.SilverMin *= 4; x.SilverMax *= 4; }
         }
 
         /// <summary>
@@ -170,110 +170,110 @@ namespace Tides
             SkinList.Add(s);
         }
 
-        sealed class tm { public float k; public int mt;
+        sealed class CorrMobMaker { public float mul; public int mobTier;
 
-            public void ewi(MobDef x)
+            public void ApplyCorr(MobDef x)
             {
-                // Scales by k with truncation, e.g. k 1.5 turns Hp 1000 into 1500. Role is always
+                // Scales by mul with truncation, e.g. mul 1.5 turns Hp 1000 into 1500. Role is always
                 // forced to "corr".
-                x.Hp = (int)(x.Hp * k); x.Dmg = (int)(x.Dmg * k); x.SilverMin = (int)(x.SilverMin * k); x.SilverMax = (int)(x.SilverMax * k); x.Role = "corr";
+                x.Hp = (int)(x.Hp * mul); x.Dmg = (int)(x.Dmg * mul); x.SilverMin = (int)(x.SilverMin * mul); x.SilverMax = (int)(x.SilverMax * mul); x.Role = "corr";
             }
 
-            public void ewj(MobDef x) { x.Speed = 4.6f; x.LeapCd = 13f; ewi(x); }
+            public void SetupMelee(MobDef x) { x.Speed = 4.6f; x.LeapCd = 13f; ApplyCorr(x); }
 
             /// <summary>
-            /// The 0.85 cut comes before ewi, so k applies on top: Hp 1000, k 2 gives 850, then
+            /// The 0.85 cut comes before ApplyCorr, so mul applies on top: Hp 1000, mul 2 gives 850, then
             /// 1700.
             /// </summary>
-            public void ewk(MobDef x) { x.Ranged = true; x.Range = 16f; x.Hp = (int)(x.Hp * 0.85f); x.RecoilCd = 6f; ewi(x); }
+            public void SetupRanged(MobDef x) { x.Ranged = true; x.Range = 16f; x.Hp = (int)(x.Hp * 0.85f); x.RecoilCd = 6f; ApplyCorr(x); }
 
-            public void ewl(string id, string name, string model, string fallback, float scale, System.Action<MobDef> more)
+            public void AddBoss(string id, string name, string model, string fallback, float scale, System.Action<MobDef> more)
             {
-                L(L(M(id, name, model, mt, 2, x =>
+                L(L(M(id, name, model, mobTier, 2, x =>
                 {
-                    // Base stats come from Rules, then more, then ewi, so k is applied last and
+                    // Base stats come from Rules, then more, then ApplyCorr, so mul is applied last and
                     // also scales anything more sets.
-                    x.Hp = (int)(Rules.MobHp(mt, 2, true) * 0.6f); x.Dmg = (int)(Rules.MobDmg(mt, 2, true) * 0.9f);
+                    x.Hp = (int)(Rules.MobHp(mobTier, 2, true) * 0.6f); x.Dmg = (int)(Rules.MobDmg(mobTier, 2, true) * 0.9f);
                     x.Scale = scale; x.Fallback = fallback; x.ChestTier = 0;
                     x.Aggro = 22f; x.Range = 3.6f; x.LeapCd = 10f; x.SlamCd = 12f; x.BarrageCd = 11f; x.PullCd = 14f;
-                    more?.Invoke(x); ewi(x);
-                }), "essence_t" + mt, 1f, 1, 3), "gear", Rules.GearChance[2], 1, 1);
+                    more?.Invoke(x); ApplyCorr(x);
+                }), "essence_t" + mobTier, 1f, 1, 3), "gear", Rules.GearChance[2], 1, 1);
             }
 
             /// <summary>
-            /// This does not call ewi. Only Hp uses k, and the shard gives no Xp or silver.
+            /// This does not call ApplyCorr. Only Hp uses mul, and the shard gives no Xp or silver.
             /// </summary>
-            public void ewm(MobDef x)
-            { x.Role = "prop"; x.Passive = true; x.Speed = 0f; x.Aggro = 0f; x.Hp = (int)(Rules.CorrShardHp * k); x.Xp = 0; x.SilverMin = x.SilverMax = 0; x.Scale = 1.2f; }
+            public void SetupShard(MobDef x)
+            { x.Role = "prop"; x.Passive = true; x.Speed = 0f; x.Aggro = 0f; x.Hp = (int)(Rules.CorrShardHp * mul); x.Xp = 0; x.SilverMin = x.SilverMax = 0; x.Scale = 1.2f; }
         }
 
-        sealed class ts { public DungeonTpl tp; public int t; public float k; public ZoneDef z;
+        sealed class GroupZoneMaker { public DungeonTpl tpl; public int tier; public float mul; public ZoneDef zone;
 
             /// <summary>
-            /// Role codes: 0 a, 1 b, 2 e, 3 boss, anything else m. E.g. tp.Id "crypt", role 3, t 2
+            /// Role codes: 0 a, 1 b, 2 e, 3 boss, anything else m. E.g. tpl.Id "crypt", role 3, tier 2
             /// gives "dg_grp_crypt_boss_t2".
             /// </summary>
-            public string ewp(int role) { return "dg_grp_" + tp.Id + "_" + (role == 0 ? "a" : role == 1 ? "b" : role == 2 ? "e" : role == 3 ? "boss" : "m") + "_t" + t; }
+            public string MobId(int role) { return "dg_grp_" + tpl.Id + "_" + (role == 0 ? "a" : role == 1 ? "b" : role == 2 ? "e" : role == 3 ? "boss" : "m") + "_t" + tier; }
 
-            public void ewq(string mob, float x, float zz, float r, int n) { Camp(z, mob, x, zz, r, n, 99999f); }
+            public void PlaceCamp(string mob, float x, float zz, float r, int n) { Camp(zone, mob, x, zz, r, n, 99999f); }
         }
 
-        sealed class tu { public int rr; public ts ewr;
+        sealed class GroupMobScaler { public int role; public GroupZoneMaker group;
 
-            public void ews(MobDef x)
+            public void ScaleMob(MobDef x)
             {
-                // rr 3 is the boss, rr 4 the veteran at 2.2x group Hp, and the rest use
-                // GroupHpMul. Xp follows the Hp multiplier without k, capped at 2.5x.
-                float h = rr == 3 ? Rules.GroupBossHp : rr == 4 ? Rules.GroupHpMul * 2.2f : Rules.GroupHpMul;
-                x.Hp = (int)(x.Hp * h * ewr.k); x.Dmg = (int)(x.Dmg * Rules.GroupDmgMul * ewr.k);
-                x.SilverMin = (int)(x.SilverMin * ewr.k); x.SilverMax = (int)(x.SilverMax * ewr.k);
+                // role 3 is the boss, role 4 the veteran at 2.2x group Hp, and the rest use
+                // GroupHpMul. Xp follows the Hp multiplier without mul, capped at 2.5x.
+                float h = role == 3 ? Rules.GroupBossHp : role == 4 ? Rules.GroupHpMul * 2.2f : Rules.GroupHpMul;
+                x.Hp = (int)(x.Hp * h * group.mul); x.Dmg = (int)(x.Dmg * Rules.GroupDmgMul * group.mul);
+                x.SilverMin = (int)(x.SilverMin * group.mul); x.SilverMax = (int)(x.SilverMax * group.mul);
                 x.Xp = (int)(x.Xp * System.Math.Min(h, 2.5f));
                 // The veteran takes its name from MobNames[2], so the template needs at least
                 // three names.
-                if (rr == 4) { x.Name = ewr.tp.MobNames[2] + " Veterano"; x.Scale *= 1.2f; x.ShoutCd = 15; x.PullCd = 13f; }
+                if (role == 4) { x.Name = group.tpl.MobNames[2] + " Veterano"; x.Scale *= 1.2f; x.ShoutCd = 15; x.PullCd = 13f; }
             }
         }
 
-        sealed class tv { public float k; public string[] bf; public int mt; public ZoneDef z;
+        sealed class AncientMobMaker { public float mul; public string[] bossFallbacks; public int mobTier; public ZoneDef zone;
 
-            public void ewt(MobDef x, bool boss)
+            public void ApplyAncient(MobDef x, bool boss)
             {
-                // k multiplies both Hp and damage. Silver gets k times 2. Role is forced to
+                // mul multiplies both Hp and damage. Silver gets mul times 2. Role is forced to
                 // "ancient" last.
-                float a = (boss ? Rules.AncientBossHp : Rules.AncientHpMul) * k;
-                x.Hp = (int)(x.Hp * a); x.Dmg = (int)(x.Dmg * Rules.AncientDmgMul * k);
-                x.SilverMin = (int)(x.SilverMin * k * 2); x.SilverMax = (int)(x.SilverMax * k * 2);
+                float a = (boss ? Rules.AncientBossHp : Rules.AncientHpMul) * mul;
+                x.Hp = (int)(x.Hp * a); x.Dmg = (int)(x.Dmg * Rules.AncientDmgMul * mul);
+                x.SilverMin = (int)(x.SilverMin * mul * 2); x.SilverMax = (int)(x.SilverMax * mul * 2);
                 x.Xp *= 3; x.Role = "ancient";
             }
 
-            public void ewu(MobDef x) { x.Speed = 4.2f; x.LeapCd = 12f; ewt(x, false); }
+            public void SetupMelee(MobDef x) { x.Speed = 4.2f; x.LeapCd = 12f; ApplyAncient(x, false); }
 
-            public void ewv(MobDef x) { x.Ranged = true; x.Range = 17f; x.Hp = (int)(x.Hp * 0.85f); x.RecoilCd = 6f; ewt(x, false); }
+            public void SetupRanged(MobDef x) { x.Ranged = true; x.Range = 17f; x.Hp = (int)(x.Hp * 0.85f); x.RecoilCd = 6f; ApplyAncient(x, false); }
 
-            public void eww(MobDef x) { x.Scale = 1.4f; x.LeapCd = 9f; x.BarrageCd = 10f; x.PullCd = 12f; x.ShoutCd = 15f; ewt(x, false); }
+            public void SetupElite(MobDef x) { x.Scale = 1.4f; x.LeapCd = 9f; x.BarrageCd = 10f; x.PullCd = 12f; x.ShoutCd = 15f; ApplyAncient(x, false); }
 
-            public void ewx(string mob, float x, float zz, float r, int n) { Camp(z, mob, x, zz, r, n, 99999f); }
+            public void PlaceCamp(string mob, float x, float zz, float r, int n) { Camp(zone, mob, x, zz, r, n, 99999f); }
         }
 
-        sealed class tw { public int ii; public tv ewy;
+        sealed class AncientBossMaker { public int bossIndex; public AncientMobMaker ancient;
 
-            public void ewz(MobDef x)
+            public void SetupBoss(MobDef x)
             {
-                // ii must be a valid index into bf. The boss scaling in ewt runs after these
+                // bossIndex must be a valid index into bossFallbacks. The boss scaling in ApplyAncient runs after these
                 // settings.
-                x.Fallback = ewy.bf[ii]; x.Scale = 2.2f; x.Aggro = 26f; x.Range = 4f;
-                x.ChestTier = ewy.mt; x.LeapCd = 9f; x.BarrageCd = 7f; x.SlamCd = 10f; x.PullCd = 14f; x.ShoutCd = 18f;
-                ewy.ewt(x, true);
+                x.Fallback = ancient.bossFallbacks[bossIndex]; x.Scale = 2.2f; x.Aggro = 26f; x.Range = 4f;
+                x.ChestTier = ancient.mobTier; x.LeapCd = 9f; x.BarrageCd = 7f; x.SlamCd = 10f; x.PullCd = 14f; x.ShoutCd = 18f;
+                ancient.ApplyAncient(x, true);
             }
         }
 
-        sealed class uh { public ExpDef ex; public ZoneDef z;
+        sealed class ExpZoneMaker { public ExpDef exp; public ZoneDef zone;
 
             /// <summary>
             /// Templates are matched by id only.
             /// </summary>
-            public bool exl(DungeonTpl x) { return x.Id == ex.Tpl; }
-            public void exm(string mob, float x, float zz, float r, int n) { Camp(z, mob, x, zz, r, n, 99999f); }
+            public bool IsTemplate(DungeonTpl x) { return x.Id == exp.Tpl; }
+            public void PlaceCamp(string mob, float x, float zz, float r, int n) { Camp(zone, mob, x, zz, r, n, 99999f); }
         }
     }
 }
