@@ -100,30 +100,30 @@ namespace Tides
             // Goblin camp mobs go through Beast and orc ones through Monster. Each also gets one
             // drop of its tier's material, such as "fiber_t2" or "hide_t4". The id pattern is the
             // one Site builds.
-            void evr(string role, string nm, string model, Action<MobDef> edit) => L(gob ? Beast(M($"{pre}_{role}_t{tier}", $"{nm} T{tier}", model, tier, 0, edit)) : Monster(M($"{pre}_{role}_t{tier}", $"{nm} T{tier}", model, tier, 0, edit)), mat + tier, RollStart, 1, 2);
+            void MakeMob(string role, string nm, string model, Action<MobDef> edit) => L(gob ? Beast(M($"{pre}_{role}_t{tier}", $"{nm} T{tier}", model, tier, 0, edit)) : Monster(M($"{pre}_{role}_t{tier}", $"{nm} T{tier}", model, tier, 0, edit)), mat + tier, RollStart, 1, 2);
             if (gob)
             {
-                evr("raider", "Goblin Saqueador", "goblin_raider", null);
-                evr("scout", "Goblin Batedor", "goblin_scout", x => { x.Speed = 5.4f; x.Hp = (int)(x.Hp * .8f); x.SprintCd = 6f; });
-                evr("archer", "Goblin Arqueiro", "goblin_archer", x => { x.Ranged = true; x.Range = 18f; x.Hp = (int)(x.Hp * .8f); x.AtkInterval = 2.2f; });
-                evr("shaman", "Goblin Xamã", "goblin_shaman", x => { x.Ranged = true; x.Range = 14f; x.Hp = (int)(x.Hp * .85f); x.HealCd = 8f; x.NetCd = 11f; });
+                MakeMob("raider", "Goblin Saqueador", "goblin_raider", null);
+                MakeMob("scout", "Goblin Batedor", "goblin_scout", x => { x.Speed = 5.4f; x.Hp = (int)(x.Hp * .8f); x.SprintCd = 6f; });
+                MakeMob("archer", "Goblin Arqueiro", "goblin_archer", x => { x.Ranged = true; x.Range = 18f; x.Hp = (int)(x.Hp * .8f); x.AtkInterval = 2.2f; });
+                MakeMob("shaman", "Goblin Xamã", "goblin_shaman", x => { x.Ranged = true; x.Range = 14f; x.Hp = (int)(x.Hp * .85f); x.HealCd = 8f; x.NetCd = 11f; });
                 // The edit scales the values already on the mob when it runs: three times the HP
                 // and XP, 1.5× damage (truncated), four times the silver.
-                evr("leader", "Chefe Goblin", "goblin_chief", x => { x.Leader = true; x.Hp *= 3; x.Dmg = (int)(x.Dmg * 1.5f); x.Scale = 1.3f; x.SootCd = 10f; x.SlamCd = 12f; x.Xp *= 3; x.SilverMin *= 4; x.SilverMax *= 4; });
+                MakeMob("leader", "Chefe Goblin", "goblin_chief", x => { x.Leader = true; x.Hp *= 3; x.Dmg = (int)(x.Dmg * 1.5f); x.Scale = 1.3f; x.SootCd = 10f; x.SlamCd = 12f; x.Xp *= 3; x.SilverMin *= 4; x.SilverMax *= 4; });
                 // Goblins stop here and never get the orc roles below.
                 return;
             }
-            evr("grunt", "Orc Guerreiro", "orc_grunt", x => x.Hp = (int)(x.Hp * 1.25f));
-            evr("gladiator", "Orc Gladiador", "orc_gladiator", x => { x.Hp = (int)(x.Hp * 1.3f); x.Dmg = (int)(x.Dmg * 1.15f); });
-            evr("assassin", "Orc Assassino", "orc_assassin", x => { x.Speed = 5.6f; x.BlinkCd = 12f; x.Hp = (int)(x.Hp * .9f); });
-            evr("scout", "Orc Batedor", "orc_scout", x => { x.Speed = 5.4f; x.Hp = (int)(x.Hp * .8f); x.SprintCd = 6f; });
-            evr("archer", "Orc Arqueiro", "orc_archer", x => { x.Ranged = true; x.Range = 18f; x.Hp = (int)(x.Hp * .8f); x.AtkInterval = 2.2f; });
-            evr("shaman", "Orc Xamã", tier >= 4 ? "orc_mystic" : "orc_shaman", x => { x.Ranged = true; x.Range = 14f; x.Hp = (int)(x.Hp * .85f); x.HealCd = 8f; x.NetCd = 11f; }); // T4 usa o modelo do orc mystic
-            evr("banner", "Orc Porta-Estandarte", "orc_banner", x => { x.Hp = (int)(x.Hp * 1.2f); x.Dmg = (int)(x.Dmg * .6f); x.RecoilCd = 4f; });
-            evr("beastmaster", "Orc Domador", "orc_beastmaster", x => { x.Hp = (int)(x.Hp * 1.3f); });
+            MakeMob("grunt", "Orc Guerreiro", "orc_grunt", x => x.Hp = (int)(x.Hp * 1.25f));
+            MakeMob("gladiator", "Orc Gladiador", "orc_gladiator", x => { x.Hp = (int)(x.Hp * 1.3f); x.Dmg = (int)(x.Dmg * 1.15f); });
+            MakeMob("assassin", "Orc Assassino", "orc_assassin", x => { x.Speed = 5.6f; x.BlinkCd = 12f; x.Hp = (int)(x.Hp * .9f); });
+            MakeMob("scout", "Orc Batedor", "orc_scout", x => { x.Speed = 5.4f; x.Hp = (int)(x.Hp * .8f); x.SprintCd = 6f; });
+            MakeMob("archer", "Orc Arqueiro", "orc_archer", x => { x.Ranged = true; x.Range = 18f; x.Hp = (int)(x.Hp * .8f); x.AtkInterval = 2.2f; });
+            MakeMob("shaman", "Orc Xamã", tier >= 4 ? "orc_mystic" : "orc_shaman", x => { x.Ranged = true; x.Range = 14f; x.Hp = (int)(x.Hp * .85f); x.HealCd = 8f; x.NetCd = 11f; }); // T4 usa o modelo do orc mystic
+            MakeMob("banner", "Orc Porta-Estandarte", "orc_banner", x => { x.Hp = (int)(x.Hp * 1.2f); x.Dmg = (int)(x.Dmg * .6f); x.RecoilCd = 4f; });
+            MakeMob("beastmaster", "Orc Domador", "orc_beastmaster", x => { x.Hp = (int)(x.Hp * 1.3f); });
             // o reforço invocado: um lobo de guerra rápido e frágil
-            evr("beast", "Lobo de Guerra", "wolf", x => { x.Speed = 6f; x.Hp = (int)(x.Hp * .6f); x.AggroFar = true; x.SprintCd = 6f; x.Fallback = "wolf"; });
-            evr("leader", tier >= 4 ? "Rei Orc" : "Herói Orc", tier >= 4 ? "orc_king" : "orc_hero", x => { x.Leader = true; x.Hp *= 3; x.Dmg = (int)(x.Dmg * 1.5f); x.Scale = 1.3f; x.SootCd = 10f; x.SlamCd = 12f; x.Xp *= 3; x.SilverMin *= 4; x.SilverMax *= 4; });
+            MakeMob("beast", "Lobo de Guerra", "wolf", x => { x.Speed = 6f; x.Hp = (int)(x.Hp * .6f); x.AggroFar = true; x.SprintCd = 6f; x.Fallback = "wolf"; });
+            MakeMob("leader", tier >= 4 ? "Rei Orc" : "Herói Orc", tier >= 4 ? "orc_king" : "orc_hero", x => { x.Leader = true; x.Hp *= 3; x.Dmg = (int)(x.Dmg * 1.5f); x.Scale = 1.3f; x.SootCd = 10f; x.SlamCd = 12f; x.Xp *= 3; x.SilverMin *= 4; x.SilverMax *= 4; });
         }
 
         static void ApplyWeaponRoles()

@@ -153,7 +153,7 @@ namespace Tides
             // built.
             var A = ExpMob(ex.Theme,"a",t); var B = ExpMob(ex.Theme,"b",t); var E = ExpMob(ex.Theme,"e",t);
             var boss = "exp_" + ex.Id + "_boss";
-            void exm(string mob, float cx, float cz, float r, int n) => Camp(z, mob, cx, cz, r, n);
+            void PlaceCamp(string mob, float cx, float cz, float r, int n) => Camp(z, mob, cx, cz, r, n);
             // The entry room spans -14 to -12 cells, which is Z -112 to -96 before scaling.
             var cell = 8f; // Profundidade em células de 8m; no fim tudo é ampliado em 25%.
             Rm(z,   -8f,-14f*cell,   8f, -12f*cell, "entry");
@@ -173,18 +173,18 @@ namespace Tides
             z.SpawnX = 0; z.SpawnZ = -13f*cell;
             // The exit sits at -110, also in the entry room, and becomes -137.5 after scaling.
             Portal(z,"p_exit","@home","Sair da expedição",0,-13.75f*cell,0);
-            exm(A, 0, -9.5f*cell,8f,5);
-            exm(A, 0, -5.75f*cell,8f,4); exm(B,0,-4.75f*cell,6f,2);
-            exm(A, 0, -1.75f*cell,10f,5);
+            PlaceCamp(A, 0, -9.5f*cell,8f,5);
+            PlaceCamp(A, 0, -5.75f*cell,8f,4); PlaceCamp(B,0,-4.75f*cell,6f,2);
+            PlaceCamp(A, 0, -1.75f*cell,10f,5);
             // Z -8 lies inside the room that ends at Z 0, just before the next hall.
-            exm(E, 0, -1.0f*cell,4f,1);
-            exm(A, 0,  2.25f*cell,8f,4); exm(B,6, 3.25f*cell,6f,2);
-            exm(A, 0,  6.25f*cell,8f,4); exm(B,-6, 7.0f*cell,6f,2);
-            exm(E, 0, 7.0f*cell,4f,1); // Guarda de elite anterior ao chefe.
+            PlaceCamp(E, 0, -1.0f*cell,4f,1);
+            PlaceCamp(A, 0,  2.25f*cell,8f,4); PlaceCamp(B,6, 3.25f*cell,6f,2);
+            PlaceCamp(A, 0,  6.25f*cell,8f,4); PlaceCamp(B,-6, 7.0f*cell,6f,2);
+            PlaceCamp(E, 0, 7.0f*cell,4f,1); // Guarda de elite anterior ao chefe.
             // Z 92 falls within the boss room (72 to 104 before scaling).
-            exm(boss, 0, 11.5f*cell, 5f, 1); // Um chefe único na sala final.
+            PlaceCamp(boss, 0, 11.5f*cell, 5f, 1); // Um chefe único na sala final.
             // Z 82 also lies in the boss room, so these regular mobs share the room with the boss.
-            exm(A, 0, 10.25f*cell,8f,3);
+            PlaceCamp(A, 0, 10.25f*cell,8f,3);
             // The 1.25 scale runs only after every room, camp, portal and the spawn are placed, so
             // anything added below this point stays unscaled. For example, the boss room's 72 to
             // 104 on Z becomes 90 to 130.
