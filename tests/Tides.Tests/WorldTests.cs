@@ -410,6 +410,7 @@ namespace Tides.Tests
             w.C.Do("key Escape");
             Say("/hp 500");
             Say("/spawn wolf");
+            for (int i = 0; i < 50 && w.Sent("chat").Count < 2; i++) w.C.Do("wait 0.1");
             Assert.Equal(new[] { (0, "/hp 500"), (0, "/spawn wolf") }, w.Sent("chat").Select(c => (c.A, c.S)));
             w.Push(new Ev { K = "msg", S = "Vida ajustada para 500." });
             Assert.Contains("Vida ajustada para 500.", w.C.Do("screen"));
