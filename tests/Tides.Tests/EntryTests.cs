@@ -24,9 +24,7 @@ namespace Tides.Tests
         /// <summary>Clicks the field under the label and erases n characters from its end.</summary>
         public static void Erase(Client c, string screen, string label, int n)
         {
-            var r = Flows.Box(Line(screen, "Label \"" + label + "\""));
-            c.Do(FormattableString.Invariant($"mouse {r[0] + r[2] / 2} {r[1] + r[3] + 20}"));
-            c.Do("key Mouse0");
+            Flows.Field(c, screen, label);
             for (int i = 0; i < n; i++) c.Do("key Backspace");
         }
 
@@ -92,17 +90,18 @@ namespace Tides.Tests
             {
                 using (var c = new Client())
                     Flows.SignIn(c, "ana_a2");
+                void TrySignIn(Client c)
+                {
+                    var s = c.WaitFor("Entrar");
+                    Flows.Fill(c, s, "Login ou e-mail", "ana_a2");
+                    Flows.Fill(c, s, "Senha", Flows.Pass);
+                    c.Do("click Entrar");
+                }
                 using var off = new Client("-server", "http://127.0.0.1:9");
-                var s = off.WaitFor("Entrar");
-                Flows.Fill(off, s, "Login ou e-mail", "ana_a2");
-                Flows.Fill(off, s, "Senha", Flows.Pass);
-                off.Do("click Entrar");
+                TrySignIn(off);
                 off.WaitFor("Servidor indisponível. Tente de novo em instantes.");
                 // a page that isn't the server's reply (a proxy's) ends the sign-in instead of leaving it connecting
-                var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                free.Start();
-                int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-                free.Stop();
+                int port = Server.FreePort();
                 using var proxy = new System.Net.HttpListener();
                 proxy.Prefixes.Add("http://127.0.0.1:" + port + "/");
                 proxy.Start();
@@ -112,10 +111,7 @@ namespace Tides.Tests
                     catch (Exception) { }
                 });
                 using var page = new Client("-server", "http://127.0.0.1:" + port);
-                s = page.WaitFor("Entrar");
-                Flows.Fill(page, s, "Login ou e-mail", "ana_a2");
-                Flows.Fill(page, s, "Senha", Flows.Pass);
-                page.Do("click Entrar");
+                TrySignIn(page);
                 page.WaitFor("Resposta inválida do servidor.", 20);
             }
             finally { File.Delete(file); }

@@ -97,12 +97,18 @@ namespace Tides.Tests
 
         public Server()
         {
+            Game = new GameServer(FreePort());
+            Game.Start();
+        }
+
+        /// <summary>A loopback port nothing listens on now.</summary>
+        public static int FreePort()
+        {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
-            Game = new GameServer(port);
-            Game.Start();
+            return port;
         }
 
         public void Dispose() => Game.Dispose();
@@ -141,13 +147,19 @@ namespace Tides.Tests
         /// <summary>Fills a text field found by its label (the field right below it) and types into it.</summary>
         public static void Fill(Client c, string screen, string label, string text)
         {
+            Field(c, screen, label);
+            c.Do("type " + text);
+        }
+
+        /// <summary>Clicks the text field right below the label.</summary>
+        public static void Field(Client c, string screen, string label)
+        {
             foreach (var line in screen.Split('\n'))
                 if (line.StartsWith("Label \"" + label + "\""))
                 {
                     var b = Box(line);
                     c.Do(FormattableString.Invariant($"mouse {b[0] + b[2] / 2} {b[1] + b[3] + 20}"));
                     c.Do("key Mouse0");
-                    c.Do("type " + text);
                     return;
                 }
             throw new InvalidOperationException("no field " + label + " on:\n" + screen);
