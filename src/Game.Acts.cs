@@ -293,7 +293,7 @@ namespace Tides
             O("flask", 2, 'd', S("Vidro Moído", "field", 14f, 0.11f, 24, 5, "fx_smoke",
                 "Espalha cacos no ponto mirado (5 m) por 6s: 11% ao cair e 11% por segundo em quem ficar, com lentidão de 40%.",
                 "hamstring", null, 0, 0, 0, 0.7f, "hamstring", null, 0, 0, false, 6f, 1f, 0.11f, 0, 0, null), null);
-            O("flask", 3, 'b', S("Bandagem de Emergência", "self", LakeR, 0f, 0, 0, "fx_heal",
+            O("flask", 3, 'b', S("Bandagem de Emergência", "self", 20f, 0f, 0, 0, "fx_heal",
                 "Remove os seus efeitos negativos e cria um escudo de 15% da vida por 4s.", null,
                 "shield15", 0f, 0f, 0f, 0.5f, null, null, 0f, 0f, true, 0f, 0f, 0f, 0f, 0, null), null);
             O("flask", 4, 'b', S("Grande Peste", "field", 60f, 0.0f, 24, 8, "fx_smoke",

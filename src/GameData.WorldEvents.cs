@@ -24,7 +24,7 @@ namespace Tides
                 inv.Text = "Costa dos Náufragos e Bosque de Sylva: defenda o Estandarte da sua facção."; }
             // Caravanas: agenda sem anúncio.
             foreach (var cid in new[] { "caravan_p", "caravan_e" })
-            { var c = AgendaOf(cid); if (c != null) { c.Days = 96; c.DurMin = PassChest; c.Announce = false; } }
+            { var c = AgendaOf(cid); if (c != null) { c.Days = 96; c.DurMin = 10; c.Announce = false; } }
 
             // ══════ CONTEÚDO GENÉRICO ══════
             // Chefões de família por bioma: Pedra, Treant (floresta), Serpente (pântano), Mamute (estepe).

@@ -48,7 +48,7 @@ namespace Tides
             }
         }
 
-        static readonly string[] FxName = { null, "RainLight", "RainHard", "Snow", null };
+        static readonly string[] FxName = { null, "RainLight", "RainHard", "Snow", "FX_Wind_01" };
         static readonly float[] Height = { 0f, 9f, 11f, 3f, 0f };
         static readonly float[] Side = { 0f, 20f, 20f, 16f, 0f };
         static readonly float[] Lead = { 0f, 1.5f, 1.2f, 2.5f, 0f };
